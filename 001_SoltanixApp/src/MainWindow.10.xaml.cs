@@ -1,0 +1,372 @@
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Text.Json;
+using System.Threading;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using Microsoft.Win32;
+using Soltanix.Core;
+using Soltanix.Windows;
+
+namespace Soltanix.App;
+
+public partial class MainWindow : Window
+{
+    private sealed class ReplayBinEditor
+    {
+        /// <summary>
+        /// The upper edge of the bin in milliseconds, used as the key for matching bins.
+        /// </summary>
+        public double UpperMs { get; init; }
+        public string Count { get; set; } = "";
+        public int? OriginalCumulative { get; init; }
+        /// <summary>
+        /// Null when either the current or the previous count is missing. Otherwise current minus
+        /// previous, for example 12 − 9 = 3.
+        /// </summary>
+        public int? AddedCount { get; init; }
+    }
+    private void PrepareReplayEditor(SavedReplayJudgments? previous, Gate window)
+    {
+        replayBins.Clear();
+        var hadExisting = previous is not null;
+        replayEditorTitle.Text = window == Gate.Perfect ? "✦" : "●";
+        replayEditorInstruction.Text = window == Gate.Perfect
+            ? "게임 결과의 퍼펙트를 입력해 보세요."
+            : "게임 결과의 굿을 입력해 보세요.";
+        replaySaveButton.Content = hadExisting ? "변경 저장" : "저장하기";
+        // Each bin is copied from the original snapshot, and an empty count is shown as an empty
+        // string.
+        replayBins.AddRange(snapshot.Original.Bins.Select(b => new ReplayBinEditor
+        {
+            UpperMs = b.UpperMs,
+            Count = b.Count?.ToString(CultureInfo.InvariantCulture) ?? "",
+            OriginalCumulative = snapshot.Original.Bins.FirstOrDefault(x => x.UpperMs == b.UpperMs)?.Cumulative,
+            AddedCount = b.Count is { } count && previous?.Observation.Bins.FirstOrDefault(x => x.UpperMs == b.UpperMs)?.Count is { } old ? count - old : null
+        }));
+        replayEntryGrid.ItemsSource = replayBins;
+    }
+
+    /// <summary>
+    /// Reads frames from the game until a result screen can be saved, or returns null when waiting
+    /// should stop.
+    /// </summary>
+    private async Task<SavedReplayJudgments?> WaitForCorrectReplayScreenAsync(string sessionId, string screen,
+        Gate window, SavedReplayJudgments? last, string? sourceVideo, bool track, CancellationToken cancellationToken)
+    {
+        replayNoNewScreen.Visibility = Visibility.Collapsed;
+        replayPlayVideo.IsEnabled = sourceVideo is not null && File.Exists(sourceVideo);
+        replayReturnButton.Visibility = Visibility.Collapsed;
+        PrepareReplayEditor(last, window);
+        // The window that was in the foreground before is preferred if it is approved. Otherwise
+        // any approved window is used, and if there is none this throws.
+        var target = captureWindows.Select(i => i.Handle is nint h && previousForeground == h ? i : null)
+            .FirstOrDefault(i => Soltanix.Core.Ez2onIdentity.IsApproved(i?.ProcessName, i?.ExecutablePath, i?.ApplicationId)) ??
+            captureWindows.FirstOrDefault(i => Soltanix.Core.Ez2onIdentity.IsApproved(i.ProcessName, i.ExecutablePath, i.ApplicationId)) ??
+            throw new InvalidOperationException("승인된 EZ2ON을 찾지 못했습니다.");
+        using var capture = await Task.Run(() => new ReplayFrameCapture(target.Handle), cancellationToken);
+        // same counts the milliseconds of consecutive unchanged frames, adding 500 for each one.
+        ReplayFrameRecord? last2 = null; double same = 0; var watch = Stopwatch.StartNew();
+        // A run report is created only when a previous observation exists to be corrected.
+        ReplayRunReport? report = last is null ? null : new(
+            Id: Guid.NewGuid().ToString("N"), SessionId: sessionId, StartedAt: DateTimeOffset.Now, DurationSeconds: 0, Window: window,
+            OriginalObservationId: last.Id, StorageDirectory: smoke ? dataDirectory : RecordingRoot, TotalFrames: 0,
+            IdenticalFramesSkipped: 0, NewReadableFrames: 0, UnreadableFrames: 0, FatalReadFrames: 0, InternalCause: null,
+            CompletedObservationId: null, PreMatchSupplement: null, ObservationStartCause: step > 0 ? UserTermination.UserStop :
+            firstObservation ? UserTermination.SongSelectedInformationFound : UserTermination.ResultObservationRunCompleted,
+            ObservationEndCause: UserTermination.UserStop, FollowerContinuation: "사용자가 다른 EZ2ON follower로 전환하거나 게임 창을 닫음");
+        Directory.CreateDirectory(Path.Combine(dataDirectory, "replay-runs"));
+        string? replayReportPath = report is null ? null : Path.Combine(dataDirectory, "replay-runs", report.Id + ".json");
+        lastReplayReportPath = replayReportPath;
+        lastReplayStorageDirectory = report?.StorageDirectory;
+        void PersistReplayReport()
+        {
+            if (report is null)
+                return;
+            report.DurationSeconds = watch.Elapsed.TotalSeconds;
+            lastReplayReportPath = Path.Combine(dataDirectory, "replay-runs", report.Id + ".json");
+            WriteTimingJson(lastReplayReportPath, report);
+        }
+        while (true)
+        {
+            var (frame, _) = await Task.Run(() => capture.Next(cancellationToken), cancellationToken);
+            var observation = await Task.Run(() => ReplayJudgmentReader.ReadAsync(frame,
+                smoke ? "NativeCaptureFixture" : track ? "ReplayLiveTable" : "ReplayScreen", cancellationToken), cancellationToken);
+            if (last is not null && db.GetLiveJudgments(sessionId).Select(i => i.Id).ToHashSet().SetEquals(
+                last.RawFrameIds.Except(db.ListReplayJudgments(sessionId).Where(s => s.Id == last.Id)
+                    .SelectMany(s => s.RawFrameIds)).ToHashSet()))
+                return null;
+            var record = capture.Record(observation, last?.Id ?? Guid.Empty);
+            // After at least one unchanged frame, the blur check may end the wait.
+            if (last2 is not null && same >= 8 && await ResumedRecordingProgress.AllowReplayBlurUnknownAsync(
+                frame, target.Handle, cancellationToken))
+                return null;
+            // The first replay target is stored only once, when this is the sole approved
+            // application.
+            if (last is null && firstReplayTarget is null && await EzWindowCapture.IsSoleApprovedApplicationAsync(
+                    new VideoDevice(target.Handle, target.ProcessName, target.ExecutablePath,
+                    target.ProcessPath, target.ApplicationId, target.WindowClass, "EZ2ON", target.IsGame), cancellationToken))
+                firstReplayTarget = target with { Handle = target.Handle };
+            if (last is null && observation.Matched && await smokeApp.CurrentAsync(cancellationToken) is { } liveScreens &&
+                liveScreens.Any(i => i.Screen == "Result"))
+            {
+                // A result frame is returned only if no saved replay already contains it, which
+                // prevents duplicate saves.
+                if (db.ListReplayJudgments(sessionId).All(i => !i.RawFrameIds.Contains(frame.RawFrameId)))
+                    return new SavedReplayJudgments(Guid.NewGuid(), sessionId, "R1", frame.Capture, liveScreens[0].Score,
+                        "Replay", "Result", "Replay",
+                        new(liveScreens[0].RawFrameIds.Contains(frame.RawFrameId), UserTermination.ResultObservationRunCompleted),
+                        "탐색이 끝나고 result screen에 돌아왔습니다.", true, [frame.RawFrameId], observation);
+            }
+            // Each duplicate frame waits 500 ms. After 10 in a row (5000 ms), the wait ends with
+            // null.
+            if (record.DuplicateOfPrevious)
+            {
+                same += TimeSpan.FromMilliseconds(500).TotalMilliseconds;
+                // The stopwatch is paused during the delay, so the report duration leaves out idle
+                // waiting.
+                watch.Stop();
+                await Task.Delay(TimeSpan.FromMilliseconds(500), cancellationToken);
+                watch.Start();
+                if (same >= 5000)
+                    return null;
+                await Dispatcher.InvokeAsync(() => replayHint.Text = "화면이 그대로입니다. 패턴 이동을 기다리는 중입니다.");
+                continue;
+            }
+            same = 0;
+            // The fingerprint is the first 16 hex characters, which is 8 bytes, of the SHA-256 of
+            // the pixel data.
+            var fingerprint = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(
+                frame.PixelData))[..16];
+            // New fingerprints count only after the first readable frame has been recorded.
+            bool newFingerprint = (report?.NewReadableFrames ?? 0) > 0 &&
+                db.FingerprintExists(sessionId, fingerprint) == false;
+            if (report is not null && (record.Result || record.Text || newFingerprint))
+                report = report with { NewReadableFrames = report.NewReadableFrames + 1 };
+            last2 = record;
+            // The report is written after every changed frame, so an interrupted run still leaves
+            // its counts on disk.
+            PersistReplayReport();
+            if (observation.Matched)
+                return new SavedReplayJudgments(Guid.NewGuid(), sessionId, "R1", frame.Capture, observation.Score, "Replay",
+                    observation.Screen.ToString(), "Replay",
+                    new(observation.Accepted, observation.TerminationCause ?? UserTermination.ResultObservationRunCompleted),
+                    observation.Reason, observation.Accepted, [frame.RawFrameId], observation);
+            if (await WaitForMatchingReplayPredictionAsync(capture, target, observation, cancellationToken))
+                return null;
+            await Dispatcher.InvokeAsync(() =>
+            {
+                replayBins.Clear();
+                replayEntryGrid.ItemsSource = replayBins;
+                replayVideoFrame.Background = ImageInput.Bitmap(frame.Image) is { } bitmap ? new ImageBrush(bitmap) : Brushes.Black;
+                replayInstruction.Text = window == Gate.Perfect
+                    ? "결과의 퍼펙트를 입력해 보세요."
+                    : "결과의 굿을 입력해 보세요.";
+                // The maximum is at least 1, so the progress bar stays valid when there are no new
+                // raw frames.
+                replayOcrProgress.Maximum = Math.Max(1, record.NewRawFrames);
+                replayOcrProgress.Value = Math.Min(replayOcrProgress.Maximum, record.NewRawFrames);
+                replayOcrTime.Text = $"새 raw frame {record.NewRawFrames}개 · 완료 요청 수신 완료";
+                replayHint.Text = observation.RawItems.Count == 0
+                    ? "결과 화면이 보이지 않습니다. 계속 확인 중입니다."
+                    : $"{observation.Reason} 계속 확인 중입니다.";
+                if (record.Result && !record.Text)
+                    replayNoNewScreen.Visibility = Visibility.Visible;
+                // The back button appears only for a single new frame while the video panel is
+                // visible, and only if the capture could step back.
+                if (replayVideoPanel.Visibility == Visibility.Visible && record.NewRawFrames == 1)
+                    replayReturnButton.Visibility = capture.MoveBack() ? Visibility.Visible : Visibility.Collapsed;
+            });
+        }
+    }
+
+    /// <summary>
+    /// Background loop that alternates between recording a requested quick play and analysing
+    /// finished recordings. It waits 100 ms between passes while a quick play is active and 1000 ms
+    /// otherwise.
+    /// </summary>
+    private async Task AutomaticObservationLoopAsync(CancellationToken cancellationToken)
+    {
+        string? handedOffId = null;
+        while (!cancellationToken.IsCancellationRequested)
+        {
+            var request = Volatile.Read(ref activeQuickPlay);
+            try
+            {
+                // If the update gate cannot be entered, the whole loop returns instead of
+                // retrying, so automatic observation stops until it is started again.
+                using var updateWork = updateGate.TryEnterWork();
+                if (updateWork is null)
+                    return;
+                var windows = WindowCatalog.List(false);
+                bool focused = windows.Any(w => WindowCatalog.IsForeground(w.Handle) && WindowCatalog.IsEz2onGame(w));
+                // Once this request has been handed to the recorder and this app is in the
+                // foreground again, the recording is treated as finished and the request is
+                // released.
+                if (request is not null && handedOffId == request.Id &&
+                    WindowCatalog.IsApplicationForeground(quickAppHandle))
+                {
+                    // CompareExchange clears the field only if it still holds this request, so a
+                    // newer request queued meanwhile is kept.
+                    Interlocked.CompareExchange(ref activeQuickPlay, null, request);
+                    PublishAutomaticProgress(new("기록을 저장했습니다. 패턴·판정과 성장 피드백을 자동으로 분석합니다.", null, null));
+                    request = null;
+                }
+                // A request that was never handed off is dropped after 2 minutes without a game
+                // window.
+                if (request is not null && handedOffId != request.Id &&
+                    DateTimeOffset.UtcNow - request.RequestedAt > TimeSpan.FromMinutes(2))
+                {
+                    Interlocked.CompareExchange(ref activeQuickPlay, null, request);
+                    PublishAutomaticProgress(new("EZ2ON을 찾지 못했습니다. 게임이 준비되면 시작 버튼을 다시 눌러 주세요.", null, null));
+                    request = null;
+                }
+                // Analysis stays paused while a request is pending or the game has focus, so
+                // analysis does not run during play.
+                Volatile.Write(ref analysisPaused, request is not null || focused);
+                // Before the first handoff, any game window is accepted. After it, only a
+                // foreground game window continues the recording.
+                var target = request is null ? null :
+                    windows.FirstOrDefault(w => WindowCatalog.IsEz2onGame(w) &&
+                        (WindowCatalog.IsForeground(w.Handle) || handedOffId != request.Id));
+                if (request is not null && target is not null)
+                {
+                    // At least 1 GiB (1024 × 1024 × 1024 bytes) must be free on the recording
+                    // drive. Otherwise the request is cancelled and no existing recording is
+                    // removed.
+                    if (new DriveInfo(Path.GetPathRoot(RecordingRoot)!).AvailableFreeSpace < 1024L * 1024 * 1024)
+                    {
+                        Interlocked.CompareExchange(ref activeQuickPlay, null, request);
+                        PublishAutomaticProgress(new("저장 공간이 부족합니다. 기록 폴더에서 필요한 영상을 옮긴 뒤 다시 시작해 주세요. 기존 기록은 지우지 않습니다.", null, null));
+                    }
+                    else
+                    {
+                        // The activation callback is passed only on the first handoff of a
+                        // request, so the game is brought forward once, not on every pass.
+                        bool firstHandoff = handedOffId != request.Id;
+                        handedOffId = request.Id;
+                        var thisRequest = request;
+                        var thisTarget = target;
+                        var info = await RecordingWorkerProcess.RunAsync(target, RecordingRoot, 1024L * 1024 * 1024,
+                            PublishAutomaticProgress, cancellationToken, request.Keys, request.Id, request.Kind, request.TargetFrameRate,
+                            firstHandoff ? () =>
+                            {
+                                Dispatcher.BeginInvoke(() =>
+                                {
+                                    // This runs later on the UI thread, so the request is checked
+                                    // again because it may have been replaced or cancelled by
+                                    // then.
+                                    if (Volatile.Read(ref activeQuickPlay) != thisRequest || cancellationToken.IsCancellationRequested)
+                                        return;
+                                    if (!WindowCatalog.ActivateEz2on(thisTarget))
+                                        AutomaticStatus.Text = "기록 준비가 됐습니다. 작업 표시줄에서 EZ2ON을 선택해 주세요.";
+                                });
+                            } : null, true).ConfigureAwait(false);
+                        // Only a recording that captured at least one frame becomes the next
+                        // selection.
+                        if (info.Frames > 0)
+                            Volatile.Write(ref nextRecordingSelectionId, info.Id);
+                        // A failed or closed-window recording ends the request. Other statuses
+                        // keep it, and a later pass can hand it off again.
+                        if (info.Status is "Failed" or "WindowClosed")
+                            Interlocked.CompareExchange(ref activeQuickPlay, null, request);
+                    }
+                }
+                else if (request is null && !focused)
+                {
+                    // Directories are visited newest name first, and the first one that still
+                    // needs work is analysed in this pass.
+                    var pending = !Directory.Exists(RecordingRoot) ? null : Directory.GetDirectories(RecordingRoot)
+                        .OrderByDescending(Path.GetFileName).FirstOrDefault(dir =>
+                        {
+                            try
+                            {
+                                if (!File.Exists(Path.Combine(dir, "recording.json"))) return false;
+                                var saved = JsonSerializer.Deserialize<AutomaticRecordingInfo>(File.ReadAllText(Path.Combine(dir, "recording.json")));
+                                // Recordings still in progress or with no frames are skipped.
+                                if (saved is null || saved.Status == "Recording" || saved.Frames == 0) return false;
+                                if (RecordingVideoAnalysis.NeedsAnalysis(dir) || !File.Exists(Path.Combine(dir, "recording-identity.json"))) return true;
+                                var save = RecordingVideoAnalysis.Load(dir);
+                                if (save?.Completed == true && !File.Exists(Path.Combine(dir, "recording-kind-auto.json"))) return true;
+                                string analysis = Path.Combine(dir, "analysis.json");
+                                if (!File.Exists(analysis)) return true;
+                                try
+                                {
+                                    var state = JsonSerializer.Deserialize<RecordingAnalysisState>(File.ReadAllText(analysis));
+                                    // A recorded error is not retried. Only unfinished, error-free
+                                    // state counts as pending.
+                                    return state is not null && !state.Completed && state.Error is null;
+                                }
+                                catch { return false; }
+                            }
+                            catch (IOException) { return false; }
+                            catch (JsonException) { return false; }
+                        });
+                    if (pending is not null)
+                    {
+                        var lastPause = DateTime.MinValue;
+                        bool lastPaused = false;
+                        // Returns the pause decision and caches it for 250 ms. An active quick
+                        // play always pauses at once, without waiting for the cache to expire.
+                        bool Paused()
+                        {
+                            if (Volatile.Read(ref activeQuickPlay) is not null) return true;
+                            if (DateTime.UtcNow < lastPause) return lastPaused;
+                            lastPause = DateTime.UtcNow.AddMilliseconds(250);
+                            bool value = Volatile.Read(ref activeQuickPlay) is not null || ShouldPauseAnalysis();
+                            Volatile.Write(ref analysisPaused, value);
+                            lastPaused = value;
+                            return value;
+                        }
+                        await RecordingScreenAnalysis.AnalyzeAsync(pending, databasePath, Paused, status => PublishAutomaticProgress(
+                            new(status, pending, null)), cancellationToken, update =>
+                                Volatile.Write(ref liveAnalysisProgress, new LiveAnalysisProgress(pending, update))).ConfigureAwait(false);
+                        await RecordingVideoAnalysis.AnalyzeAsync(pending, Paused, status => PublishAutomaticProgress(
+                            new(status, pending, null)), cancellationToken, null, update =>
+                                Volatile.Write(ref liveAnalysisProgress, new LiveAnalysisProgress(pending, update))).ConfigureAwait(false);
+                        // Kind analysis runs synchronously and is skipped entirely when paused.
+                        if (!Paused()) RecordingKindAnalysis.Analyze(pending);
+                        await RecordingIdentityAnalysis.AnalyzeAsync(pending, Paused, cancellationToken, update =>
+                            Volatile.Write(ref liveAnalysisProgress, new LiveAnalysisProgress(pending, update))).ConfigureAwait(false);
+                        Dispatcher.BeginInvoke(() =>
+                        {
+                            if (closeRequested) return;
+                            // Automatic naming is skipped while any review window is open.
+                            if (!Application.Current.Windows.OfType<RecordingReviewWindow>().Any())
+                                TryNameCompletedRecording(pending);
+                            RefreshAutomaticRecordings();
+                            RefreshCoaching();
+                        });
+                    }
+                }
+            }
+            catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+            {
+                return;
+            }
+            catch (Exception ex)
+            {
+                // Any other failure releases the current request and shows the message, and the
+                // loop keeps running.
+                if (request is not null)
+                    Interlocked.CompareExchange(ref activeQuickPlay, null, request);
+                PublishAutomaticProgress(new($"기록 확인 필요 · {ex.Message}", null, null));
+            }
+            finally
+            {
+                // Live progress is cleared after every pass, so a finished or failed analysis
+                // leaves no progress on display.
+                Volatile.Write(ref liveAnalysisProgress, null);
+            }
+            try
+            {
+                await Task.Delay(Volatile.Read(ref activeQuickPlay) is null ? 1000 : 100, cancellationToken).ConfigureAwait(false);
+            }
+            catch (OperationCanceledException) { return; }
+        }
+    }
+
+    private void PublishAutomaticProgress(AutomaticRecordingProgress value) => Volatile.Write(ref automaticProgress, value);
+}

@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace Soltanix.App;
+
+public partial class MainWindow : Window
+{
+}

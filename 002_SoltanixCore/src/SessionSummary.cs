@@ -1,0 +1,25 @@
+namespace Soltanix.Core;
+
+public sealed record SessionSummary(
+    string Id,
+    string StartedAt,
+    string Song,
+    string Chart,
+    string Source,
+    string Status,
+    int SampleCount,
+    double? MedianMs,
+    double? MadMs)
+{
+    public int? Score { get; init; }
+
+    public double? Accuracy { get; init; }
+
+    public string? ResultState { get; init; }
+
+    /// <summary>
+    /// Display text, for example "2024-… · Song · Chart"; StartedAt is used as stored, with no
+    /// reformatting.
+    /// </summary>
+    public string Label => $"{StartedAt} · {Song} · {Chart}";
+}
