@@ -23,7 +23,7 @@ public static class ExtendedPatterns
             if (ids.Any(occupied.Contains) || !Frame(members[0].TimeMs, members[^1].TimeMs)) return;
             // Basic patterns starting on any claimed note are dropped so the same notes are not
             // reported twice.
-            foreach (var id in ids) occupied.Add(id); result.RemoveAll(p => ids.Contains(p.NoteIds[0]));
+            foreach (var id in ids) occupied.Add(id); result.RemoveAll(p => ids.Contains(p.TrackIds[0]));
             result.Add(new PatternOccurrence(kind, members[0].TimeMs, members[^1].TimeMs, ids, interval));
         }
         for (int c = 0; c < clusters.Count; c++)

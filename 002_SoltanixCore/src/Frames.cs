@@ -3,7 +3,7 @@ namespace Soltanix.Core;
 /// <summary>
 /// Bgra holds four bytes per pixel, Width times Height pixels in total.
 /// </summary>
-public sealed record VideoFrame(int Width, int Height, byte[] Bgra, double TimeMs, long QpcTicks, int AccumulatedFrames = 1);
+public sealed record VideoFrame(int Width, int Height, byte[] Bgra, double TimeMs, long QpcTicks = 0, int AccumulatedFrames = 1);
 public sealed record NoteDetection(int Lane, double Y, double Height);
 /// <summary>
 /// Carries the timing and size of one captured frame together with the notes detected in it.

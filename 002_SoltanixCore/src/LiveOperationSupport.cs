@@ -35,6 +35,8 @@ public sealed record PlayerKeyProfiles(int ActiveMode, Dictionary<int, PlayerKey
     }
 }
 
+public sealed record RecordedResult(double TimeMs, ResultObservation Observation);
+
 public sealed record RecordedResultConfirmation(RecordedResult? Pending, double RetryUntilMs, double LastTimeMs);
 
 /// <summary>두 독립 스크린샷의 값이 같을 때만 실제 게임 종료 OCR을 수락합니다.

@@ -3,4 +3,4 @@ namespace Soltanix.Core;
 /// <summary>
 /// IntervalMs is nullable, so an occurrence can have no interval.
 /// </summary>
-public sealed record PatternOccurrence(string Kind,double StartMs,double EndMs,long[] TrackIds,double? IntervalMs);
+public sealed record PatternOccurrence(string Kind,double StartMs,double EndMs,long[] TrackIds,double? IntervalMs = null);

@@ -4,6 +4,8 @@ using System.Linq;
 
 namespace Soltanix.Core;
 
+public sealed record ReplayJudgmentBin(int UpperMs, int? Count, int? Cumulative, string Raw);
+
 public sealed record ReplayJudgmentObservation(ReplayJudgmentBin[] Bins, int? Notes, int? LnKool, int? LnGood, int? SelectedThreshold, int? SelectedWithin, double? SelectedPercent, string? Song, string? Difficulty, int? Level, int? Keys, DateTimeOffset RecognizedAt, string Source, Dictionary<string, string> RawFields, Dictionary<string, NormalizedRect> Regions)
 {
     /// <summary>

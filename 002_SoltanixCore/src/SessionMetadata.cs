@@ -36,4 +36,4 @@ public sealed record SongRecognitionEvidence(
     RecognizedSong Candidate,
     string Source,
     DateTimeOffset RecognizedAt,
-    bool UserConfirmed);
+    bool UserConfirmed = false);

@@ -18,6 +18,13 @@ public sealed record SessionSummary(
     public string? ResultState { get; init; }
 
     /// <summary>
+    /// True for a session that was begun and never ended, found again when the store opened.
+    /// </summary>
+    public bool Recovered { get; init; }
+
+    public int SegmentCount { get; init; } = 1;
+
+    /// <summary>
     /// Display text, for example "2024-… · Song · Chart"; StartedAt is used as stored, with no
     /// reformatting.
     /// </summary>

@@ -28,3 +28,9 @@ public sealed record VideoAnalysisTiming(
     double TrackingSeconds,
     double JudgmentSeconds,
     int DecodedFrames);
+
+public sealed record VideoCoachingReport(string Version, int NextFrame, bool Completed, VideoAnalysisBlock[] Blocks, string? Error)
+{
+    public VideoAnalysisTiming? Timing { get; init; }
+    public RecordingFrameQuality? FrameQuality { get; init; }
+}
