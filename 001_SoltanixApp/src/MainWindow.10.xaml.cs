@@ -27,161 +27,12 @@ public partial class MainWindow : Window
         /// previous, for example 12 − 9 = 3.
         /// </summary>
         public int? AddedCount { get; init; }
-    }
-    private void PrepareReplayEditor(SavedReplayJudgments? previous, Gate window)
-    {
-        replayBins.Clear();
-        var hadExisting = previous is not null;
-        replayEditorTitle.Text = window == Gate.Perfect ? "✦" : "●";
-        replayEditorInstruction.Text = window == Gate.Perfect
-            ? "게임 결과의 퍼펙트를 입력해 보세요."
-            : "게임 결과의 굿을 입력해 보세요.";
-        replaySaveButton.Content = hadExisting ? "변경 저장" : "저장하기";
-        // Each bin is copied from the original snapshot, and an empty count is shown as an empty
-        // string.
-        replayBins.AddRange(snapshot.Original.Bins.Select(b => new ReplayBinEditor
+        public ReplayBinEditor(ReplayJudgmentBin bin, int? notes, ReplayJudgmentBin[]? previousBins)
         {
-            UpperMs = b.UpperMs,
-            Count = b.Count?.ToString(CultureInfo.InvariantCulture) ?? "",
-            OriginalCumulative = snapshot.Original.Bins.FirstOrDefault(x => x.UpperMs == b.UpperMs)?.Cumulative,
-            AddedCount = b.Count is { } count && previous?.Observation.Bins.FirstOrDefault(x => x.UpperMs == b.UpperMs)?.Count is { } old ? count - old : null
-        }));
-        replayEntryGrid.ItemsSource = replayBins;
-    }
-
-    /// <summary>
-    /// Reads frames from the game until a result screen can be saved, or returns null when waiting
-    /// should stop.
-    /// </summary>
-    private async Task<SavedReplayJudgments?> WaitForCorrectReplayScreenAsync(string sessionId, string screen,
-        Gate window, SavedReplayJudgments? last, string? sourceVideo, bool track, CancellationToken cancellationToken)
-    {
-        replayNoNewScreen.Visibility = Visibility.Collapsed;
-        replayPlayVideo.IsEnabled = sourceVideo is not null && File.Exists(sourceVideo);
-        replayReturnButton.Visibility = Visibility.Collapsed;
-        PrepareReplayEditor(last, window);
-        // The window that was in the foreground before is preferred if it is approved. Otherwise
-        // any approved window is used, and if there is none this throws.
-        var target = captureWindows.Select(i => i.Handle is nint h && previousForeground == h ? i : null)
-            .FirstOrDefault(i => Soltanix.Core.Ez2onIdentity.IsApproved(i?.ProcessName, i?.ExecutablePath, i?.ApplicationId)) ??
-            captureWindows.FirstOrDefault(i => Soltanix.Core.Ez2onIdentity.IsApproved(i.ProcessName, i.ExecutablePath, i.ApplicationId)) ??
-            throw new InvalidOperationException("승인된 EZ2ON을 찾지 못했습니다.");
-        using var capture = await Task.Run(() => new ReplayFrameCapture(target.Handle), cancellationToken);
-        // same counts the milliseconds of consecutive unchanged frames, adding 500 for each one.
-        ReplayFrameRecord? last2 = null; double same = 0; var watch = Stopwatch.StartNew();
-        // A run report is created only when a previous observation exists to be corrected.
-        ReplayRunReport? report = last is null ? null : new(
-            Id: Guid.NewGuid().ToString("N"), SessionId: sessionId, StartedAt: DateTimeOffset.Now, DurationSeconds: 0, Window: window,
-            OriginalObservationId: last.Id, StorageDirectory: smoke ? dataDirectory : RecordingRoot, TotalFrames: 0,
-            IdenticalFramesSkipped: 0, NewReadableFrames: 0, UnreadableFrames: 0, FatalReadFrames: 0, InternalCause: null,
-            CompletedObservationId: null, PreMatchSupplement: null, ObservationStartCause: step > 0 ? UserTermination.UserStop :
-            firstObservation ? UserTermination.SongSelectedInformationFound : UserTermination.ResultObservationRunCompleted,
-            ObservationEndCause: UserTermination.UserStop, FollowerContinuation: "사용자가 다른 EZ2ON follower로 전환하거나 게임 창을 닫음");
-        Directory.CreateDirectory(Path.Combine(dataDirectory, "replay-runs"));
-        string? replayReportPath = report is null ? null : Path.Combine(dataDirectory, "replay-runs", report.Id + ".json");
-        lastReplayReportPath = replayReportPath;
-        lastReplayStorageDirectory = report?.StorageDirectory;
-        void PersistReplayReport()
-        {
-            if (report is null)
-                return;
-            report.DurationSeconds = watch.Elapsed.TotalSeconds;
-            lastReplayReportPath = Path.Combine(dataDirectory, "replay-runs", report.Id + ".json");
-            WriteTimingJson(lastReplayReportPath, report);
-        }
-        while (true)
-        {
-            var (frame, _) = await Task.Run(() => capture.Next(cancellationToken), cancellationToken);
-            var observation = await Task.Run(() => ReplayJudgmentReader.ReadAsync(frame,
-                smoke ? "NativeCaptureFixture" : track ? "ReplayLiveTable" : "ReplayScreen", cancellationToken), cancellationToken);
-            if (last is not null && db.GetLiveJudgments(sessionId).Select(i => i.Id).ToHashSet().SetEquals(
-                last.RawFrameIds.Except(db.ListReplayJudgments(sessionId).Where(s => s.Id == last.Id)
-                    .SelectMany(s => s.RawFrameIds)).ToHashSet()))
-                return null;
-            var record = capture.Record(observation, last?.Id ?? Guid.Empty);
-            // After at least one unchanged frame, the blur check may end the wait.
-            if (last2 is not null && same >= 8 && await ResumedRecordingProgress.AllowReplayBlurUnknownAsync(
-                frame, target.Handle, cancellationToken))
-                return null;
-            // The first replay target is stored only once, when this is the sole approved
-            // application.
-            if (last is null && firstReplayTarget is null && await EzWindowCapture.IsSoleApprovedApplicationAsync(
-                    new VideoDevice(target.Handle, target.ProcessName, target.ExecutablePath,
-                    target.ProcessPath, target.ApplicationId, target.WindowClass, "EZ2ON", target.IsGame), cancellationToken))
-                firstReplayTarget = target with { Handle = target.Handle };
-            if (last is null && observation.Matched && await smokeApp.CurrentAsync(cancellationToken) is { } liveScreens &&
-                liveScreens.Any(i => i.Screen == "Result"))
-            {
-                // A result frame is returned only if no saved replay already contains it, which
-                // prevents duplicate saves.
-                if (db.ListReplayJudgments(sessionId).All(i => !i.RawFrameIds.Contains(frame.RawFrameId)))
-                    return new SavedReplayJudgments(Guid.NewGuid(), sessionId, "R1", frame.Capture, liveScreens[0].Score,
-                        "Replay", "Result", "Replay",
-                        new(liveScreens[0].RawFrameIds.Contains(frame.RawFrameId), UserTermination.ResultObservationRunCompleted),
-                        "탐색이 끝나고 result screen에 돌아왔습니다.", true, [frame.RawFrameId], observation);
-            }
-            // Each duplicate frame waits 500 ms. After 10 in a row (5000 ms), the wait ends with
-            // null.
-            if (record.DuplicateOfPrevious)
-            {
-                same += TimeSpan.FromMilliseconds(500).TotalMilliseconds;
-                // The stopwatch is paused during the delay, so the report duration leaves out idle
-                // waiting.
-                watch.Stop();
-                await Task.Delay(TimeSpan.FromMilliseconds(500), cancellationToken);
-                watch.Start();
-                if (same >= 5000)
-                    return null;
-                await Dispatcher.InvokeAsync(() => replayHint.Text = "화면이 그대로입니다. 패턴 이동을 기다리는 중입니다.");
-                continue;
-            }
-            same = 0;
-            // The fingerprint is the first 16 hex characters, which is 8 bytes, of the SHA-256 of
-            // the pixel data.
-            var fingerprint = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(
-                frame.PixelData))[..16];
-            // New fingerprints count only after the first readable frame has been recorded.
-            bool newFingerprint = (report?.NewReadableFrames ?? 0) > 0 &&
-                db.FingerprintExists(sessionId, fingerprint) == false;
-            if (report is not null && (record.Result || record.Text || newFingerprint))
-                report = report with { NewReadableFrames = report.NewReadableFrames + 1 };
-            last2 = record;
-            // The report is written after every changed frame, so an interrupted run still leaves
-            // its counts on disk.
-            PersistReplayReport();
-            if (observation.Matched)
-                return new SavedReplayJudgments(Guid.NewGuid(), sessionId, "R1", frame.Capture, observation.Score, "Replay",
-                    observation.Screen.ToString(), "Replay",
-                    new(observation.Accepted, observation.TerminationCause ?? UserTermination.ResultObservationRunCompleted),
-                    observation.Reason, observation.Accepted, [frame.RawFrameId], observation);
-            if (await WaitForMatchingReplayPredictionAsync(capture, target, observation, cancellationToken))
-                return null;
-            await Dispatcher.InvokeAsync(() =>
-            {
-                replayBins.Clear();
-                replayEntryGrid.ItemsSource = replayBins;
-                replayVideoFrame.Background = ImageInput.Bitmap(frame.Image) is { } bitmap ? new ImageBrush(bitmap) : Brushes.Black;
-                replayInstruction.Text = window == Gate.Perfect
-                    ? "결과의 퍼펙트를 입력해 보세요."
-                    : "결과의 굿을 입력해 보세요.";
-                // The maximum is at least 1, so the progress bar stays valid when there are no new
-                // raw frames.
-                replayOcrProgress.Maximum = Math.Max(1, record.NewRawFrames);
-                replayOcrProgress.Value = Math.Min(replayOcrProgress.Maximum, record.NewRawFrames);
-                replayOcrTime.Text = $"새 raw frame {record.NewRawFrames}개 · 완료 요청 수신 완료";
-                replayHint.Text = observation.RawItems.Count == 0
-                    ? "결과 화면이 보이지 않습니다. 계속 확인 중입니다."
-                    : $"{observation.Reason} 계속 확인 중입니다.";
-                if (record.Result && !record.Text)
-                    replayNoNewScreen.Visibility = Visibility.Visible;
-                // The back button appears only for a single new frame while the video panel is
-                // visible, and only if the capture could step back.
-                if (replayVideoPanel.Visibility == Visibility.Visible && record.NewRawFrames == 1)
-                    replayReturnButton.Visibility = capture.MoveBack() ? Visibility.Visible : Visibility.Collapsed;
-            });
+            UpperMs = bin.UpperMs; Count = bin.Count?.ToString(CultureInfo.InvariantCulture) ?? ""; OriginalCumulative = bin.Cumulative;
+            AddedCount = bin.Count is { } count && previousBins?.FirstOrDefault(b => b.UpperMs == bin.UpperMs)?.Count is { } old ? count - old : null;
         }
     }
-
     /// <summary>
     /// Background loop that alternates between recording a requested quick play and analysing
     /// finished recordings. It waits 100 ms between passes while a quick play is active and 1000 ms
@@ -315,7 +166,7 @@ public partial class MainWindow : Window
                             if (Volatile.Read(ref activeQuickPlay) is not null) return true;
                             if (DateTime.UtcNow < lastPause) return lastPaused;
                             lastPause = DateTime.UtcNow.AddMilliseconds(250);
-                            bool value = Volatile.Read(ref activeQuickPlay) is not null || ShouldPauseAnalysis();
+                            bool value = Volatile.Read(ref activeQuickPlay) is not null || IsGameInForeground();
                             Volatile.Write(ref analysisPaused, value);
                             lastPaused = value;
                             return value;

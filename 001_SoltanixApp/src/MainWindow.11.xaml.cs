@@ -85,7 +85,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private async Task RecognizeSongAsync(string? imagePath, nint target, bool automatic)
+    private async Task RecognizeSong(nint target, string? imagePath, bool automatic)
     {
         if (busy || recognizingSong || readingResults || readingTiming || readingReplay || closeRequested) return;
         recognizingSong = true; ReadSongButton.IsEnabled = ReadSongImageButton.IsEnabled = false;
@@ -143,7 +143,7 @@ public partial class MainWindow : Window
     private async Task<object?> RunReplayV2SmokeAsync(string path)
     {
         MainTabs.SelectedIndex = 4;
-        await ReadReplay(null, path);
+        await ReadReplay(null, path, false);
         SavedReplayJudgments imported = editingReplay ?? throw new InvalidOperationException("리플레이 이미지 가져오기 실패");
         // The fixture image must import unlinked, unreviewed, valid, with 108 notes, 134 LN Kool
         // and 79 within range.

@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using Microsoft.Win32;
-using Soltanix.App.Selection;
 using Soltanix.Core;
 using Soltanix.Windows;
 namespace Soltanix.App;

@@ -24,7 +24,7 @@ public partial class MainWindow : Window
         int? total = 0;
         foreach (var bin in (ReplayBinEditor[])ReplayBinsGrid.ItemsSource)
         {
-            var count = ParseCount(bin.Count, $"{bin.UpperMs}ms");
+            var count = ParseOptionalCount(bin.Count, $"{bin.UpperMs}ms");
             // Once a bin's count is null, the running total stays null for that bin and every
             // later one. A cumulative value is only kept while all earlier counts are known. For
             // example, counts 3, null, 2 give 3, null, null.
@@ -35,8 +35,8 @@ public partial class MainWindow : Window
         // before a one- or two-digit level. For example, "shd lv.18" gives SHD and 18.
         var chart = Regex.Match(replayInputs["Chart"].Text.Trim(), @"^(SHD|HD|NM|EZ)\s*(?:Lv\.?\s*)?(\d{1,2})$", RegexOptions.IgnoreCase);
         if (!chart.Success) throw new ArgumentException("난이도는 HD 15 또는 SHD Lv.18처럼 입력하세요.");
-        var selectedThreshold = ReplayNumber("Threshold");
-        var notes = ReplayNumber("Notes");
+        var selectedThreshold = ReplayInputValue("Threshold");
+        var notes = ReplayInputValue("Notes");
         // A threshold N reads the N-th cumulative entry, which is the count of everything up to
         // and including that bin. A threshold that is null or outside 1..40 leaves SelectedWithin
         // null.
@@ -47,7 +47,7 @@ public partial class MainWindow : Window
         {
             Bins = ReplayJudgmentObservation.FromCumulative(cumulative),
             Song = replayInputs["Song"].Text.Trim(), Difficulty = chart.Groups[1].Value.ToUpperInvariant(),
-            Level = int.Parse(chart.Groups[2].Value), Keys = ReplayNumber("Keys"), Notes = notes, LnKool = ReplayNumber("LnKool"), LnGood = ReplayNumber("LnGood"),
+            Level = int.Parse(chart.Groups[2].Value), Keys = ReplayInputValue("Keys"), Notes = notes, LnKool = ReplayInputValue("LnKool"), LnGood = ReplayInputValue("LnGood"),
             SelectedThreshold = selectedThreshold, SelectedWithin = selectedWithin,
             SelectedPercent = notes > 0 && selectedWithin is not null ? 100.0 * selectedWithin.Value / notes.Value : null,
         };
@@ -286,136 +286,19 @@ public partial class MainWindow : Window
         // capture is started.
         if (busy && liveProgress is not { Source: "Live", Foreground: true, Frame: not null })
             return;
-        await ReadResult(resultTarget, null, gate, busy ? liveProgress : null);
+        await ReadResultsAsync(resultTarget, null, gate, busy ? liveProgress : null);
     }
 
     async void ReadResultScreenClick(object sender, RoutedEventArgs e)
     {
         if (WindowSelector.SelectedItem is not CaptureWindow target) { ResultStatus.Text = "먼저 타이밍 측정 탭에서 게임 창을 선택하세요."; return; }
-        await ReadResult(target.Handle, null, null, null);
+        await ReadResultsAsync(target.Handle, null, null, null);
     }
 
     async void ReadResultImageClick(object sender, RoutedEventArgs e)
     {
         var dialog = new OpenFileDialog { Filter = "EZ2ON 결과 화면|*.png;*.jpg;*.jpeg;*.bmp", Title = "결과 화면에서 점수와 판정 수 읽기" };
-        if (dialog.ShowDialog(this) == true) await ReadResult(0, dialog.FileName, null, null);
-    }
-
-    async Task ReadResult(nint target, string? imagePath, ResultRecognitionGate? gate, Progress? snapshot)
-    {
-        if (readingResults) return;
-        readingResults = true;
-        // The token source is stored so ResetResultWatch and AutoResultsChanged can cancel this
-        // read. The finally block clears the field only if it still points to this source, because
-        // a newer read may have replaced it.
-        var cancellation = resultCancellation = new CancellationTokenSource();
-        var token = cancellation.Token;
-        try
-        {
-            ResultStatus.Text = target == 0 ? "이미지에서 결과표를 인식하는 중입니다." : "선택한 창에서 결과 화면을 기다립니다.";
-            GameResultObservation observation;
-            MeasurementSessionReport? snapshotSessionReport = null;
-            CaptureReliability? captureReliability = null;
-            List<ResultRecognitionAttempt> attempts = [];
-            if (target == 0)
-            {
-                observation = await ResultWatchRunner.ReadImageAsync(imagePath!);
-            }
-            else if (snapshot?.Frame is { } live)
-            {
-                observation = ResultWatchRunner.Read(live.Frame, gate?.Locked == true);
-                snapshotSessionReport = live.ReliabilityReport;
-                captureReliability = live.Reliability;
-                attempts = [.. live.Attempts];
-            }
-            else
-            {
-                observation = await Task.Run(() => ResultWatchRunner.ReadLiveSnapshot(
-                    CaptureTarget.AnalysisWindow(target), gate?.Locked == true, () => token.IsCancellationRequested), token);
-            }
-            // Drops a result that finished after the watch was reset or the toggle changed during
-            // the await.
-            token.ThrowIfCancellationRequested();
-            Volatile.Write(ref resultScreenVisible, observation.ResultScreen);
-            // 곡명이 잠긴 결과 화면은 새 결과 탐색이 아니므로 이미지에서 다시 파생하지 않습니다.
-            if (gate?.Locked != true)
-                observation = ApplyResultSongLock(observation, recentSession: null);
-            // Without a gate, as with manual reads, the observation is kept as is and its key is
-            // computed directly.
-            var guard = gate?.Accept(observation, imagePath is not null)
-                ?? (observation, ResultRecognitionGate.RecognitionKey(observation));
-            observation = guard.Observation;
-            if (guard.Key is null)
-                ResultStatus.Text = observation.Warnings.FirstOrDefault() ?? "결과 화면을 기다리는 중입니다.";
-            var established = target == 0 ? null : ResultWatchRunner.EstablishRecentSong(gate?.Session);
-            if (established is not null)
-            {
-                observation = ApplyResultSongLock(observation, established);
-                // The song lock changes the observation, so it goes through the gate again to get
-                // a matching key.
-                guard = gate?.Accept(observation, imagePath is not null) ?? guard;
-                observation = guard.Observation;
-            }
-            // When the live snapshot already carries attempts, those are used instead of draining
-            // the runner's source run.
-            var sourceRun = snapshot?.Attempts.Count > 0 ? null : ResultWatchRunner.DrainSourceRun();
-            var storageAttempts = ResultRecognitionRun.CreateForStorage(target == 0, imagePath, observation,
-                guard.Key, established is not null, null, null, sourceRun, snapshot?.Attempts, attempts);
-            var sessionReport = ResultWatchRunner.LastReport ?? snapshotSessionReport;
-            // A runner report takes priority over the snapshot report. Bare capture reliability is
-            // stored only when neither exists.
-            if (sessionReport is not null)
-                storageAttempts.SessionReport = sessionReport with { Observation = new MeasurementSessionReport.Observed(
-                    ResultRecognitionRun.EffectiveIntervalsMs(storageAttempts.Attempts)) };
-            else if (captureReliability is not null)
-                storageAttempts.CaptureReliability = captureReliability;
-            // Manual reads have no gate, so they never trigger the prompt or duplicate path.
-            var decision = gate?.RecordDecisionWithDuplicate(observation, guard.Key, storageAttempts) ?? ResultSaveDecision.NotComplete;
-            if (decision.ShouldPrompt)
-            {
-                StopResultWatch();
-                if (decision.Duplicate)
-                {
-                    // A duplicate is still stored, marked Duplicate, so the attempt is kept. The
-                    // editor is cleared because there is nothing new to edit.
-                    history.SaveObservation(null, observation, ResultState.Duplicate, storageAttempts);
-                    editingResult = null;
-                    RefreshResultLists();
-                    ResultStatus.Text = decision.Reason;
-                    return;
-                }
-            }
-            else if (gate?.Saved == true)
-                StopResultWatch();
-            // A result without a recognition key is never saved.
-            if (guard.Key is null)
-            {
-                ResultStatus.Text = "저장할 수 있는 결과가 없어 레벨·조작 정보를 표시하지 않았습니다.";
-                return;
-            }
-            var result = history.SaveObservation(established?.Id, observation, storageAttempts);
-            if (result.State != ResultState.Duplicate)
-            {
-                editingResult = result;
-                ResultEditor.IsEnabled = true;
-                ResultsList.SelectedItem = result;
-                // Called directly so the editor fills even if setting SelectedItem raised no
-                // change event.
-                ResultSelected(this, new SelectionChangedEventArgs(Selector.SelectionChangedEvent, Array.Empty<object>(), Array.Empty<object>()));
-            }
-            RefreshResultLists();
-            ResultStatus.Text = result.State == ResultState.Saved
-                ? "결과를 선택한 플레이 기록에 저장하고 타이밍 통계를 보강했습니다."
-                : result.State == ResultState.Duplicate
-                ? "같은 결과가 이미 있어 새 기록을 만들지 않았습니다."
-                : result.Warnings.Length == 0 ? "결과 화면을 인식했습니다. 값을 확인한 뒤 저장하세요." : string.Join("\n", result.Warnings);
-        }
-        catch (OperationCanceledException)
-        {
-            ResultStatus.Text = "결과 인식을 취소했습니다. 새 결과 창으로 다시 시작합니다.";
-        }
-        catch (Exception exception) { ResultStatus.Text = exception.Message; }
-        finally { readingResults = false; if (ReferenceEquals(resultCancellation, cancellation)) resultCancellation = null; cancellation.Dispose(); }
+        if (dialog.ShowDialog(this) == true) await ReadResultsAsync(0, dialog.FileName, null, null);
     }
 
     void RefreshResultLists()

@@ -67,9 +67,9 @@ public partial class MainWindow : Window
     private void DisplayStatistics()
     {
         TimingStatistics s=Statistics.Calculate(displayedSamples); var robust=RobustTiming.Analyze(displayedSamples);
-        MedianValue.Text=FormatMilliseconds(robust.Typical?.Mean); MadValue.Text=FormatMilliseconds(robust.Typical?.Mad);
-        P95Value.Text=FormatMilliseconds(s.P95Absolute); CountValue.Text=s.Count.ToString();
-        RobustTimingSummary.Text=$"전체 평균 {FormatMilliseconds(s.Mean)} · 평소 평균에서 큰 이탈 {robust.SeparatedTrackIds.Length}개 분리. {robust.Status}";
+        MedianValue.Text=FormatMs(robust.Typical?.Mean); MadValue.Text=FormatMs(robust.Typical?.Mad);
+        P95Value.Text=FormatMs(s.P95Absolute); CountValue.Text=s.Count.ToString();
+        RobustTimingSummary.Text=$"전체 평균 {FormatMs(s.Mean)} · 평소 평균에서 큰 이탈 {robust.SeparatedTrackIds.Length}개 분리. {robust.Status}";
         TimingSplit.Text=s.Count==0?"표본 없음":$"EARLY {s.EarlyPercent:F1}% · LATE {s.LatePercent:F1}%";
         LaneBias.Text=s.Count==0?"레인별 편향은 측정 후 표시됩니다.":string.Join("    ",s.LaneBias.OrderBy(k=>k.Key).Select(k=>$"L{k.Key+1}  {k.Value:+0.0;-0.0;0.0} ms"));
         // Section keys are 30-second buckets, so key 2 is labelled "60s~".

@@ -101,16 +101,8 @@ public partial class MainWindow
         public string Label => new RecordingChartIdentity(Game, Session.Song, Difficulty, Level, Session.Source == "Live" ? "Live" : "Example").Label;
     }
 
-    private sealed class ReplayBinEditor
-    {
-        public int UpperMs { get; init; }
-        public int? OriginalCumulative { get; init; }
-        public int? AddedCount { get; init; }
-        public string Count { get; set; } = "";
-    }
-
     private sealed partial record Progress(
-        VideoFrame Frame,
+        VideoFrame? Frame,
         MeasurementSettings Settings,
         NoteDetection[] Detections,
         TimingSample[] Samples,

@@ -219,14 +219,14 @@ public partial class MainWindow
         // Two play-state observations are fed before any OCR read, so the gate has seen the play
         // end and only numeric stability is still missing.
         gate.ObservePlay(false, 20, 1);   // lifecycle, not OCR stability, happens first
-        await ReadResult(0, imagePath, gate);
+        await ReadResultsAsync(0, imagePath, gate, null);
         // One matching read is not enough; the value must repeat before saving.
         if (gate.Saved) throw new InvalidOperationException("숫자 안정화 전에 저장했습니다.");
-        await ReadResult(0, imagePath, gate);
+        await ReadResultsAsync(0, imagePath, gate, null);
         var saved = history.LoadResult(resultMetadata.Id) ?? throw new InvalidOperationException("자동 결과 저장 실패");
         if (!gate.Saved || saved.Observation.Values != expected || history.ListResults().Count != 1) throw new InvalidOperationException("결과 저장 또는 중복 방지 실패");
         // A third identical read must not add a second result record.
-        await ReadResult(0, imagePath, gate);
+        await ReadResultsAsync(0, imagePath, gate, null);
         if (history.ListResults().Count != 1) throw new InvalidOperationException("같은 결과 화면을 중복 저장했습니다.");
         MainTabs.SelectedIndex = 2; UpdateLayout();
         if (resultInputs["Miss"].Text != "0" || resultInputs["Score"].Text != "1100370") throw new InvalidOperationException("결과 편집 화면 표시 실패");
@@ -288,7 +288,7 @@ public partial class MainWindow
         }
     }
 
-    static VideoFrame CaptureSongFrame(nint target, CancellationToken token)
+    internal static VideoFrame CaptureSongFrame(nint target, CancellationToken token)
     {
         using var capture = WindowCapture.Create(target, new QpcClock(), true);
         // Up to 20 tries of 20 ms each, about 400 ms, with cancellation checked between tries.

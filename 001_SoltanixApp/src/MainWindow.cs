@@ -15,16 +15,6 @@ using Soltanix.Core;
 using Soltanix.Windows;
 namespace Soltanix.App;
 public partial class MainWindow : Window {
-    private AutomaticRecordingProgress? automaticProgress;
-    private PlayerKeyProfile playerKeys;
-    private bool captureSequence;
-    private bool changingKeyMode;
-    private QuickPlayRequest? activeQuickPlay;
-    private bool stoppingRecording;
-    private bool loadingReplay;
-    private SavedReplayJudgments? editingReplay;
-    private string? lastReplayReportPath;
-
     private void QuickFrameRateChanged(object sender, SelectionChangedEventArgs e) {
         // The saved frame rate changes only when direct GPU recording is on, no play is running
         // and no key-mode switch is repopulating the list.

@@ -54,7 +54,7 @@ public partial class MainWindow : Window
     bool stoppingRecording, readingReplay, loadingReplay;
     SavedReplayJudgments? editingReplay;
     string? lastReplayReportPath;
-    ResultRecognitionGate resultGate = new();
+    ResultRecognitionGate? resultGate;
     IntPtr resultTarget;
     long nextResultPoll, resultWaitUntil, resultGeneration;
     bool readingResults, resultScreenVisible;
@@ -221,19 +221,12 @@ public partial class MainWindow : Window
         {
             try
             {
-                await AnalysisExecutionGate.RunMeasureOnlyAsync(GpuBackend.Status.Available, () => LegacyAutomatic.Run(RecordingRoot, dataDirectory, token, progress =>
-                {
-                    // The worker thread publishes progress here, and the UI thread picks it up in
-                    // UpdateAutomaticRecording.
-                    Volatile.Write(ref automaticProgress, progress);
-                    if (progress.Info is not null && progress.Info.Status != "Recording" && progress.Info.Frames > 0)
-                        TryNameCompletedRecording(RecordingFolders.Resolve(RecordingRoot, progress.Info.Id));
-                }));
+                await AutomaticObservationLoopAsync(token);
             }
             catch (OperationCanceledException) { }
             catch (Exception error)
             {
-                Volatile.Write(ref automaticProgress, new AutomaticRecordingProgress(null, "중단된 녹화 복구를 건너뜀: " + error.Message));
+                Volatile.Write(ref automaticProgress, new AutomaticRecordingProgress("중단된 녹화 복구를 건너뜀: " + error.Message, null, null));
             }
         });
     }
