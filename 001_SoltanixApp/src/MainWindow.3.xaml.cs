@@ -62,7 +62,7 @@ public partial class MainWindow : Window
         // The fallback order is the previous video, then the previous session, then the newest
         // video, then the first Live session, then any session.
         CoachSessionList.SelectedItem = videos.FirstOrDefault(v => v.Info.Id == selectedVideo) ??
-            (object?)sessions.FirstOrDefault(s => s.Session.Id == selected) ?? videos.FirstOrDefault() ??
+            (object?)sessions.FirstOrDefault(s => s.Session.Id == selected) ?? (object?)videos.FirstOrDefault() ??
             sessions.FirstOrDefault(s => s.Session.Source == "Live") ?? sessions.FirstOrDefault();
         refreshingCoaching = false;
         ShowCoaching();

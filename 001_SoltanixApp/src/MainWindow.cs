@@ -271,7 +271,7 @@ public partial class MainWindow : Window {
             ReplayReviewed.IsChecked = snapshot.UserReviewed;
             ReplaySameScope.IsChecked = snapshot.SameScopeConfirmed;
             var linked = ReplaySessionSelector.ItemsSource as IReadOnlyList<SessionSummary>;
-            ReplaySessionSelector.SelectedItem = linked?.FirstOrDefault(s => s.Id == snapshot.LocalSessionId);
+            ReplaySessionSelector.SelectedItem = linked?.FirstOrDefault(s => s.Id == snapshot.SessionId);
             ReplayRaw.Text = JsonSerializer.Serialize(snapshot.Original, new JsonSerializerOptions { WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
             ReplayEditor.IsEnabled = !busy;
             ShowReplayComparison(snapshot);

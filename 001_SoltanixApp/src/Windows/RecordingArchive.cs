@@ -67,9 +67,14 @@ public static class RecordingArchive
     internal static void SaveInfo(string directory, AutomaticRecordingInfo info)
     {
         // Temporary file then move, so a crash leaves the old or the new metadata, never half of it.
+        // The app reads recording.json often, and a reader blocks the replace for a moment: retry.
         string path = Path.Combine(directory, "recording.json");
         File.WriteAllText(path + ".tmp", JsonSerializer.Serialize(info));
-        File.Move(path + ".tmp", path, true);
+        for (int attempt = 1; ; attempt++)
+        {
+            try { File.Move(path + ".tmp", path, true); return; }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException && attempt < 20) { Thread.Sleep(50); }
+        }
     }
 }
 

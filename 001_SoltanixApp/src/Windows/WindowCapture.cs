@@ -74,7 +74,7 @@ public sealed class WindowCapture : IDisposable
             var context = device!.ImmediateContext;
             var copy = Staging(width, height);
             context.CopySubresourceRegion(copy, 0, 0, 0, 0, texture, 0,
-                new Box(left - outputLeft, top - outputTop, 0, left - outputLeft + width, top - outputTop + height, 1));
+                new Vortice.Mathematics.Box(left - outputLeft, top - outputTop, 0, left - outputLeft + width, top - outputTop + height, 1));
             var pixels = new byte[width * height * 4];
             var mapped = context.Map(copy, 0, MapMode.Read);
             try
