@@ -227,17 +227,22 @@ public partial class MainWindow : Window
         StatusText.Text = "게임 화면을 받는 중…";
         try
         {
-            var frame = await Task.Run(() => CaptureSongFrame(target.Handle, CancellationToken.None));
+            // The capture takes only the game's own pixels, so the game comes in front for the moment of the frame.
+            WindowCatalog.ActivateEz2on(target);
+            VideoFrame frame;
+            try { frame = await Task.Run(() => CaptureSongFrame(target.Handle, CancellationToken.None)); }
+            finally { Activate(); }
             CancelCalibration();
             progress = lastDisplayed = null;
             previewTarget = target.Handle; previewFrame = frame;
-            displayedSettings = ReadSettings(false);
-            ShowFrame(frame);
             DemoPanel.Visibility = Visibility.Collapsed;
-            CalibrationTools.IsEnabled = CanCalibrate;
             SourceLabel.Text = "미리보기 · " + target.Title;
             CaptureInfo.Text = $"{frame.Width} × {frame.Height} · {WindowCapture.PreferredBackend}";
             StatusText.Text = "미리보기를 불러왔습니다. 레인 영역과 판정선이 맞는지 확인하세요.";
+            // After a demo or a stored session the overlay must show the fields again; a wrong field keeps its error in StatusText.
+            try { displayedSettings = ReadSettings(); } catch (Exception) { displayedSettings = null; }
+            ShowFrame(frame);
+            CalibrationTools.IsEnabled = CanCalibrate;
         }
         catch (Exception ex) { ShowError(ex); }
         finally { PreviewButton.IsEnabled = !busy; }
@@ -293,7 +298,7 @@ public partial class MainWindow : Window
         CalibrationTools.IsEnabled = CanCalibrate;
         ReadSongButton.IsEnabled = ReadSongImageButton.IsEnabled = !value && !recognizingSong;
         ResultReadScreen.IsEnabled = ResultReadImage.IsEnabled = ResultSave.IsEnabled = !value && !readingResults;
-        ReplayEditor.IsEnabled = !value;
+        ReplayEditor.IsEnabled = !value && editingReplay is not null;
         UpdateQuickPlayControls();
     }
 

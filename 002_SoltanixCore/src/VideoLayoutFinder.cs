@@ -84,8 +84,8 @@ public sealed class VideoLayoutFinder
                 if (!lit[x]) continue;
                 var x0 = x; while (x + 1 < f.Width && lit[x + 1]) x++;
                 if (x - x0 + 1 < minRun || x - x0 + 1 > maxRun) continue;
-                var bar = open.Find(b => Math.Abs(b.X0 - x0) <= 2 && Math.Abs(b.X1 - x) <= 2);
-                if (bar is not null) open.Remove(bar);
+                var k = open.Count - 1; while (k >= 0 && (Math.Abs(open[k].X0 - x0) > 2 || Math.Abs(open[k].X1 - x) > 2)) k--;
+                var bar = k < 0 ? null : open[k]; if (k >= 0) open.RemoveAt(k);
                 next.Add(bar is null ? new(x0, x, y, y) : bar with { Bottom = y });
             }
             // Bars not continued in this row are closed; those too thin or too tall for a note are dropped.

@@ -30,22 +30,23 @@ public class CalibrationTests
         var line = NoteDetector.FindJudgmentLine(SyntheticSession.Frame(0, []), gear.Gear)!.Value;
         Assert.Equal(403 / 480.0, line.Y);
         var settings = CalibrationGeometry.SelectLine(gear, new NormalizedPoint(.5, line.Y));
-        new TimingDisplayRegions(new(.1, .1, .1, .05), new(.1, .15, .1, .05), 640, 480).Validate();
+        new TimingDisplayRegions(new(.1, .1, .1, .05), new(.1, .2, .1, .05), 640, 480).Validate();
         var fit = AverageTimingCalibrationSolver.Fit(settings, Blocks(settings.JudgmentY - .01, 5));
         Assert.True(fit.Accepted, fit.Message);
         Assert.Equal(settings.JudgmentY - .01, fit.JudgmentY!.Value, 8);
         Assert.Equal(5, fit.InputBiasMs!.Value, 8);
-        var alignment = new TimingAlignmentProfile("fit", DateTimeOffset.UnixEpoch, fit.JudgmentY.Value, fit.InputBiasMs.Value, settings.Gear, settings.Anchor,
-            settings.BrightnessThreshold, settings.LaneCount, settings.VirtualKeys, 640, 480, 0, 0, "1", "skin", "gear", "0", "0");
-        (settings with { JudgmentY = alignment.JudgmentY, TimingAlignment = alignment }).Validate();
+        var aligned = settings with { JudgmentY = fit.JudgmentY.Value };
+        (aligned with { TimingAlignment = Alignment(aligned, fit.InputBiasMs.Value) }).Validate();
     }
 
     [Fact]
     public void GearAndLineSelectionResetCalibrationAndStayInside()
     {
-        var confirmed = new MeasurementSettings { CalibrationConfirmed = true };
+        var plain = new MeasurementSettings { CalibrationConfirmed = true };
+        var confirmed = plain with { TimingAlignment = Alignment(plain, 4) };
         var moved = CalibrationGeometry.SelectGear(confirmed, new(.2, .1), new(.6, .5));
-        Assert.Equal((.1 + .4 * .93, false, null), (moved.JudgmentY, moved.CalibrationConfirmed, moved.TimingAlignment));
+        Assert.Equal((.1 + .4 * .93, false), (moved.JudgmentY, moved.CalibrationConfirmed));
+        Assert.Null(moved.TimingAlignment);
         Assert.Throws<ArgumentException>(() => CalibrationGeometry.SelectGear(confirmed, new(.2, .1), new(.21, .5)));
         Assert.Throws<ArgumentException>(() => CalibrationGeometry.SelectLine(confirmed, new(.1, .8)));
         Assert.Throws<ArgumentException>(() => CalibrationGeometry.SelectLine(confirmed, new(double.NaN, .8)));

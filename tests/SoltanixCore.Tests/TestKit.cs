@@ -26,6 +26,9 @@ static class Kit
 
     public static TimingSample Sample(long id, double delta, double crossingMs = 0, int lane = 0) => new(id, id, lane, crossingMs, crossingMs + delta, delta, false, 0);
 
+    public static TimingAlignmentProfile Alignment(MeasurementSettings s, double bias) => new("a", DateTimeOffset.UnixEpoch, s.JudgmentY, bias, s.Gear, s.Anchor,
+        s.BrightnessThreshold, s.LaneCount, s.VirtualKeys, 640, 480, 0, 0, "1", "skin", "gear", "0", "0");
+
     public static SessionMetadata Session(string song = "Song", string chart = "HD 12", string source = "Live") =>
         new("s1", "EZ2ON", 1, DateTimeOffset.UnixEpoch, song, chart, "1.0", 5, 0, 0, "skin", "gear", source, new MeasurementSettings(), 0, 10_000_000) { CaptureBackend = "DesktopDuplication" };
 }

@@ -17,9 +17,6 @@ public class TimingTests
         engine.Finish(); return engine;
     }
 
-    static TimingAlignmentProfile Alignment(MeasurementSettings s, double bias) => new("a", DateTimeOffset.UnixEpoch, s.JudgmentY, bias, s.Gear, s.Anchor,
-        s.BrightnessThreshold, s.LaneCount, s.VirtualKeys, 640, 480, 0, 0, "1", "skin", "gear", "0", "0");
-
     static readonly SyntheticNote[] OneNote = [new(0, 800, 0)];
 
     [Fact]

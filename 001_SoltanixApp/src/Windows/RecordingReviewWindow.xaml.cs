@@ -21,7 +21,7 @@ public partial class RecordingReviewWindow : Window
         Title = "복습 영상 · " + Path.GetFileName(directory);
         if (frames.Length == 0) { FrameText.Text = "저장된 화면이 없습니다."; FrameSlider.IsEnabled = false; return; }
         FrameSlider.Maximum = frames.Length - 1;
-        Show(0);
+        ShowFrame(0);
     }
 
     /// <summary>Shows the frame nearest to the time, in ms from the recording's start.</summary>
@@ -30,16 +30,16 @@ public partial class RecordingReviewWindow : Window
         if (frames.Length == 0) return;
         int i = Array.BinarySearch(frames.Select(f => f.TimeMs).ToArray(), ms);
         if (i < 0) { i = ~i; if (i == frames.Length || (i > 0 && ms - frames[i - 1].TimeMs < frames[i].TimeMs - ms)) i--; }
-        FrameSlider.Value = i;
-        Show(i); // also when the slider already stood there
+        if (FrameSlider.Value == i) ShowFrame(i); // no ValueChanged when the slider already stands there
+        else FrameSlider.Value = i;
     }
 
     void FrameChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
     {
-        if (frames.Length > 0) Show((int)Math.Round(e.NewValue));
+        if (frames.Length > 0) ShowFrame((int)Math.Round(e.NewValue));
     }
 
-    void Show(int index)
+    void ShowFrame(int index)
     {
         var frame = frames[Math.Clamp(index, 0, frames.Length - 1)];
         FrameText.Text = $"{frame.TimeMs / 1000:F3}초 · 프레임 {frame.Index + 1:N0} / {frames.Length:N0}";
