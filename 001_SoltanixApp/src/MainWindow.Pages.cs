@@ -49,6 +49,8 @@ public partial class MainWindow
             if (updateSmoke) results["update"] = updater is null ? throw new InvalidOperationException(UpdateStatus.Text) : new { testMode = true, automatic = updater.Automatic, version = UpdateVersion.Text };
             if (args.Contains("--smoke-test"))
             {
+                // The preview must be laid out for the calibration test; startup left the home page shown.
+                MainTabs.SelectedIndex = 0; UpdateLayout();
                 results["calibration"] = RunCalibrationSmoke();
                 if (ocrTestImage is not null) results["song"] = await RunSongRecognitionSmoke(ocrTestImage);
                 if (resultImage is not null) results["result"] = await RunResultRecognitionSmoke(resultImage);
@@ -215,7 +217,7 @@ public partial class MainWindow
             regions.Validate();
             readingTiming = true; TimingReadButton.IsEnabled = false;
             var read = await Task.Run(() => AverageTimingReader.ReadAsync(frame, regions));
-            TimingOcrText.Text = $"읽은 평균 {read.Value?.ToString() ?? "미인식"} ms · 입력 {read.Count?.ToString() ?? "미인식"}회";
+            TimingOcrText.Text = $"읽은 평균 {read.Value?.ToString() ?? "미인식"} ms · 입력 {read.Count?.ToString() ?? "미인식"}회\n인식 원문 · {read.Raw}";
         }
         catch (Exception ex) { TimingOcrText.Text = ex.Message; }
         finally { readingTiming = false; TimingReadButton.IsEnabled = true; CloseAfterTimingWork(); }

@@ -62,7 +62,7 @@ public static class ReplayWatchRunner
             while (true)
             {
                 double now = watch.Elapsed.TotalSeconds;
-                (string Status, string Reason)? end = isCancelled() ? ("Cancelled", "측정이 시작되어 추적을 멈췄습니다.")
+                (string Status, string Reason)? end = isCancelled() ? ("Cancelled", "측정 시작 또는 창 닫기로 추적을 멈췄습니다.")
                     : WindowCatalog.TryClientBounds(target.Handle) is null ? ("WindowClosed", "게임 창이 닫히거나 최소화되어 추적을 마쳤습니다.")
                     : kept is not null && now - keptAt > 20 ? ("Completed", "20초 동안 표가 늘지 않아 리플레이 종료로 보고 추적을 마쳤습니다.")
                     : kept is null && now > 600 ? ("TimedOut", "10분 동안 리플레이 판정 표를 찾지 못했습니다.") : null;
@@ -136,7 +136,7 @@ public static class ReplayWatchRunner
     /// is then read on its own, and a cell or box that read gives nothing falls back to the
     /// whole-frame words inside it.
     /// </summary>
-    static async Task<ReplayJudgmentObservation?> ReadAsync(VideoFrame frame, string source)
+    public static async Task<ReplayJudgmentObservation?> ReadAsync(VideoFrame frame, string source)
     {
         var screen = await WindowsOcr.ReadAsync(frame);
         if (ReplayTableLocator.Find(screen) is not { } layout) return null;
