@@ -24,7 +24,7 @@ public static class ResultValueParser
     public static string Identity(string text) => string.Concat(text.Where(char.IsLetterOrDigit)).ToUpperInvariant();
     public static int? Integer(string text, int maximum = 1_000_000)
     {
-        // Common look-alike misreads become digits before parsing, so "1O,5l0" reads as 105100;
+        // Common look-alike misreads become digits before parsing, so "1O,5l0" reads as 10510;
         // anything still non-digit, empty or above the maximum gives null.
         var normalized = System.Text.RegularExpressions.Regex.Replace(text, @"\s+|,", "")
             .Replace('O', '0').Replace('o', '0').Replace('I', '1').Replace('l', '1').Replace('|', '1');
