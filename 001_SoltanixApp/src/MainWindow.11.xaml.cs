@@ -143,7 +143,7 @@ public partial class MainWindow : Window
     private async Task<object?> RunReplayV2SmokeAsync(string path)
     {
         MainTabs.SelectedIndex = 4;
-        await ReadReplay(null, path, false);
+        await ReadReplay(null, path);
         SavedReplayJudgments imported = editingReplay ?? throw new InvalidOperationException("리플레이 이미지 가져오기 실패");
         // The fixture image must import unlinked, unreviewed, valid, with 108 notes, 134 LN Kool
         // and 79 within range.

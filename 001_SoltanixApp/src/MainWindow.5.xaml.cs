@@ -137,7 +137,7 @@ public partial class MainWindow : Window
         return record;
     }
 
-    async Task ReadReplay(CaptureWindow? target, string? imagePath, bool track)
+    async Task ReadReplay(CaptureWindow? target, string? imagePath, bool track = false)
     {
         // The click handlers are async void and can fire again while a read is awaited. This flag
         // lets only one read run at a time.
@@ -157,21 +157,21 @@ public partial class MainWindow : Window
             var published = ResultJson.FromLine(ResultJson.ToLine(result));
             // A re-read is skipped only when it matches the source reading of the open record and
             // that record was marked reviewed. Any other result is stored as a new record.
-            if (Equals(published, editingReplay?.SourceObservation) && ReplayReviewed.IsChecked == true)
+            if (Equals(published.Observation.Fingerprint, editingReplay?.Original.Fingerprint) && ReplayReviewed.IsChecked == true)
             {
                 ReplayStatus.Text = "저장한 표를 다시 읽었습니다. 변경이 없어 추가 저장하지 않았습니다.";
                 return;
             }
             var record = StoreReplay(result.Observation, result.RunId, result.Segment,
-                result.Observation.Evidence?["ElapsedSeconds"]?.GetValue<double>());
+                result.ElapsedSeconds);
             RefreshReplayLists();
             DisplayReplay(record);
             if (published.Run is not null)
             {
                 lastReplayReportPath = ReplayWatchRunner.ReportPath;
-                ReplayStatus.Text = $"{published.Run.Reason} · {published.Run.Reliability.Grade} · {record.State}";
+                ReplayStatus.Text = $"{published.Run.LastWarning} · 표 갱신 {published.Run.Saved}회 · {record.State}";
             }
-            else ReplayStatus.Text = $"{method}: {record.State} · {string.Join(" ", record.Warnings)}";
+            else ReplayStatus.Text = $"{method}: {record.State} · {string.Join(" ", record.Observation.Validate())}";
         }
         catch (Exception exception)
         {
