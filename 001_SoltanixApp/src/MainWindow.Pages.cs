@@ -104,7 +104,11 @@ public partial class MainWindow
         readingTiming = true; TimingPreviewButton.IsEnabled = false;
         try
         {
-            var frame = await Task.Run(() => CaptureSongFrame(target.Handle, CancellationToken.None));
+            // As in PreviewClick: the capture takes only the game's own pixels.
+            WindowCatalog.ActivateEz2on(target);
+            VideoFrame frame;
+            try { frame = await Task.Run(() => CaptureSongFrame(target.Handle, CancellationToken.None)); }
+            finally { Activate(); }
             timingFrame = frame;
             ShowTimingFrame(frame);
             DrawTimingRegions();
