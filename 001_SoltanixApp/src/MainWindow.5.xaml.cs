@@ -150,7 +150,7 @@ public partial class MainWindow : Window
                 : target is null ? "리플레이 이미지와 숫자를 읽는 중입니다." : "선택한 창에서 리플레이 결과를 기다립니다.";
             var result = target is null ? await ReplayWatchRunner.ReadJudgmentsAsync(imagePath!, DataDiagnostics.SafeTail)
                 : track ? await Task.Run(() => ReplayWatchRunner.TrackFromWindow(target, ShowReplayFrame, isCancelled:
-                    () => busy), cancellationToken: CancellationToken.None)
+                    () => busy || closeRequested), cancellationToken: CancellationToken.None)
                 : await Task.Run(() => ReplayWatchRunner.ReadJudgmentsFromWindow(target, ShowReplayFrame));
             // Round-trips the result through its JSON line form, so it compares equal only in the
             // same shape as stored source data.

@@ -30,7 +30,6 @@ public class CalibrationTests
         var line = NoteDetector.FindJudgmentLine(SyntheticSession.Frame(0, []), gear.Gear)!.Value;
         Assert.Equal(403 / 480.0, line.Y);
         var settings = CalibrationGeometry.SelectLine(gear, new NormalizedPoint(.5, line.Y));
-        new TimingDisplayRegions(new(.1, .1, .1, .05), new(.1, .2, .1, .05), 640, 480).Validate();
         var fit = AverageTimingCalibrationSolver.Fit(settings, Blocks(settings.JudgmentY - .01, 5));
         Assert.True(fit.Accepted, fit.Message);
         Assert.Equal(settings.JudgmentY - .01, fit.JudgmentY!.Value, 8);

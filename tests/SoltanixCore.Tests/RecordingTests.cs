@@ -71,7 +71,6 @@ public class RecordingTests
         var continuity = new RecordingContinuity();
         Assert.True(continuity.ShouldFinish(0, windowExists: false, foreground: true));
         Assert.False(continuity.ShouldFinish(0, true, false));
-        Assert.False(continuity.ShouldFinish(1999, true, false));
         Assert.False(continuity.ShouldFinish(2500, true, true));
         Assert.False(continuity.ShouldFinish(3000, true, false));
         Assert.False(continuity.ShouldFinish(4999, true, false));

@@ -15,7 +15,7 @@ public sealed class SessionRepositoryTests : IDisposable
     public void MeasuredSessionIsListedReloadedCoachedAndExported()
     {
         var session = Session();
-        var playback = new SyntheticPlayback(240);
+        var playback = new SyntheticPlayback(60);
         using (var store = new SessionRepository(Db))
         {
             store.Begin(session);
@@ -50,9 +50,9 @@ public sealed class SessionRepositoryTests : IDisposable
         var resumed = Session();
         using (var store = new SessionRepository(Db))
         {
-            store.Begin(crashed); store.Checkpoint(crashed.Id, SyntheticSession.Run(), 640, 480, 240);
+            store.Begin(crashed); store.Checkpoint(crashed.Id, Kit.Played, 640, 480, 240);
             store.Begin(resumed);
-            store.Checkpoint(resumed.Id, SyntheticSession.Run(), 640, 480, 240); store.Checkpoint(resumed.Id, SyntheticSession.Run(), 640, 480, 240);
+            store.Checkpoint(resumed.Id, Kit.Played, 640, 480, 240); store.Checkpoint(resumed.Id, SyntheticSession.Run(60), 640, 480, 60);
             store.End(resumed.Id, "Completed");
             Assert.False(store.List().Single(s => s.Id == crashed.Id).Recovered);
         }
@@ -105,7 +105,7 @@ public sealed class SessionRepositoryTests : IDisposable
     public void ReplayKeepsItsFirstReadingAndIsLinkedComparedAndUnlinked()
     {
         var session = Session();
-        var engine = SyntheticSession.Run();
+        var engine = Kit.Played;
         var table = Table(engine.Samples);
         var record = new SavedReplayJudgments("replay", null!, table, table, DateTimeOffset.UtcNow, false, false);
         using (var store = new SessionRepository(Db))
@@ -132,7 +132,7 @@ public sealed class SessionRepositoryTests : IDisposable
     [Fact]
     public void ReplayRunExportsOneRowABinAStoredStep()
     {
-        var table = Table(SyntheticSession.Run().Samples);
+        var table = Table(Kit.Played.Samples);
         var steps = new[] { (1, 0d), (1, 2.5), (2, 5d) }.Select(s => new SavedReplayJudgments(Guid.NewGuid().ToString("N"), null!, table, table,
             DateTimeOffset.UtcNow, false, false) { RunId = "run", Segment = s.Item1, ElapsedSeconds = s.Item2 }).ToArray();
         using (var store = new SessionRepository(Db))

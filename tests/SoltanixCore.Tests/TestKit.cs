@@ -19,15 +19,14 @@ static class Kit
     public static ScreenWord W(string text, double x, double y, double w = .04, double h = .02) => new(text, new NormalizedRect(x, y, w, h));
     public static ScreenText Screen(IEnumerable<ScreenWord> words) { var a = words.ToArray(); return new(string.Join("\n", a.Select(w => w.Text)), a); }
 
-    // What an OCR of one region gives back: the words whose centre lies inside it, left to right.
-    public static string Read(ScreenText screen, NormalizedRect r) => string.Join(" ", screen.Words
-        .Where(w => w.Bounds.X + w.Bounds.Width / 2 is var cx && w.Bounds.Y + w.Bounds.Height / 2 is var cy && cx >= r.X && cx <= r.X + r.Width && cy >= r.Y && cy <= r.Y + r.Height)
-        .OrderBy(w => w.Bounds.X).Select(w => w.Text));
-
     public static TimingSample Sample(long id, double delta, double crossingMs = 0, int lane = 0) => new(id, id, lane, crossingMs, crossingMs + delta, delta, false, 0);
 
     public static TimingAlignmentProfile Alignment(MeasurementSettings s, double bias) => new("a", DateTimeOffset.UnixEpoch, s.JudgmentY, bias, s.Gear, s.Anchor,
         s.BrightnessThreshold, s.LaneCount, s.VirtualKeys, 640, 480, 0, 0, "1", "skin", "gear", "0", "0");
+
+    // One synthetic play at the program's 240 fps takes seconds, so the tests that only read it share it.
+    static readonly Lazy<TimingEngine> played = new(() => SyntheticSession.Run());
+    public static TimingEngine Played => played.Value;
 
     public static SessionMetadata Session(string song = "Song", string chart = "HD 12", string source = "Live") =>
         new("s1", "EZ2ON", 1, DateTimeOffset.UnixEpoch, song, chart, "1.0", 5, 0, 0, "skin", "gear", source, new MeasurementSettings(), 0, 10_000_000) { CaptureBackend = "DesktopDuplication" };

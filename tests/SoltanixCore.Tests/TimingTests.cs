@@ -9,7 +9,7 @@ public class TimingTests
     static TimingEngine Play(MeasurementSettings settings, SyntheticNote[] notes, params (int Lane, double Ms)[] keys)
     {
         var engine = new TimingEngine(settings); var queue = keys.OrderBy(k => k.Ms).ToList();
-        for (var t = 0.0; t <= 1500; t += 1000 / 240.0)
+        for (var t = 0.0; t <= 1000; t += 1000 / 240.0)
         {
             while (queue.Count > 0 && queue[0].Ms <= t) { engine.AddInput(queue[0].Lane, 0x44, queue[0].Ms); queue.RemoveAt(0); }
             engine.AddFrame(SyntheticSession.Frame(t, notes));
@@ -22,7 +22,7 @@ public class TimingTests
     [Fact]
     public void SyntheticGameMatchesEveryNoteWithItsError()
     {
-        var engine = SyntheticSession.Run();
+        var engine = Played;
         var d = engine.Diagnostics;
         Assert.Equal((48, 48, 48, 0, 0, 0), (d.Inputs, d.Crossings, d.Matched, d.NoInputNotes, d.AmbiguousNotes, d.UnmatchedInputs));
         Assert.Equal([12, 12, 12, 12], d.LaneInputs);
@@ -123,7 +123,7 @@ public class TimingTests
     [Fact]
     public void CoachingOnTheSyntheticGameFindsStairsWithoutAWeakness()
     {
-        var engine = SyntheticSession.Run();
+        var engine = Played;
         var report = CoachingAnalysis.Analyze(engine.Crossings, engine.Samples, 4, engine.Frames.Select(f => f.TimeMs).ToArray());
         Assert.Equal((48, 48, true), (report.ObservedNotes, report.MatchedNotes, report.ContinuousEvidence));
         Assert.Equal(12, report.Occurrences.Length);

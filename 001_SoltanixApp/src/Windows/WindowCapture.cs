@@ -71,7 +71,7 @@ public sealed class WindowCapture : IDisposable
             if (width <= 0 || height <= 0) return null;
             long qpc = info.LastPresentTime > 0 ? info.LastPresentTime : clock.Now();
             using var texture = resource.QueryInterface<ID3D11Texture2D>();
-            var context = device!.ImmediateContext;
+            using var context = device!.ImmediateContext; // each get adds a COM reference
             var copy = Staging(width, height);
             context.CopySubresourceRegion(copy, 0, 0, 0, 0, texture, 0,
                 new Vortice.Mathematics.Box(left - outputLeft, top - outputTop, 0, left - outputLeft + width, top - outputTop + height, 1));
