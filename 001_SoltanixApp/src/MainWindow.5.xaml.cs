@@ -162,6 +162,7 @@ public partial class MainWindow : Window
                 ReplayStatus.Text = "저장한 표를 다시 읽었습니다. 변경이 없어 추가 저장하지 않았습니다.";
                 return;
             }
+            foreach (var step in result.Earlier) StoreReplay(step.Observation, step.RunId, step.Segment, step.ElapsedSeconds);
             var record = StoreReplay(result.Observation, result.RunId, result.Segment,
                 result.ElapsedSeconds);
             RefreshReplayLists();
@@ -182,6 +183,8 @@ public partial class MainWindow : Window
             // Runs on failure too, so the last analysed frame is still shown when no table could
             // be stored.
             if (ReplayWatchRunner.LatestFrame is { } latest) ShowReplayFrame(latest);
+            // A tracking run that kept no table still wrote its check record, which the report export offers.
+            if (track && ReplayWatchRunner.ReportPath is { } report) lastReplayReportPath = report;
             readingReplay = false;
         }
     }

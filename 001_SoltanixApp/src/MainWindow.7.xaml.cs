@@ -60,6 +60,8 @@ public partial class MainWindow : Window
         LaneSelector.ItemsSource = profile.LaneModes; LaneSelector.ItemStringFormat = "{0}키";
         AnchorSelector.DisplayMemberPath = "Key"; AnchorSelector.SelectedValuePath = "Value";
         AnchorSelector.ItemsSource = new Dictionary<string, JudgmentAnchor> { ["노트 중앙"] = JudgmentAnchor.NoteCenter, ["노트 아래"] = JudgmentAnchor.NoteBottom, ["노트 머리"] = JudgmentAnchor.NoteHead };
+        // The records these lists hold carry their display text in Label.
+        ResultsList.DisplayMemberPath = ResultSessionSelector.DisplayMemberPath = ReplayList.DisplayMemberPath = ReplaySessionSelector.DisplayMemberPath = TimingBlocksList.DisplayMemberPath = "Label";
         InitializeReplay();
         InitializeResultFields();
         LoadSettings();

@@ -264,9 +264,9 @@ public partial class MainWindow : Window {
             foreach (var (key, value) in new (string Key, int? Value)[] { ("Keys", observation.Keys), ("Notes", observation.Notes), ("LnKool", observation.LnKool), ("LnGood", observation.LnGood), ("Threshold", observation.SelectedThreshold) }) {
                 replayInputs[key].Text = value?.ToString(CultureInfo.InvariantCulture) ?? "";
             }
-            // Bins are compared with the latest other snapshot from the same run; snapshots
+            // Bins are compared with the snapshot stored just before this one in the same run; snapshots
             // without a run have nothing to compare with.
-            var previous = snapshot.RunId == null ? null : history.LoadReplayRun(snapshot.RunId).LastOrDefault(s => s.Id != snapshot.Id);
+            var previous = snapshot.RunId == null ? null : history.LoadReplayRun(snapshot.RunId).TakeWhile(s => s.Id != snapshot.Id).LastOrDefault();
             ReplayBinsGrid.ItemsSource = observation.Bins.Select(b => new ReplayBinEditor(b, observation.Notes, previous?.Observation.Bins)).ToArray();
             ReplayReviewed.IsChecked = snapshot.UserReviewed;
             ReplaySameScope.IsChecked = snapshot.SameScopeConfirmed;

@@ -6,7 +6,11 @@ using Soltanix.Core;
 namespace Soltanix.Windows;
 
 /// <summary>One replay table read; a tracking run adds its id, the step's segment and time, and its report.</summary>
-public sealed record ReplayWatchResult(ReplayJudgmentObservation Observation, string? RunId = null, int? Segment = null, double? ElapsedSeconds = null, ReplayRunReport? Run = null);
+public sealed record ReplayWatchResult(ReplayJudgmentObservation Observation, string? RunId = null, int? Segment = null, double? ElapsedSeconds = null, ReplayRunReport? Run = null)
+{
+    /// <summary>The run's kept steps before this last one; each is stored as a step of its own.</summary>
+    public ReplayWatchResult[] Earlier { get; init; } = [];
+}
 
 public static class ReplayWatchRunner
 {
@@ -54,6 +58,7 @@ public static class ReplayWatchRunner
         var timeline = new ReplayTimeline();
         var watch = Stopwatch.StartNew();
         ReplayWatchResult? kept = null;
+        var earlier = new List<ReplayWatchResult>();
         double keptAt = 0, lastRead = double.NegativeInfinity;
         bool away = false;
         WindowCapture? capture = null;
@@ -97,7 +102,7 @@ public static class ReplayWatchRunner
                 {
                     var step = timeline.Observe(observation);
                     report.LastWarning = step.Message;
-                    if (step.Save) { report.Saved++; kept = new(observation, report.Id, step.Segment, now); keptAt = now; }
+                    if (step.Save) { report.Saved++; if (kept is not null) earlier.Add(kept); kept = new(observation, report.Id, step.Segment, now); keptAt = now; }
                     else if (step.AddedNotes == 0) report.Unchanged++;
                     else if (step.Message.StartsWith("되감기")) report.PendingReset++;
                     else report.Unreadable++;
@@ -114,7 +119,7 @@ public static class ReplayWatchRunner
             report.FinishedAt = DateTimeOffset.UtcNow; report.DurationSeconds = watch.Elapsed.TotalSeconds;
             Write(report);
         }
-        return kept is null ? throw new InvalidOperationException($"리플레이 표를 저장하지 못했습니다 · {report.LastWarning}") : kept with { Run = report };
+        return kept is null ? throw new InvalidOperationException($"리플레이 표를 저장하지 못했습니다 · {report.LastWarning}") : kept with { Run = report, Earlier = [.. earlier] };
     }
 
     static void Write(ReplayRunReport report)
