@@ -37,9 +37,7 @@ public partial class MainWindow : Window
                     throw new InvalidOperationException("게임 창이 전경에 없습니다. 다시 읽기를 누르고 게임으로 전환하세요.");
             }
             // A live measurement holds this output's duplication (a second one is refused), so its own frame is read.
-            (ResultObservation? Observation, bool PlayObserved) result = snapshot?.Frame is { } live
-                ? await Task.Run(async () => await ResultScreenReader.ReadAsync(live, token) is { } read ? (read with { Source = "LiveResult" }, false) : ((ResultObservation?)null, Ez2onSelectionLayout.Find(live) is not null), token)
-                : await Task.Run(() => GameResultRecognizer.ReadAttempt(target, imagePath, token), token);
+            (ResultObservation? Observation, bool PlayObserved) result = await Task.Run(() => GameResultRecognizer.ReadAttempt(target, imagePath, token, snapshot?.Frame), token);
             // A newer read, closing the window or a replaced gate makes this result stale; it is
             // dropped before touching the UI or history.
             if (closeRequested || generation != resultGeneration || (gate is not null && !ReferenceEquals(gate, resultGate))) return;

@@ -1,6 +1,5 @@
 using Soltanix.App;
 using Soltanix.Core;
-using Windows.Media.Ocr;
 namespace Soltanix.Windows;
 
 /// <summary>What one read of the song selection screen gave; Message says why nothing was read.</summary>
@@ -8,10 +7,6 @@ public sealed record SongReadAttempt(RecognizedSong? Song, string Message);
 
 public static class GameSongRecognizer
 {
-    // The language WindowsOcr reads with, in its order of choice, kept with the song as evidence.
-    static readonly Lazy<string> Language = new(() => (OcrEngine.TryCreateFromUserProfileLanguages()
-        ?? OcrEngine.TryCreateFromLanguage(new("ko")) ?? OcrEngine.TryCreateFromLanguage(new("en")))?.RecognizerLanguage.LanguageTag ?? "");
-
     /// <summary>One frame of the window (or the image), the selected song's box found by its colours, then its title and level read.</summary>
     public static (VideoFrame? Frame, SongReadAttempt Attempt) ReadAttempt(nint target, string? imagePath, CancellationToken token)
     {
@@ -21,7 +16,7 @@ public static class GameSongRecognizer
         // Runs inside Task.Run, so blocking on the OCR holds no UI thread.
         var title = WindowsOcr.ReadAsync(frame, regions.Title, token).GetAwaiter().GetResult().RawText;
         var level = WindowsOcr.ReadAsync(frame, regions.Level, token).GetAwaiter().GetResult().RawText;
-        var song = Ez2onSelectionLayout.Parse(regions, title, level, Language.Value);
+        var song = Ez2onSelectionLayout.Parse(regions, title, level, WindowsOcr.LanguageTag);
         return (frame, new(song, song is null ? "선택된 곡의 제목이나 레벨을 읽지 못했습니다." : $"{song.Title} · {song.Chart}"));
     }
 }

@@ -24,14 +24,11 @@ public static class QuickPlaySetup
         return new(4, []);
     }
 
-    /// <summary>Writes a temporary file first so a failed write never leaves half a settings file.</summary>
     public static void SaveProfiles(string path, PlayerKeyProfiles profiles)
     {
         profiles.Validate();
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
-        var temporary = path + ".tmp";
-        File.WriteAllText(temporary, JsonSerializer.Serialize(profiles, new JsonSerializerOptions { WriteIndented = true }));
-        File.Move(temporary, path, true);
+        RecordingArchive.WriteJson(path, profiles, indented: true);
     }
 
     /// <summary>Starts the installed game found in Windows' uninstall entries: through Steam for a Steam install, else its exe.</summary>

@@ -43,13 +43,8 @@ public static class RecordingArchive
     public static ImageSource ReadFrame(string directory, RecordedFrame frame, string defaultVideo) => Decode(directory, frame, defaultVideo);
 
     /// <summary>The frame as BGRA pixels, stamped with its recorded time.</summary>
-    public static VideoFrame LoadFrame(string directory, RecordedFrame frame, string defaultVideo)
-    {
-        var bgra = new FormatConvertedBitmap(Decode(directory, frame, defaultVideo), PixelFormats.Bgra32, null, 0);
-        var pixels = new byte[bgra.PixelWidth * bgra.PixelHeight * 4];
-        bgra.CopyPixels(pixels, bgra.PixelWidth * 4, 0);
-        return new VideoFrame(bgra.PixelWidth, bgra.PixelHeight, pixels, frame.TimeMs, frame.QpcTicks);
-    }
+    public static VideoFrame LoadFrame(string directory, RecordedFrame frame, string defaultVideo) =>
+        FrameBitmap.ToFrame(Decode(directory, frame, defaultVideo), frame.TimeMs, frame.QpcTicks);
 
     static BitmapSource Decode(string directory, RecordedFrame frame, string defaultVideo)
     {
@@ -64,12 +59,15 @@ public static class RecordingArchive
         return image;
     }
 
-    internal static void SaveInfo(string directory, AutomaticRecordingInfo info)
+    internal static void SaveInfo(string directory, AutomaticRecordingInfo info) => WriteJson(Path.Combine(directory, "recording.json"), info);
+
+    static readonly JsonSerializerOptions Indented = new() { WriteIndented = true };
+
+    internal static void WriteJson<T>(string path, T value, bool indented = false)
     {
-        // Temporary file then move, so a crash leaves the old or the new metadata, never half of it.
-        // The app reads recording.json often, and a reader blocks the replace for a moment: retry.
-        string path = Path.Combine(directory, "recording.json");
-        File.WriteAllText(path + ".tmp", JsonSerializer.Serialize(info));
+        // Temporary file then move, so a crash leaves the old or the new file, never half of it.
+        // The app reads these files while they are rewritten, and a reader blocks the replace for a moment: retry.
+        File.WriteAllText(path + ".tmp", JsonSerializer.Serialize(value, indented ? Indented : null));
         for (int attempt = 1; ; attempt++)
         {
             try { File.Move(path + ".tmp", path, true); return; }

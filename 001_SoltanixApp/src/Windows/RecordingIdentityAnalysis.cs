@@ -29,7 +29,7 @@ public static class RecordingIdentityAnalysis
             if (RecordingChartIdentity.FromHud(await WindowsOcr.ReadAsync(frame, new NormalizedRect(0, .6, .4, .4), token), info.RecordingKind ?? "Unknown") is { } chart) found.Add(chart);
             due = frames[i].TimeMs + StepMs;
         }
-        RecordingVideoAnalysis.Write(path, RecordingChartIdentity.Consolidate(found));
+        RecordingArchive.WriteJson(path, RecordingChartIdentity.Consolidate(found));
     }
 
     /// <summary>The charts read, under the recording's kind as it stands now (the user's word over the automatic one).</summary>

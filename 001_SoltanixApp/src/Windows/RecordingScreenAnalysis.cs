@@ -23,7 +23,7 @@ public static class RecordingScreenAnalysis
         var timeline = new ReplayTimeline(); var segments = 0;
         if (RecordingArchive.ReadJournal<RecordedReplay>(replayPath).LastOrDefault() is { } last) { timeline.Observe(last.Observation); segments = last.Segment - 1; }
         int i = state.NextFrame; double due = state.NextTimeMs;
-        void Save(string? error) => RecordingVideoAnalysis.Write(path, new RecordingAnalysisState(i, i >= frames.Length, error) { NextTimeMs = due, Results = gate.State, Evidence = [.. evidence] });
+        void Save(string? error) => RecordingArchive.WriteJson(path, new RecordingAnalysisState(i, i >= frames.Length, error) { NextTimeMs = due, Results = gate.State, Evidence = [.. evidence] });
         status("저장한 영상에서 결과·리플레이 화면을 찾고 있어요");
         try
         {
@@ -37,10 +37,10 @@ public static class RecordingScreenAnalysis
                 var frame = RecordingArchive.LoadFrame(directory, frames[i], RecordingArchive.VideoFile);
                 var screen = await WindowsOcr.ReadAsync(frame, null, token);
                 if (RecordingKindDetection.HasReplayControls(screen)) evidence.Add(new(frame.TimeMs, "Replay", "리플레이 조작 안내 표시"));
-                var onScreen = ResultScreenLayout.Find(screen) is null ? null : await ResultScreenReader.ReadAsync(frame, token);
+                var onScreen = await ResultScreenReader.ReadAsync(frame, token, screen);
                 if (onScreen is null) showing = null;
                 var result = gate.Observe(frame.TimeMs, onScreen);
-                var table = ReplayTableLocator.Find(screen) is null ? null : await ReplayWatchRunner.ReadAsync(frame, "Recording");
+                var table = await ReplayWatchRunner.ReadAsync(frame, "Recording", screen);
                 // Result screens are looked for every 2 s and every 250 ms once one shows; a replay table is followed every 500 ms.
                 due = frame.TimeMs + Math.Min(gate.NextDelayMs, table is null ? 2000 : 500);
                 if (result is not null && result.Observation.Fingerprint != showing)

@@ -33,13 +33,13 @@ public static class RecordingVideoAnalysis
         var blocks = saved?.Blocks.ToList() ?? []; var next = saved?.NextFrame ?? 0; var before = saved?.Timing;
         var scanner = new VideoBlockScanner(frames.Select(f => f.TimeMs).ToArray(), i => RecordingArchive.LoadFrame(directory, frames[i], RecordingArchive.VideoFile))
             { Layout = layout ?? blocks.LastOrDefault(b => b.Layout is not null)?.Layout };
-        var clock = Stopwatch.StartNew(); double judging = 0;
-        void Save(string? error) => Write(Path.Combine(directory, FileName), new VideoCoachingReport(Version, next, next >= frames.Length, [.. blocks], error)
+        var clock = Stopwatch.StartNew(); double judging = 0; var quality = RecordingFrameQuality.Calculate(frames, info);
+        void Save(string? error) => RecordingArchive.WriteJson(Path.Combine(directory, FileName), new VideoCoachingReport(Version, next, next >= frames.Length, [.. blocks], error)
         {
             Timing = new((before?.ActiveSeconds ?? 0) + clock.Elapsed.TotalSeconds, (before?.DecodeSeconds ?? 0) + scanner.DecodeSeconds,
                 (before?.LayoutSeconds ?? 0) + scanner.LayoutSeconds, (before?.TrackingSeconds ?? 0) + scanner.TrackingSeconds,
                 (before?.JudgmentSeconds ?? 0) + judging, (before?.DecodedFrames ?? 0) + scanner.DecodedFrames),
-            FrameQuality = RecordingFrameQuality.Calculate(frames, info),
+            FrameQuality = quality,
         });
         status("저장한 영상에서 노트와 패턴을 분석하고 있어요");
         try
@@ -86,12 +86,5 @@ public static class RecordingVideoAnalysis
             due = recorded.TimeMs + JudgmentStepMs;
         }
         return [.. spans];
-    }
-
-    /// <summary>Temporary file then move, so a reader never sees half a report.</summary>
-    internal static void Write<T>(string path, T value)
-    {
-        File.WriteAllText(path + ".tmp", JsonSerializer.Serialize(value));
-        File.Move(path + ".tmp", path, true);
     }
 }

@@ -25,7 +25,7 @@ public static class RecordingWorkerProcess
     {
         // Ids sort by start time, the order the analysis loop visits folders in.
         string id = $"{DateTime.Now:yyyyMMdd-HHmmss}-{Guid.NewGuid():N}"[..22];
-        string directory = RecordingFolders.Resolve(root, id);
+        string directory = Path.Combine(root, id);
         using var process = Process.Start(new ProcessStartInfo(Environment.ProcessPath!, "--recording-worker")
         {
             UseShellExecute = false, CreateNoWindow = true, RedirectStandardInput = true, RedirectStandardOutput = true,

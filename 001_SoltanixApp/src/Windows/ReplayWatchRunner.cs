@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.IO;
-using System.Text.Json;
 using System.Windows;
 using Soltanix.Core;
 namespace Soltanix.Windows;
@@ -122,12 +121,7 @@ public static class ReplayWatchRunner
         return kept is null ? throw new InvalidOperationException($"리플레이 표를 저장하지 못했습니다 · {report.LastWarning}") : kept with { Run = report, Earlier = [.. earlier] };
     }
 
-    static void Write(ReplayRunReport report)
-    {
-        var temporary = ReportPath + ".tmp";
-        File.WriteAllText(temporary, JsonSerializer.Serialize(report, new JsonSerializerOptions { WriteIndented = true }));
-        File.Move(temporary, ReportPath!, true);
-    }
+    static void Write(ReplayRunReport report) => RecordingArchive.WriteJson(ReportPath!, report, indented: true);
 
     /// <summary>onFrame touches the window's controls, so it runs on the UI thread.</summary>
     static void Show(VideoFrame frame, Action<VideoFrame> onFrame)
@@ -139,11 +133,11 @@ public static class ReplayWatchRunner
     /// <summary>
     /// The whole frame's words place the table (ReplayTableLocator); each count column and each box
     /// is then read on its own, and a cell or box that read gives nothing falls back to the
-    /// whole-frame words inside it.
+    /// whole-frame words inside it. screen, when given, is the whole frame already read.
     /// </summary>
-    public static async Task<ReplayJudgmentObservation?> ReadAsync(VideoFrame frame, string source)
+    public static async Task<ReplayJudgmentObservation?> ReadAsync(VideoFrame frame, string source, ScreenText? screen = null)
     {
-        var screen = await WindowsOcr.ReadAsync(frame);
+        screen ??= await WindowsOcr.ReadAsync(frame);
         if (ReplayTableLocator.Find(screen) is not { } layout) return null;
         var cells = layout.Cumulative!;
         NormalizedRect?[] areas = [ScreenReading.Union(cells[..20]), ScreenReading.Union(cells[20..]), layout.LnKool, layout.LnGood, layout.NotesRegion,

@@ -51,8 +51,9 @@ public sealed class WindowCapture : IDisposable
         throw new InvalidOperationException("게임 창이 있는 화면을 찾지 못했습니다.");
     }
 
-    /// <summary>The next desktop update cropped to the window's client area; null on timeout or when nothing usable changed.</summary>
-    public VideoFrame? Next(int timeoutMs)
+    /// <summary>The next desktop update cropped to the window's client area; null on timeout, when nothing usable changed
+    /// or when it was presented before notBeforeMs (skipped without the copy).</summary>
+    public VideoFrame? Next(int timeoutMs, double notBeforeMs = double.NegativeInfinity)
     {
         // The window moved to another screen, or the last duplication was lost: duplicate the output that shows it now.
         if (duplication is null || MonitorFromWindow(target, MONITOR_DEFAULTTONEAREST) != monitor) Open();
@@ -70,6 +71,7 @@ public sealed class WindowCapture : IDisposable
             int width = Math.Min(bounds.Left + bounds.Width, outputRight) - left, height = Math.Min(bounds.Top + bounds.Height, outputBottom) - top;
             if (width <= 0 || height <= 0) return null;
             long qpc = info.LastPresentTime > 0 ? info.LastPresentTime : clock.Now();
+            if (clock.ToMs(qpc) < notBeforeMs) { delivered = true; return null; } // as if given, for the cursor-only check
             using var texture = resource.QueryInterface<ID3D11Texture2D>();
             using var context = device!.ImmediateContext; // each get adds a COM reference
             var copy = Staging(width, height);

@@ -11,6 +11,9 @@ public static class WindowsOcr
     static readonly Lazy<OcrEngine?> Engine = new(() => OcrEngine.TryCreateFromUserProfileLanguages()
         ?? OcrEngine.TryCreateFromLanguage(new Language("ko")) ?? OcrEngine.TryCreateFromLanguage(new Language("en")));
 
+    /// <summary>The language the engine reads with, kept with a song read as evidence; empty without an engine.</summary>
+    public static string LanguageTag => Engine.Value?.RecognizerLanguage.LanguageTag ?? "";
+
     /// <summary>Word bounds are normalized to the whole frame, not the region.</summary>
     public static async Task<ScreenText> ReadAsync(VideoFrame frame, NormalizedRect? region = null, CancellationToken token = default)
     {
