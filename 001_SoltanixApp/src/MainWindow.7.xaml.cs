@@ -67,6 +67,7 @@ public partial class MainWindow : Window
         LoadSettings();
         DisplayStatistics(); DisplayDiagnostics(null);
         PreviewPlaceholder.Text = "게임 창을 선택하고 화면 보기를 누르세요.";
+        HomeRecordingHelp.Text = "기록을 고르면 첫 화면과 분석 진행을 보여 줍니다. 세부 검토에서 프레임과 키 입력을 함께 볼 수 있어요.";
         RefreshWindowsClick(this, new RoutedEventArgs());
         RefreshHistory();
         // The quick-play worker compares the foreground window with this window's handle, so it must exist before Show.
@@ -90,7 +91,10 @@ public partial class MainWindow : Window
     void MainTabChanged(object sender, SelectionChangedEventArgs e)
     {
         // Selection changes of lists inside the tabs bubble up here too.
-        if (ReferenceEquals(e.OriginalSource, MainTabs)) UpdateNavigation();
+        if (!ReferenceEquals(e.OriginalSource, MainTabs)) return;
+        UpdateNavigation();
+        // Shell pages have their own start button; the measurement footer belongs to the advanced tools.
+        if (productShellEnabled) FooterActions.Visibility = MainTabs.SelectedIndex >= 5 ? Visibility.Collapsed : Visibility.Visible;
     }
 
     MeasurementSettings ReadSettings(bool report = true)
@@ -229,11 +233,7 @@ public partial class MainWindow : Window
         StatusText.Text = "게임 화면을 받는 중…";
         try
         {
-            // The capture takes only the game's own pixels, so the game comes in front for the moment of the frame.
-            WindowCatalog.ActivateEz2on(target);
-            VideoFrame frame;
-            try { frame = await Task.Run(() => CaptureSongFrame(target.Handle, CancellationToken.None)); }
-            finally { Activate(); }
+            var frame = await CaptureInFront(target);
             CancelCalibration();
             progress = lastDisplayed = null;
             previewTarget = target.Handle; previewFrame = frame;
@@ -250,17 +250,17 @@ public partial class MainWindow : Window
         finally { PreviewButton.IsEnabled = !busy; }
     }
 
-    static BitmapSource ToBitmap(VideoFrame frame)
+    async Task<VideoFrame> CaptureInFront(CaptureWindow target)
     {
-        // Bgr32 ignores alpha, which captures and synthetic frames leave at zero in places.
-        var image = BitmapSource.Create(frame.Width, frame.Height, 96, 96, PixelFormats.Bgr32, null, frame.Bgra, frame.Width * 4);
-        image.Freeze();
-        return image;
+        // The capture takes only the game's own pixels, so the game comes in front for the moment of the frame.
+        WindowCatalog.ActivateEz2on(target);
+        try { return await Task.Run(() => CaptureSongFrame(target.Handle, CancellationToken.None)); }
+        finally { Activate(); }
     }
 
     void ShowFrame(VideoFrame frame)
     {
-        PreviewImage.Source = ToBitmap(frame);
+        PreviewImage.Source = FrameBitmap.ToBitmap(frame);
         PreviewPlaceholder.Visibility = Visibility.Collapsed;
         DrawOverlay();
     }
@@ -287,7 +287,7 @@ public partial class MainWindow : Window
         if (previewFrame is null) { StatusText.Text = "저장할 화면이 없습니다. 먼저 화면 보기를 누르세요."; return; }
         var dialog = new SaveFileDialog { Filter = "PNG 이미지|*.png", FileName = $"soltanix-frame-{DateTime.Now:yyyyMMdd-HHmmss}.png" };
         if (dialog.ShowDialog(this) != true) return;
-        try { SavePng(ToBitmap(previewFrame), dialog.FileName); StatusText.Text = "현재 화면을 이미지로 저장했습니다."; }
+        try { SavePng(FrameBitmap.ToBitmap(previewFrame), dialog.FileName); StatusText.Text = "현재 화면을 이미지로 저장했습니다."; }
         catch (Exception ex) { ShowError(ex); }
     }
 
@@ -459,12 +459,14 @@ public partial class MainWindow : Window
                 var engine = playback.Engine;
                 // One line a second of playback, each with a short hash of the frame shown.
                 if (timeline.Count == 0 || playback.TimeMs >= timeline[^1].TimeMs + 1000 || playback.Completed)
+                {
                     timeline.Add(new DemoObservation(playback.TimeMs, engine.Inputs.Count, engine.Samples.Count, Convert.ToHexString(SHA256.HashData(playback.CurrentFrame.Bgra))[..8]));
+                    DemoEventText.Text = string.Join("\n", timeline.Select(o => $"{o.TimeMs / 1000:F1}초 · 입력 {o.Inputs} · 대응 {o.Samples} · 화면 {o.FrameHash}"));
+                }
                 Publish(playback.CurrentFrame, settings, engine, "Synthetic", playback.TimeMs, true, playback.Completed);
                 UpdateProgress();
                 DemoProgressBar.Value = playback.TimeMs / 1000;
                 DemoProgressLabel.Text = $"{playback.TimeMs / 1000:F1} / {SyntheticPlayback.DurationMs / 1000:F0}초";
-                DemoEventText.Text = string.Join("\n", timeline.Select(o => $"{o.TimeMs / 1000:F1}초 · 입력 {o.Inputs} · 대응 {o.Samples} · 화면 {o.FrameHash}"));
                 if (!playback.Completed) await Task.Delay(30);
             }
             playback.Engine.Finish();

@@ -16,7 +16,7 @@ public partial class MainWindow
     async void WindowLoaded(object sender, RoutedEventArgs e)
     {
         // The constructor ran with initializing set, which keeps coaching from loading until now.
-        UpdateNavigation(); UpdateAveragePhase(); DrawTimingRegions(); RefreshCoaching();
+        UpdateAveragePhase(); DrawTimingRegions(); RefreshCoaching();
         var args = Environment.GetCommandLineArgs();
         bool updateSmoke = args.Contains("--update-smoke");
         UpdateVersion.Text = "v" + typeof(MainWindow).Assembly.GetName().Version?.ToString(3);
@@ -71,11 +71,8 @@ public partial class MainWindow
     void ActivateProductShell()
     {
         productShellEnabled = true;
-        // Shell pages have their own start button; the measurement footer belongs to the advanced tools.
-        void Footer() => FooterActions.Visibility = productShellEnabled && MainTabs.SelectedIndex >= 5 ? Visibility.Collapsed : Visibility.Visible;
-        MainTabs.SelectionChanged += (_, e) => { if (ReferenceEquals(e.OriginalSource, MainTabs)) Footer(); };
+        // The window opens on tab 0, so this change runs MainTabChanged, which hides the footer.
         MainTabs.SelectedIndex = 5;
-        Footer();
     }
 
     // ---- Timing (LIVE CTRL) page ----
@@ -89,13 +86,7 @@ public partial class MainWindow
         GearSkin = GearSkinText.Text.Trim(), Visual = VisualOffsetText.Text.Trim(), Audio = AudioOffsetText.Text.Trim()
     });
 
-    void WriteTimingJson<T>(string path, T value)
-    {
-        // Written beside and moved over, so a failed write leaves the previous file whole.
-        var temp = path + ".tmp";
-        File.WriteAllText(temp, JsonSerializer.Serialize(value, new JsonSerializerOptions { WriteIndented = true }));
-        File.Move(temp, path, true);
-    }
+    void WriteTimingJson<T>(string path, T value) => RecordingArchive.WriteJson(path, value, indented: true);
 
     async void TimingPreviewClick(object sender, RoutedEventArgs e)
     {
@@ -104,11 +95,7 @@ public partial class MainWindow
         readingTiming = true; TimingPreviewButton.IsEnabled = false;
         try
         {
-            // As in PreviewClick: the capture takes only the game's own pixels.
-            WindowCatalog.ActivateEz2on(target);
-            VideoFrame frame;
-            try { frame = await Task.Run(() => CaptureSongFrame(target.Handle, CancellationToken.None)); }
-            finally { Activate(); }
+            var frame = await CaptureInFront(target);
             timingFrame = frame;
             ShowTimingFrame(frame);
             DrawTimingRegions();
@@ -118,7 +105,7 @@ public partial class MainWindow
         finally { readingTiming = false; TimingPreviewButton.IsEnabled = true; CloseAfterTimingWork(); }
     }
 
-    void ShowTimingFrame(VideoFrame frame) => TimingPreviewImage.Source = ToBitmap(frame);
+    void ShowTimingFrame(VideoFrame frame) => TimingPreviewImage.Source = FrameBitmap.ToBitmap(frame);
 
     void DrawTimingRegions()
     {
@@ -269,7 +256,6 @@ public partial class MainWindow
         }
         finally { refreshingRecordingLists = false; }
         RecentEmpty.Text = recordings.Length == 0 ? "아직 저장된 기록이 없습니다." : "";
-        HomeRecordingHelp.Text = "기록을 고르면 첫 화면과 분석 진행을 보여 줍니다. 세부 검토에서 프레임과 키 입력을 함께 볼 수 있어요.";
         LibraryEmpty.Text = recordings.Length == 0 ? "저장된 기록이 없습니다. 홈에서 시작 버튼을 눌러 플레이를 기록하세요." : "";
         LibraryEmpty.Visibility = recordings.Length == 0 ? Visibility.Visible : Visibility.Collapsed;
         AutomaticStorage.Text = SettingsStorage.Text = $"기록 폴더 {RecordingRoot} · 기록 {recordings.Length}개 · 영상 {recordings.Sum(i => i.VideoBytes) / 1048576d:N0} MB · 남은 공간 {new DriveInfo(Path.GetPathRoot(RecordingRoot)!).AvailableFreeSpace / 1073741824d:F1} GB";
@@ -295,8 +281,6 @@ public partial class MainWindow
 
     void TryNameCompletedRecording(string folder)
     {
-        // An open review window reads frames from the folder, so it keeps its name meanwhile.
-        if (Application.Current.Windows.OfType<RecordingReviewWindow>().Any()) return;
         try
         {
             var metadata = Path.Combine(folder, "recording.json");
