@@ -78,11 +78,12 @@ public partial class MainWindow
     // ---- Timing (LIVE CTRL) page ----
     ImageViewport TimingViewport => ImageViewport.Fit(TimingPreviewHost.ActualWidth, TimingPreviewHost.ActualHeight, timingFrame!.Width, timingFrame.Height);
     string TimingDirectory => Directory.CreateDirectory(Path.Combine(dataDirectory, "timing-calibrations")).FullName;
-    // Blocks are only comparable while the window, the read regions and the play settings stay the same.
+    // Blocks are only comparable while the window, the read regions and the play settings stay the same;
+    // the note speed is left out because the four blocks are played at two speeds.
     string AverageContext => JsonSerializer.Serialize(new
     {
         Window = (long)((WindowSelector.SelectedItem as CaptureWindow)?.Handle ?? 0), timingRegions,
-        Version = GameVersionText.Text.Trim(), Speed = SpeedText.Text.Trim(), NoteSkin = NoteSkinText.Text.Trim(),
+        Version = GameVersionText.Text.Trim(), NoteSkin = NoteSkinText.Text.Trim(),
         GearSkin = GearSkinText.Text.Trim(), Visual = VisualOffsetText.Text.Trim(), Audio = AudioOffsetText.Text.Trim()
     });
 

@@ -267,7 +267,7 @@ public partial class MainWindow : Window {
             // Bins are compared with the snapshot stored just before this one in the same run; snapshots
             // without a run have nothing to compare with.
             var previous = snapshot.RunId == null ? null : history.LoadReplayRun(snapshot.RunId).TakeWhile(s => s.Id != snapshot.Id).LastOrDefault();
-            ReplayBinsGrid.ItemsSource = observation.Bins.Select(b => new ReplayBinEditor(b, observation.Notes, previous?.Observation.Bins)).ToArray();
+            ReplayBinsGrid.ItemsSource = observation.Bins.Select(b => new ReplayBinEditor(b, observation.Notes, previous?.Observation.Bins) { OriginalCumulative = snapshot.Original.Bins.FirstOrDefault(o => o.UpperMs == b.UpperMs)?.Cumulative }).ToArray();
             ReplayReviewed.IsChecked = snapshot.UserReviewed;
             ReplaySameScope.IsChecked = snapshot.SameScopeConfirmed;
             var linked = ReplaySessionSelector.ItemsSource as IReadOnlyList<SessionSummary>;

@@ -7,8 +7,8 @@ public static class LaneKeyMap
 {
     const string Symbols = ";=,-./`[\\]'", Shifted = ":+<_>?~{|}\"", ShiftedDigits = ")!@#$%^&*(";
     static readonly int[] SymbolKeys = [0xBA, 0xBB, 0xBC, 0xBD, 0xBE, 0xBF, 0xC0, 0xDB, 0xDC, 0xDD, 0xDE];
-    static readonly (string Name, int Key)[] Named = [("Space", 0x20), ("Enter", 0x0D), ("Tab", 0x09), ("Shift", 0x10),
-        ("LShift", 0xA0), ("RShift", 0xA1), ("Ctrl", 0x11), ("LCtrl", 0xA2), ("RCtrl", 0xA3), ("Alt", 0x12), ("LAlt", 0xA4),
+    static readonly (string Name, int Key)[] Named = [("Space", 0x20), ("Enter", 0x0D), ("Tab", 0x09),
+        ("LShift", 0xA0), ("RShift", 0xA1), ("LCtrl", 0xA2), ("RCtrl", 0xA3), ("LAlt", 0xA4),
         ("RAlt", 0xA5), ("Left", 0x25), ("Up", 0x26), ("Right", 0x27), ("Down", 0x28)];
     // A comma is itself a key name, so "Z,,,X" reads as Z, comma, X.
     static readonly Regex List = new(@"^\s*(?:(?<k>,|[^,\s][^,]*?)\s*(?:,\s*|$))+$");
