@@ -26,6 +26,7 @@ public partial class App : Application
         var dataDir = dataIndex >= 0 && dataIndex + 1 < e.Args.Length
             ? Path.GetFullPath(e.Args[dataIndex + 1])
             : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Soltanix");
+        Soltanix.Windows.DataDiagnostics.DataDirectory = dataDir;
         var smokeTest = e.Args.Contains("--smoke-test") || e.Args.Contains("--update-smoke");
         if (!smokeTest)
         {

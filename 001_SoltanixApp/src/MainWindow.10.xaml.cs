@@ -29,7 +29,7 @@ public partial class MainWindow : Window
         public int? AddedCount { get; init; }
         public ReplayBinEditor(ReplayJudgmentBin bin, int? notes, ReplayJudgmentBin[]? previousBins)
         {
-            UpperMs = bin.UpperMs; Count = bin.Count?.ToString(CultureInfo.InvariantCulture) ?? ""; OriginalCumulative = bin.Cumulative;
+            UpperMs = bin.UpperMs; Count = bin.Count?.ToString(CultureInfo.InvariantCulture) ?? "";
             AddedCount = bin.Count is { } count && previousBins?.FirstOrDefault(b => b.UpperMs == bin.UpperMs)?.Count is { } old ? count - old : null;
         }
     }

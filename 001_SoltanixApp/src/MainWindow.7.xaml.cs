@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Windows;
@@ -410,7 +409,7 @@ public partial class MainWindow : Window
         double nextPublish = 0, nextCheckpoint = 5000;
         while (!token.IsCancellationRequested)
         {
-            if (!IsWindow(target)) return "WindowClosed";
+            if (!WindowCatalog.IsWindow(target)) return "WindowClosed";
             var frame = capture.Next(20);
             // Keys pressed while another window has focus are not meant for the game.
             bool foreground = WindowCatalog.IsForeground(target);
@@ -479,5 +478,4 @@ public partial class MainWindow : Window
         finally { cancellation?.Dispose(); cancellation = null; FinishBusy(); }
     }
 
-    [DllImport("user32.dll")] static extern bool IsWindow(nint handle);
 }

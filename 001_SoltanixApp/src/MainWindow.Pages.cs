@@ -15,8 +15,8 @@ public partial class MainWindow
 {
     async void WindowLoaded(object sender, RoutedEventArgs e)
     {
-        // The constructor ran with initializing set, which keeps coaching from loading until now.
-        UpdateAveragePhase(); DrawTimingRegions(); RefreshCoaching();
+        // Coaching loads when its page is opened.
+        UpdateAveragePhase(); DrawTimingRegions();
         var args = Environment.GetCommandLineArgs();
         bool updateSmoke = args.Contains("--update-smoke");
         UpdateVersion.Text = "v" + typeof(MainWindow).Assembly.GetName().Version?.ToString(3);
@@ -68,12 +68,8 @@ public partial class MainWindow
     // The toggle opens the advanced tools (tabs 0–4) from the shell and steps through them.
     void AdvancedToolsClick(object sender, RoutedEventArgs e) => MainTabs.SelectedIndex = MainTabs.SelectedIndex is >= 0 and < 4 ? MainTabs.SelectedIndex + 1 : 0;
 
-    void ActivateProductShell()
-    {
-        productShellEnabled = true;
-        // The window opens on tab 0, so this change runs MainTabChanged, which hides the footer.
-        MainTabs.SelectedIndex = 5;
-    }
+    // InitializeAutomaticRecording then opens tab 5, and MainTabChanged hides the footer on the shell pages.
+    void ActivateProductShell() => productShellEnabled = true;
 
     // ---- Timing (LIVE CTRL) page ----
     ImageViewport TimingViewport => ImageViewport.Fit(TimingPreviewHost.ActualWidth, TimingPreviewHost.ActualHeight, timingFrame!.Width, timingFrame.Height);

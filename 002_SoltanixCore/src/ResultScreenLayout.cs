@@ -4,7 +4,7 @@ public static class ResultScreenLayout
 {
     static double Right(NormalizedRect r) => r.X + r.Width;
     static double Center(NormalizedRect r) => r.Y + r.Height / 2;
-    static NormalizedRect Union(IEnumerable<NormalizedRect> rectangles)
+    public static NormalizedRect Union(IEnumerable<NormalizedRect> rectangles)
     {
         var a = rectangles.ToArray();
         var x = a.Min(b => b.X);
@@ -15,7 +15,7 @@ public static class ResultScreenLayout
     /// Digit zero becomes letter O so that misread labels such as "K00L" still match upper-case
     /// names.
     /// </summary>
-    static string Label(string word) => ResultValueParser.Identity(word).Replace('0', 'O');
+    internal static string Label(string word) => ResultValueParser.Identity(word).Replace('0', 'O');
     /// <summary>
     /// The padding is clamped to the unit square, so a rectangle at an edge grows only inward.
     /// </summary>

@@ -9,12 +9,6 @@ public static class ScreenReading
     static double Cx(NormalizedRect r) => r.X + r.Width / 2;
     static double Cy(NormalizedRect r) => r.Y + r.Height / 2;
     static bool Inside(NormalizedRect word, NormalizedRect r) => Cx(word) >= r.X && Cx(word) <= Right(r) && Cy(word) >= r.Y && Cy(word) <= r.Y + r.Height;
-    public static NormalizedRect Union(IEnumerable<NormalizedRect> rects)
-    {
-        var a = rects.ToArray();
-        double x = a.Min(r => r.X), y = a.Min(r => r.Y);
-        return new(x, y, a.Max(Right) - x, a.Max(r => r.Y + r.Height) - y);
-    }
     static string Squeeze(string text) => Regex.Replace(text, @"\s+", "");
 
     /// <summary>Words whose centre lies in the region, left to right (the regions read here hold one line).</summary>
@@ -38,7 +32,7 @@ public static class ScreenReading
                 if (next is null || run.Count == 3) return null;
                 run.Add(next);
             }
-            return Union(run.Select(w => w.Bounds));
+            return ResultScreenLayout.Union(run.Select(w => w.Bounds));
         }
         var mean = words.Select(Run).OfType<NormalizedRect>().MaxBy(r => r.Height);
         if (mean is null) return null;

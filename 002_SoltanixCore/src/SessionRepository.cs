@@ -71,8 +71,9 @@ public sealed class SessionRepository(string databasePath) : IDisposable
             engines[id] = (engine, segment);
             Execute("INSERT OR REPLACE INTO segments VALUES($0, $1, $2, $3, $4, $5, $6, $7, $8)", id, segment, width, height, observedRate,
                 Json(engine.Crossings), Json(engine.Samples), Json(engine.Frames.Select(f => f.TimeMs)), Json(engine.Diagnostics));
-            // The summary's statistics cover every segment of the session.
-            var statistics = Statistics.Calculate(LoadSamples(id));
+            // The summary's statistics cover every segment of the session; only the earlier ones are read back.
+            var earlier = Query("SELECT samples FROM segments WHERE session = $0 AND segment <> $1", r => Read<TimingSample[]>(r.GetString(0)), id, segment);
+            var statistics = Statistics.Calculate(earlier.SelectMany(s => s).Concat(engine.Samples));
             Execute("UPDATE sessions SET samples = $1, median = $2, mad = $3 WHERE id = $0", id, statistics.Count, statistics.Median, statistics.Mad);
         }
     }

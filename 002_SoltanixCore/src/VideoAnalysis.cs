@@ -71,7 +71,7 @@ public static class VideoJudgmentReading
     public static bool IsReview(string grade) => grade is "GOOD" or "MISS" or "FAIL";
 
     /// <summary>The largest judgment word; OCR's zero for O is mended first.</summary>
-    public static string? Grade(ScreenText text) => text.Words.Select(w => (Word: w, Grade: ResultValueParser.Identity(w.Text).Replace('0', 'O')))
+    public static string? Grade(ScreenText text) => text.Words.Select(w => (Word: w, Grade: ResultScreenLayout.Label(w.Text)))
         .Where(x => x.Grade is "KOOL" or "COOL" or "GOOD" or "MISS" or "FAIL").OrderByDescending(x => x.Word.Bounds.Height).Select(x => x.Grade).FirstOrDefault();
 
     /// <summary>A sighting within 1.5 steps of the same grade extends that span; any other starts a new one.</summary>

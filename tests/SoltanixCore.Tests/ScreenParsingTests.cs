@@ -201,20 +201,6 @@ public class ScreenParsingTests
         Assert.Empty(ReplayJudgmentComparison.IdentityIssues(replay, Session("dream-walker", " HD Lv 15 ")));
     }
 
-    // Row labels 1–40 ms in two columns with their counts, as ReplayTableLocator expects them.
-    static List<ScreenWord> TableWords(double secondColumn = .76)
-    {
-        var words = new List<ScreenWord>();
-        for (var column = 0; column < 2; column++)
-            for (var i = 0; i < 20; i++)
-            {
-                double x = column == 0 ? .62 : secondColumn, top = .095 + i * .018;
-                words.Add(W($"{column * 20 + i + 1}ms", x, top, .02, .01));
-                words.Add(W($"{column * 20 + i + 1}", x + .12, top, .015, .01));
-            }
-        return words;
-    }
-
     [Fact]
     public void ReplayTableLocatorRejectsAnythingButTwoRegularColumns()
     {

@@ -23,14 +23,7 @@ public class ScreenReadingTests
     [Fact]
     public void ReplayTableReadsCellsFooterAndBoxes()
     {
-        var words = new List<ScreenWord>();
-        for (var column = 0; column < 2; column++)
-            for (var i = 0; i < 20; i++)
-            {
-                double x = column == 0 ? .62 : .76, centre = .10 + i * .018;
-                words.Add(W($"{column * 20 + i + 1}ms", x, centre - .005, .02, .01));
-                words.Add(W($"{2 * (column * 20 + i + 1)}", x + .12, centre - .005, .015, .01));
-            }
+        var words = TableWords(countScale: 2);
         words.AddRange([W("20ms", .62, .80, .02, .01), W("40", .72, .80, .02, .01), W("108", .80, .80, .02, .01), W("37.04%", .91, .80, .03, .01),
             W("108", .635, .49, .02, .01), W("KOOL", .66, .46, .03, .01), W("134", .740, .461, .015, .008), W("GOOD", .83, .46, .03, .01), W("12", .880, .461, .012, .008),
             W("4K", .10, .75, .02, .01), W("HD", .14, .75, .03, .01), W("15", .175, .75, .015, .01), W("Dream", .07, .73, .05, .012)]);

@@ -17,6 +17,19 @@ static class Kit
     }
 
     public static ScreenWord W(string text, double x, double y, double w = .04, double h = .02) => new(text, new NormalizedRect(x, y, w, h));
+    // Row labels 1–40 ms in two columns with their counts (countScale × the row), as ReplayTableLocator expects them.
+    public static List<ScreenWord> TableWords(double secondColumn = .76, int countScale = 1)
+    {
+        var words = new List<ScreenWord>();
+        for (var column = 0; column < 2; column++)
+            for (var i = 0; i < 20; i++)
+            {
+                double x = column == 0 ? .62 : secondColumn, top = .095 + i * .018;
+                words.Add(W($"{column * 20 + i + 1}ms", x, top, .02, .01));
+                words.Add(W($"{countScale * (column * 20 + i + 1)}", x + .12, top, .015, .01));
+            }
+        return words;
+    }
     public static ScreenText Screen(IEnumerable<ScreenWord> words) { var a = words.ToArray(); return new(string.Join("\n", a.Select(w => w.Text)), a); }
 
     public static TimingSample Sample(long id, double delta, double crossingMs = 0, int lane = 0) => new(id, id, lane, crossingMs, crossingMs + delta, delta, false, 0);

@@ -141,7 +141,6 @@ public class TimingTests
     [Fact]
     public void CoachingKeepsOnlyOneToOnePairsAndSameConditions()
     {
-        NoteCrossing N(long id, int lane, double t) => new(id, lane, t, .5, 0, 5, false);
         TimingSample S(long track, long input, int lane, double crossing) => new(track, input, lane, crossing, crossing + 3, 3, false, 0);
         var notes = new[] { N(1, 0, 100), N(2, 1, 300), N(3, 2, 500), N(4, 3, 700), N(5, 9, 900), N(6, 0, double.NaN) };
         // Note 2's sample names the wrong time; notes 3 and 4 share one key-down.

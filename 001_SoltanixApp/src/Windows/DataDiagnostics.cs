@@ -11,17 +11,8 @@ public static class DataDiagnostics
         return name.Length <= 80 ? name : name[^80..];
     }
 
-    /// <summary>The data folder as App.OnStartup picks it: --data-dir, else LocalApplicationData\Soltanix.</summary>
-    internal static string DataDirectory
-    {
-        get
-        {
-            var args = Environment.GetCommandLineArgs();
-            var index = Array.IndexOf(args, "--data-dir");
-            return index >= 0 && index + 1 < args.Length ? Path.GetFullPath(args[index + 1])
-                : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Soltanix");
-        }
-    }
+    /// <summary>The data folder, set where App.OnStartup picks it.</summary>
+    internal static string DataDirectory { get; set; } = "";
 }
 
 /// <summary>A replay read as one JSON line, the shape stored source data takes.</summary>

@@ -60,6 +60,7 @@ public static class RecordingArchive
     }
 
     internal static void SaveInfo(string directory, AutomaticRecordingInfo info) => WriteJson(Path.Combine(directory, "recording.json"), info);
+    internal static AutomaticRecordingInfo LoadInfo(string directory) => JsonSerializer.Deserialize<AutomaticRecordingInfo>(File.ReadAllText(Path.Combine(directory, "recording.json")))!;
 
     static readonly JsonSerializerOptions Indented = new() { WriteIndented = true };
 

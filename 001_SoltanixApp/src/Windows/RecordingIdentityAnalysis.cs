@@ -14,7 +14,7 @@ public static class RecordingIdentityAnalysis
     {
         var path = Path.Combine(directory, "recording-identity.json");
         if (File.Exists(path) || paused()) return;
-        var info = JsonSerializer.Deserialize<AutomaticRecordingInfo>(File.ReadAllText(Path.Combine(directory, "recording.json")))!;
+        var info = RecordingArchive.LoadInfo(directory);
         var frames = RecordingArchive.ReadJournal<RecordedFrame>(Path.Combine(directory, "frames.jsonl"));
         var found = new List<RecordingChartIdentity>(); var due = double.NegativeInfinity;
         for (var i = 0; i < frames.Length; i++)
@@ -47,7 +47,7 @@ public static class RecordingIdentityAnalysis
     public static void ConfirmKind(string directory, string kind)
     {
         if (kind is not ("Live" or "Replay")) throw new ArgumentException("기록 종류는 실플레이 또는 리플레이로 골라 주세요.");
-        var info = JsonSerializer.Deserialize<AutomaticRecordingInfo>(File.ReadAllText(Path.Combine(directory, "recording.json")))!;
+        var info = RecordingArchive.LoadInfo(directory);
         RecordingArchive.SaveInfo(directory, info with { RecordingKind = kind });
     }
 }

@@ -16,7 +16,7 @@ public static class RecordingKindAnalysis
         if (state is not ({ Completed: true } or { Error: not null }) || report is not ({ Completed: true } or { Error: not null })) return;
         var decision = RecordingKindDetection.Decide(report, RecordingArchive.ReadJournal<RecordedInput>(Path.Combine(directory, "inputs.jsonl")), state.Evidence);
         RecordingArchive.WriteJson(Path.Combine(directory, "recording-kind-auto.json"), decision);
-        var info = JsonSerializer.Deserialize<AutomaticRecordingInfo>(File.ReadAllText(Path.Combine(directory, "recording.json")))!;
+        var info = RecordingArchive.LoadInfo(directory);
         if (info.RecordingKind is null or "Auto" or "Unknown") RecordingArchive.SaveInfo(directory, info with { RecordingKind = decision.Kind });
     }
 }

@@ -14,7 +14,7 @@ public static class RecordingScreenAnalysis
         string path = Path.Combine(directory, "analysis.json"), resultsPath = Path.Combine(directory, "results.jsonl"), replayPath = Path.Combine(directory, "replay.jsonl");
         var state = File.Exists(path) ? JsonSerializer.Deserialize<RecordingAnalysisState>(File.ReadAllText(path))! : new(0, false, null);
         if (state.Completed || state.Error is not null || paused()) return;
-        var info = JsonSerializer.Deserialize<AutomaticRecordingInfo>(File.ReadAllText(Path.Combine(directory, "recording.json")))!;
+        var info = RecordingArchive.LoadInfo(directory);
         var frames = RecordingArchive.ReadJournal<RecordedFrame>(Path.Combine(directory, "frames.jsonl"));
         var gate = new RecordedResultGate(state.Results); var evidence = state.Evidence.ToList();
         // The gate confirms a result screen again while it stays up, so one on screen is kept once.

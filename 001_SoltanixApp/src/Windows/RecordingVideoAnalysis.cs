@@ -20,16 +20,18 @@ public static class RecordingVideoAnalysis
     }
 
     /// <summary>A report of an older version is redone; one that stopped on an error is not retried.</summary>
-    public static bool NeedsAnalysis(string directory) => Load(directory) is not { } report || report.Version != Version || !report.Completed && report.Error is null;
+    public static bool NeedsAnalysis(string directory) => NeedsAnalysis(Load(directory));
+    static bool NeedsAnalysis(VideoCoachingReport? report) => report is not { } || report.Version != Version || !report.Completed && report.Error is null;
 
     /// <summary>layout, when given, is tried before the lanes are searched in the frames.</summary>
     public static async Task AnalyzeAsync(string directory, Func<bool> paused, Action<string> status, CancellationToken token,
         VideoLaneLayout? layout, Action<AnalysisProgressUpdate> update)
     {
-        if (!NeedsAnalysis(directory) || paused()) return;
-        var info = JsonSerializer.Deserialize<AutomaticRecordingInfo>(File.ReadAllText(Path.Combine(directory, "recording.json")))!;
+        var loaded = Load(directory);
+        if (!NeedsAnalysis(loaded) || paused()) return;
+        var info = RecordingArchive.LoadInfo(directory);
         var frames = RecordingArchive.ReadJournal<RecordedFrame>(Path.Combine(directory, "frames.jsonl"));
-        var saved = Load(directory) is { Version: Version } report ? report : null;
+        var saved = loaded is { Version: Version } ? loaded : null;
         var blocks = saved?.Blocks.ToList() ?? []; var next = saved?.NextFrame ?? 0; var before = saved?.Timing;
         var scanner = new VideoBlockScanner(frames.Select(f => f.TimeMs).ToArray(), i => RecordingArchive.LoadFrame(directory, frames[i], RecordingArchive.VideoFile))
             { Layout = layout ?? blocks.LastOrDefault(b => b.Layout is not null)?.Layout };

@@ -140,7 +140,7 @@ public static class ReplayWatchRunner
         screen ??= await WindowsOcr.ReadAsync(frame);
         if (ReplayTableLocator.Find(screen) is not { } layout) return null;
         var cells = layout.Cumulative!;
-        NormalizedRect?[] areas = [ScreenReading.Union(cells[..20]), ScreenReading.Union(cells[20..]), layout.LnKool, layout.LnGood, layout.NotesRegion,
+        NormalizedRect?[] areas = [ResultScreenLayout.Union(cells[..20]), ResultScreenLayout.Union(cells[20..]), layout.LnKool, layout.LnGood, layout.NotesRegion,
             layout.Level is null ? layout.LevelRegion : null, string.IsNullOrWhiteSpace(layout.TitleText) ? layout.Title : null];
         var reads = new List<(NormalizedRect Area, ScreenText Text)>();
         foreach (var area in areas.OfType<NormalizedRect>()) reads.Add((area, await WindowsOcr.ReadAsync(frame, area)));

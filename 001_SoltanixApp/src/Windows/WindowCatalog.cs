@@ -84,7 +84,7 @@ public static class WindowCatalog
     delegate bool EnumProc(nint handle, nint data);
     [DllImport("user32.dll")] static extern bool EnumWindows(EnumProc proc, nint data);
     [DllImport("user32.dll")] static extern bool IsWindowVisible(nint handle);
-    [DllImport("user32.dll")] static extern bool IsWindow(nint handle);
+    [DllImport("user32.dll")] internal static extern bool IsWindow(nint handle);
     [DllImport("user32.dll")] static extern bool IsIconic(nint handle);
     [DllImport("user32.dll")] static extern nint GetWindow(nint handle, int command);
     [DllImport("user32.dll")] static extern nint GetAncestor(nint handle, int flags);
