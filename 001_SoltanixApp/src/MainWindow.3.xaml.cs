@@ -108,9 +108,9 @@ public partial class MainWindow : Window
         if (CoachSessionList.SelectedItem is not CoachSession selected) { CoachContent.Visibility = Visibility.Collapsed; CoachEmpty.Visibility = Visibility.Visible; return; }
         coachingMetadata = history.LoadMetadata(selected.Session.Id);
         coachingReport = history.LoadCoaching(selected.Session.Id);
-        // If the metadata or the coaching file is missing, the empty panel stays as it is and
-        // export stays disabled.
-        if (coachingReport is null || coachingMetadata is null) return;
+        // If the metadata or the coaching file is missing, the empty panel replaces the previous
+        // report and export stays disabled.
+        if (coachingReport is null || coachingMetadata is null) { CoachContent.Visibility = Visibility.Collapsed; CoachEmpty.Visibility = Visibility.Visible; return; }
         CoachEmpty.Visibility = Visibility.Collapsed; CoachContent.Visibility = Visibility.Visible; CoachExport.IsEnabled = true;
         var report = coachingReport; var timing = report.Timing;
         CoachEvidence.Text = coachingMetadata.Source != "Live"

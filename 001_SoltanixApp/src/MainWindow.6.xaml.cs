@@ -52,7 +52,7 @@ public partial class MainWindow : Window
                     Tag="InputKey"};
                 System.Windows.Controls.Canvas.SetLeft(button,x);System.Windows.Controls.Canvas.SetTop(button,y);
                 Overlay.Children.Add(button);
-                var label=new TextBlock{Text=LaneKeyMap.FormatKey(s.VirtualKeys[lane]),FontSize=11,Width=laneW-6,TextAlignment=TextAlignment.Center,
+                var label=new TextBlock{Text=LaneKeyMap.FormatKey(s.VirtualKeys[lane]),FontSize=11,Width=Math.Max(1,laneW-6),TextAlignment=TextAlignment.Center,
                     Foreground=pressed?System.Windows.Media.Brushes.Black:System.Windows.Media.Brushes.White};
                 System.Windows.Controls.Canvas.SetLeft(label,x);System.Windows.Controls.Canvas.SetTop(label,y);
                 Overlay.Children.Add(label);
