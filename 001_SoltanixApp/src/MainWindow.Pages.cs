@@ -220,10 +220,9 @@ public partial class MainWindow
             foreach (var directory in Directory.GetDirectories(RecordingRoot))
                 try
                 {
-                    var metadata = Path.Combine(directory, "recording.json");
-                    if (!File.Exists(metadata) || JsonSerializer.Deserialize<AutomaticRecordingInfo>(File.ReadAllText(metadata)) is not { } info) continue;
-                    var game = RecordingIdentityAnalysis.Game(info);
-                    labels[info.Id] = RecordingChartIdentity.Format(RecordingIdentityAnalysis.Evidence(directory, info), game, game == "예제" ? "Example" : info.RecordingKind ?? "Unknown");
+                    if (!File.Exists(Path.Combine(directory, "recording.json")) || RecordingArchive.LoadInfo(directory) is not { } info) continue;
+                    // The coaching list's label, so both pages name a recording alike.
+                    labels[info.Id] = new CoachVideo(info, directory, null!) { Identities = RecordingIdentityAnalysis.Evidence(directory, info) }.Label;
                     found.Add(info);
                 }
                 catch (IOException) { }
@@ -280,8 +279,7 @@ public partial class MainWindow
     {
         try
         {
-            var metadata = Path.Combine(folder, "recording.json");
-            if (!File.Exists(metadata) || JsonSerializer.Deserialize<AutomaticRecordingInfo>(File.ReadAllText(metadata)) is not { Status: not "Recording", Frames: > 0 } info) return;
+            if (!File.Exists(Path.Combine(folder, "recording.json")) || RecordingArchive.LoadInfo(folder) is not { Status: not "Recording", Frames: > 0 } info) return;
             var charts = RecordingChartIdentity.Consolidate(RecordingIdentityAnalysis.Evidence(folder, info));
             var name = $"{info.StartedAt.ToLocalTime():yyyy-MM-dd HH.mm.ss}" + (charts.Length == 1 ? $" {charts[0].Song} {charts[0].Difficulty} {charts[0].Level}" : "");
             name = string.Concat(name.Take(80).Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c)).Trim().TrimEnd('.');

@@ -95,8 +95,7 @@ public static class RecordingFolders
             {
                 try
                 {
-                    string metadata = Path.Combine(folder, "recording.json");
-                    if (File.Exists(metadata) && JsonSerializer.Deserialize<AutomaticRecordingInfo>(File.ReadAllText(metadata))?.Id == id)
+                    if (File.Exists(Path.Combine(folder, "recording.json")) && RecordingArchive.LoadInfo(folder)?.Id == id)
                         return found[(root, id)] = folder;
                 }
                 catch (IOException) { }

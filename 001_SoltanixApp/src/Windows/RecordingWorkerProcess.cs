@@ -81,8 +81,7 @@ public static class RecordingWorkerProcess
         // The worker ended without a final status: killed, crashed or failed before recording.
         string error = killed ? (stopAt is null ? "기록 작업이 응답하지 않아 종료했습니다." : "기록 작업이 제때 끝나지 않아 종료했습니다.")
             : last is { Info: null } ? last.Message : "기록 작업이 예기치 않게 끝났습니다.";
-        string path = Path.Combine(directory, "recording.json");
-        var saved = File.Exists(path) ? JsonSerializer.Deserialize<AutomaticRecordingInfo>(await File.ReadAllTextAsync(path).ConfigureAwait(false)) : null;
+        var saved = File.Exists(Path.Combine(directory, "recording.json")) ? RecordingArchive.LoadInfo(directory) : null;
         AutomaticRecordingInfo info;
         if (saved is null)
             info = new AutomaticRecordingInfo(id, DateTimeOffset.Now, target.Title, 0, 0, 0, 0, WindowCapture.PreferredBackend)
