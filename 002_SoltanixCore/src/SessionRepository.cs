@@ -25,7 +25,7 @@ public sealed class SessionRepository(string databasePath) : IDisposable
         connection.Open();
         using var create = connection.CreateCommand();
         create.CommandText = """
-            CREATE TABLE IF NOT EXISTS sessions(id TEXT PRIMARY KEY, started INTEGER NOT NULL, metadata TEXT NOT NULL, status TEXT NOT NULL, ended INTEGER NOT NULL DEFAULT 0, samples INTEGER NOT NULL DEFAULT 0, median REAL, mad REAL);
+            CREATE TABLE IF NOT EXISTS sessions(id TEXT PRIMARY KEY, started INTEGER NOT NULL, metadata TEXT NOT NULL, status TEXT NOT NULL, samples INTEGER NOT NULL DEFAULT 0, median REAL, mad REAL);
             CREATE TABLE IF NOT EXISTS segments(session TEXT NOT NULL, segment INTEGER NOT NULL, width INTEGER NOT NULL, height INTEGER NOT NULL, rate REAL NOT NULL, crossings TEXT NOT NULL, samples TEXT NOT NULL, frames TEXT NOT NULL, diagnostics TEXT NOT NULL, PRIMARY KEY(session, segment));
             CREATE TABLE IF NOT EXISTS results(id TEXT PRIMARY KEY, session TEXT, saved INTEGER NOT NULL, reviewed INTEGER NOT NULL, json TEXT NOT NULL);
             CREATE TABLE IF NOT EXISTS replays(id TEXT PRIMARY KEY, session TEXT, run TEXT, saved INTEGER NOT NULL, json TEXT NOT NULL);
@@ -78,7 +78,7 @@ public sealed class SessionRepository(string databasePath) : IDisposable
         }
     }
 
-    public void End(string id, string status) => Execute("UPDATE sessions SET status = $1, ended = 1 WHERE id = $0", id, status);
+    public void End(string id, string status) => Execute("UPDATE sessions SET status = $1 WHERE id = $0", id, status);
 
     public SessionSummary[] List()
     {
@@ -86,15 +86,15 @@ public sealed class SessionRepository(string databasePath) : IDisposable
         {
             // A reviewed result stands for its session before newer automatic ones.
             var results = Results("WHERE session IS NOT NULL ORDER BY reviewed DESC, saved DESC, rowid DESC").DistinctBy(r => r.SessionId).ToDictionary(r => r.SessionId);
-            return Query("SELECT metadata, status, ended, samples, median, mad, (SELECT COUNT(*) FROM segments WHERE session = s.id) FROM sessions s ORDER BY started DESC, rowid DESC", r =>
+            return Query("SELECT metadata, status, samples, median, mad, (SELECT COUNT(*) FROM segments WHERE session = s.id) FROM sessions s ORDER BY started DESC, rowid DESC", r =>
             {
                 var metadata = Read<SessionMetadata>(r.GetString(0));
-                bool recovered = r.GetInt64(2) == 0 && !begun.Contains(metadata.Id);
+                bool recovered = r.GetString(1) == "Running" && !begun.Contains(metadata.Id);
                 results.TryGetValue(metadata.Id, out var result);
                 return new SessionSummary(metadata.Id, metadata.StartedAt.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture),
-                    metadata.Song, metadata.Chart, metadata.Source, recovered ? "Recovered" : r.GetString(1), r.GetInt32(3),
-                    r.IsDBNull(4) ? null : r.GetDouble(4), r.IsDBNull(5) ? null : r.GetDouble(5))
-                { Score = result?.Observation.Values.Score, Accuracy = result?.Observation.Values.Accuracy, ResultState = result?.State, Recovered = recovered, SegmentCount = r.GetInt32(6) };
+                    metadata.Song, metadata.Chart, metadata.Source, recovered ? "Recovered" : r.GetString(1), r.GetInt32(2),
+                    r.IsDBNull(3) ? null : r.GetDouble(3), r.IsDBNull(4) ? null : r.GetDouble(4))
+                { Score = result?.Observation.Values.Score, Accuracy = result?.Observation.Values.Accuracy, ResultState = result?.State, SegmentCount = r.GetInt32(5) };
             }).ToArray();
         }
     }

@@ -20,7 +20,7 @@ public sealed record SessionSummary(
     /// <summary>
     /// True for a session that was begun and never ended, found again when the store opened.
     /// </summary>
-    public bool Recovered { get; init; }
+    public bool Recovered => Status == "Recovered";
 
     public int SegmentCount { get; init; } = 1;
 
