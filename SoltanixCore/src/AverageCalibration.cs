@@ -85,28 +85,28 @@ public static class AverageTimingCalibrationSolver
             return Invalid("느림/빠름의 속도 차이는 1.4배 이상이어야 하며, 검증 구간은 앞의 두 속도로 돌아와야 합니다.");
         }
 
-        // Acw is the part of the block's mean that the fit does not explain; the fit assumes it
+        // UnexplainedMs is the part of the block's mean that the fit does not explain; the fit assumes it
         // equals bias plus delta times the block's mean inverse velocity.
-        double Acw(AverageTimingBlock b) => b.MeanPositionOverVelocity - settings.JudgmentY * Ex(b) - b.MeanMs;
+        double UnexplainedMs(AverageTimingBlock b) => b.MeanPositionOverVelocity - settings.JudgmentY * InverseVelocity(b) - b.MeanMs;
         // The line through the slow and fast blocks gives delta; the speed check beforehand makes
         // the two inverse velocities differ enough to keep this division away from zero.
-        var delta = (Acw(blocks[1]) - Acw(blocks[0])) / (Ex(blocks[1]) - Ex(blocks[0]));
+        var delta = (UnexplainedMs(blocks[1]) - UnexplainedMs(blocks[0])) / (InverseVelocity(blocks[1]) - InverseVelocity(blocks[0]));
         // With delta known, the slow block's intercept is the time bias, in milliseconds.
-        var bias = Acw(blocks[0]) - delta * Ex(blocks[0]);
+        var bias = UnexplainedMs(blocks[0]) - delta * InverseVelocity(blocks[0]);
         var judgmentY = settings.JudgmentY + delta;
         // Each verification block's residual against the fit; both must stay within 3 ms for the
         // result to be valid.
-        var pairErrors = blocks.Skip(2).Select(b => Math.Abs(Acw(b) - delta * Ex(b) - bias)).Order().ToArray();
+        var verificationErrors = blocks.Skip(2).Select(b => Math.Abs(UnexplainedMs(b) - delta * InverseVelocity(b) - bias)).Order().ToArray();
         // The slope is refitted from blocks 2 and 3 alone, and mismatch is how far it strays from
         // delta.
-        var meanSlope = (Acw(blocks[3]) - Acw(blocks[2])) / (Ex(blocks[3]) - Ex(blocks[2]));
-        var mismatch = Math.Abs(meanSlope - delta);
+        var verificationSlope = (UnexplainedMs(blocks[3]) - UnexplainedMs(blocks[2])) / (InverseVelocity(blocks[3]) - InverseVelocity(blocks[2]));
+        var mismatch = Math.Abs(verificationSlope - delta);
         var valid = double.IsFinite(judgmentY + bias + mismatch)
             && judgmentY > settings.Gear.Y && judgmentY < settings.Gear.Y + settings.Gear.Height
             && Math.Abs(delta) <= 0.08 && Math.Abs(bias) <= 50
-            && pairErrors.Max() <= 3 && mismatch <= 0.004;
+            && verificationErrors.Max() <= 3 && mismatch <= 0.004;
         return new TimingCalibrationFit(
-            valid, judgmentY, bias, 2, 2, pairErrors.Average(), pairErrors.Max(), mismatch,
+            valid, judgmentY, bias, 2, 2, verificationErrors.Average(), verificationErrors.Max(), mismatch,
             valid ? "독립된 두 검증 구간의 평균 오차도 3ms 이내입니다. 판정선과 비교 시간 기준을 적용합니다."
                 : "검증 구간이 맞지 않거나 보정 범위가 큽니다. 통계 범위·오인식·설정 변경을 확인하세요. 기존 설정은 유지합니다.");
     }
@@ -114,7 +114,7 @@ public static class AverageTimingCalibrationSolver
     internal static TimingCalibrationFit Invalid(string message) => new(
         false, null, null, 0, 0, null, null, null, message);
 
-    internal static double Ex(AverageTimingBlock b) => b.MeanInverseVelocity;
+    internal static double InverseVelocity(AverageTimingBlock b) => b.MeanInverseVelocity;
 }
 
 public sealed record AverageCalibrationReport(

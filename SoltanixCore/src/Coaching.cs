@@ -44,27 +44,27 @@ public static class CoachingAnalysis
         // Evidence is continuous only when finite frame times span every valid note and no gap
         // between consecutive frames exceeds maxFrameGapMs. With no valid notes this is false,
         // which also keeps Min/Max off an empty sequence.
-        var instrumented = available && validNotes.Count > 0 && times[0] <= validNotes.Values.Min(n => n.TimeMs) &&
+        var continuousEvidence = available && validNotes.Count > 0 && times[0] <= validNotes.Values.Min(n => n.TimeMs) &&
                            times[^1] >= validNotes.Values.Max(n => n.TimeMs) &&
                            !times.Zip(times.Skip(1)).Any(pair => pair.Second - pair.First > maxFrameGapMs);
 
         var performance = patterns.GroupBy(p => p.Kind).Select(group =>
         {
             var ids = group.SelectMany(p => p.TrackIds).Distinct().ToArray();
-            var group_matches = ids.Where(matches.ContainsKey).Select(id => matches[id]).ToArray();
-            var stats = Statistics.Calculate(group_matches);
+            var groupMatches = ids.Where(matches.ContainsKey).Select(id => matches[id]).ToArray();
+            var stats = Statistics.Calculate(groupMatches);
             // Spread is measured around the overall median rather than zero, so a constant offset
             // does not mark a pattern as weak. Example: median +8, deltas 5 and 20 give 3 and 12.
-            var centered = group_matches.Select(s => Math.Abs(s.DeltaMs - (robust.Overall.Median ?? 0))).Order().ToArray();
+            var centered = groupMatches.Select(s => Math.Abs(s.DeltaMs - (robust.Overall.Median ?? 0))).Order().ToArray();
             var intervals = group.Where(p => p.IntervalMs.HasValue).Select(p => p.IntervalMs!.Value).ToArray();
             // ids is never empty here because every detected pattern contributes track ids to its
             // group; a group without ids would yield NaN.
-            var coverage = (double)group_matches.Length / ids.Length;
-            return new PatternPerformance(group.Key, group.Count(), ids.Length, group_matches.Length, coverage,
+            var coverage = (double)groupMatches.Length / ids.Length;
+            return new PatternPerformance(group.Key, group.Count(), ids.Length, groupMatches.Length, coverage,
                 stats.Median, stats.P95Absolute,
                 centered.Length == 0 ? null : Statistics.Quantile(centered, 0.9),
                 ids.Count(id => robust.SeparatedTrackIds.Contains(id)),
-                group.Count() >= 3 && group_matches.Length >= 12 && coverage >= 0.8 &&
+                group.Count() >= 3 && groupMatches.Length >= 12 && coverage >= 0.8 &&
                 group.All(p => available && times[0] <= p.StartMs && times[^1] >= p.EndMs),
                 intervals.Length == 0 ? null : intervals.Min(), intervals.Length == 0 ? null : intervals.Max());
         }).OrderByDescending(r => r.Sufficient).ThenByDescending(r => r.CenteredP90Ms).ToArray();
@@ -103,7 +103,7 @@ public static class CoachingAnalysis
             ? "충분히 관측된 패턴에서 두드러진 타이밍 이탈은 찾지 못했습니다. 같은 곡·난도에서 반복해 일관성을 확인하세요."
             : "패턴별 연습 제안은 같은 유형 3회·대응 표본 12개·대응률 80% 이상부터 제공합니다.");
         recommendations.Add("다음 목표: 한 번에 패턴 하나를 골라 반복하고, 같은 곡·키 모드·설정에서 평소 산포와 무너진 구간이 함께 줄었는지 비교하세요. 배속·딜레이 변경을 자동 처방하지 않습니다.");
-        return new CoachingReport(Version, robust, patterns, performance, validNotes.Count, matches.Count, instrumented, recommendations.ToArray());
+        return new CoachingReport(Version, robust, patterns, performance, validNotes.Count, matches.Count, continuousEvidence, recommendations.ToArray());
     }
 }
 
@@ -125,22 +125,22 @@ public static class CoachingComparison
 
     public static string Describe(CoachingReport current, CoachingReport previous)
     {
-        var a = current.Timing;
-        var b = previous.Timing;
+        var currentTiming = current.Timing;
+        var previousTiming = previous.Timing;
         var currentCoverage = current.ObservedNotes == 0 ? 0 : (double)current.MatchedNotes / current.ObservedNotes;
         var previousCoverage = previous.ObservedNotes == 0 ? 0 : (double)previous.MatchedNotes / previous.ObservedNotes;
-        // Growth is reported only when both reports share the analysis version, both have a
+        // Growth is reported only when both reports share the analysis version, both have currentTiming
         // typical baseline, both coverages are at least 80% and within 10 points of each other,
         // and both have continuous evidence.
-        if (current.Version != previous.Version || a.Typical is null || b.Typical is null ||
+        if (current.Version != previous.Version || currentTiming.Typical is null || previousTiming.Typical is null ||
             currentCoverage < .8 || previousCoverage < .8 || Math.Abs(currentCoverage - previousCoverage) > .1 ||
             !current.ContinuousEvidence || !previous.ContinuousEvidence)
         {
             return "같은 기록 조건의 이전 측정이 있지만, 표본·입력 대응률이 충분하지 않아 성장 비교를 보류합니다.";
         }
 
-        return $"직전 같은 기록 조건 대비 · 평소 산포(MAD) {b.Typical.Mad:F1} → {a.Typical.Mad:F1} ms\n" +
-               $"큰 이탈 비율 {(double)b.SeparatedTrackIds.Length / b.Overall.Count:P1} → {(double)a.SeparatedTrackIds.Length / a.Overall.Count:P1}\n" +
+        return $"직전 같은 기록 조건 대비 · 평소 산포(MAD) {previousTiming.Typical.Mad:F1} → {currentTiming.Typical.Mad:F1} ms\n" +
+               $"큰 이탈 비율 {(double)previousTiming.SeparatedTrackIds.Length / previousTiming.Overall.Count:P1} → {(double)currentTiming.SeparatedTrackIds.Length / currentTiming.Overall.Count:P1}\n" +
                "작을수록 일관된 측정입니다. 관측 구간·당일 상태가 다를 수 있어 한 번의 차이로 실력 향상을 확정하지 않습니다.";
     }
 }

@@ -12,7 +12,7 @@ public static class ExtendedPatterns
         for (int i = 0; i < ordered.Length; ) { int j = i++; while (i < ordered.Length && ordered[i].TimeMs - ordered[j].TimeMs <= 12) i++; clusters.Add(ordered[j..i]); }
         // A window is usable only if the frames cover it and no frame gap over 120 ms overlaps it;
         // with fewer than two frames nothing is accepted.
-        bool Frame(double start, double end) => frames.Length > 1 && frames[0] <= start && frames[^1] >= end && !frames.Zip(frames.Skip(1)).Any(p => p.First < end && p.Second > start && p.Second - p.First > 120);
+        bool FramesCover(double start, double end) => frames.Length > 1 && frames[0] <= start && frames[^1] >= end && !frames.Zip(frames.Skip(1)).Any(p => p.First < end && p.Second > start && p.Second - p.First > 120);
         int[] KeySet(VideoNote[] g) => g.Select(n => n.Lane).Order().ToArray();
         var occupied = new HashSet<long>();
         void Add(string kind, VideoNote[][] selected, double interval)
@@ -20,7 +20,7 @@ public static class ExtendedPatterns
             var members = selected.SelectMany(g => g).ToArray(); var ids = members.Select(n => n.Id).ToArray();
             // A note belongs to at most one extended pattern, so earlier and longer-checked kinds
             // in the loop win over later ones.
-            if (ids.Any(occupied.Contains) || !Frame(members[0].TimeMs, members[^1].TimeMs)) return;
+            if (ids.Any(occupied.Contains) || !FramesCover(members[0].TimeMs, members[^1].TimeMs)) return;
             // Basic patterns starting on any claimed note are dropped so the same notes are not
             // reported twice.
             foreach (var id in ids) occupied.Add(id); result.RemoveAll(p => ids.Contains(p.TrackIds[0]));
@@ -30,11 +30,11 @@ public static class ExtendedPatterns
         {
             if (c + 5 < clusters.Count)
             {
-                var six = clusters.Skip(c).Take(6).ToArray(); double firstGap = six[1][0].TimeMs - six[0][0].TimeMs, q = six[2][0].TimeMs - six[0][0].TimeMs;
+                var six = clusters.Skip(c).Take(6).ToArray(); double firstGap = six[1][0].TimeMs - six[0][0].TimeMs, period = six[2][0].TimeMs - six[0][0].TimeMs;
                 // Offset pairs: three single-note pairs in different lanes, each pair gap within
                 // 20% of the first and wider than both notes' uncertainty plus 12 ms, pairs
                 // repeating at a period at least three times that gap and at most 700 ms.
-                if (six.All(g => g.Length == 1) && firstGap is > 12 and <= 65 && q >= firstGap * 3 && q <= 700 && Enumerable.Range(0, 3).All(k => six[k * 2][0].Lane != six[k * 2 + 1][0].Lane && Math.Abs(six[k * 2 + 1][0].TimeMs - six[k * 2][0].TimeMs - firstGap) <= firstGap * 0.20 && firstGap > six[k * 2][0].UncertaintyMs + six[k * 2 + 1][0].UncertaintyMs + 12) && Math.Abs(six[4][0].TimeMs - six[2][0].TimeMs - q) <= q * 0.20) Add("즈레", six, firstGap);
+                if (six.All(g => g.Length == 1) && firstGap is > 12 and <= 65 && period >= firstGap * 3 && period <= 700 && Enumerable.Range(0, 3).All(k => six[k * 2][0].Lane != six[k * 2 + 1][0].Lane && Math.Abs(six[k * 2 + 1][0].TimeMs - six[k * 2][0].TimeMs - firstGap) <= firstGap * 0.20 && firstGap > six[k * 2][0].UncertaintyMs + six[k * 2 + 1][0].UncertaintyMs + 12) && Math.Abs(six[4][0].TimeMs - six[2][0].TimeMs - period) <= period * 0.20) Add("즈레", six, firstGap);
             }
             if (c + 3 < clusters.Count)
             {

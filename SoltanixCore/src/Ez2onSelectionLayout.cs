@@ -7,13 +7,13 @@ public static class Ez2onSelectionLayout
     private static bool Cyan(VideoFrame frame, int x, int y)
     {
         var i = (y * frame.Width + x) * 4;
-        var b = frame.Bgra[i]; var gn = frame.Bgra[i + 1]; var r = frame.Bgra[i + 2];
-        return b >= 140 && gn >= 150 && gn > r + 55 && b > r + 55;
+        var b = frame.Bgra[i]; var g = frame.Bgra[i + 1]; var r = frame.Bgra[i + 2];
+        return b >= 140 && g >= 150 && g > r + 55 && b > r + 55;
     }
 
     public static SelectionRegions? Find(VideoFrame frame)
     {
-        if (frame.Width < 640 || frame.Height < 360 || frame.Bgra.Length != (long)frame.Width * frame.Height * 4L ||
+        if (frame.Width < 640 || frame.Height < 360 || frame.Bgra.Length != (long)frame.Width * frame.Height * 4 ||
             Math.Abs((double)frame.Width / frame.Height - 16.0 / 9.0) > .035) return null;
 
         var bands = new List<(int Start, int End)>();
@@ -38,10 +38,10 @@ public static class Ez2onSelectionLayout
         var songs = new List<(double Y0, double Y1)>();
         for (int i = 0; i + 1 < bands.Count; i++)
         {
-            var start0 = (double)bands[i].Start / frame.Height;
-            var end0 = (double)bands[i + 1].End / frame.Height;
-            var h = end0 - start0;
-            if (h >= .045 && h <= .095) songs.Add((start0, end0));
+            var songTop = (double)bands[i].Start / frame.Height;
+            var songBottom = (double)bands[i + 1].End / frame.Height;
+            var h = songBottom - songTop;
+            if (h >= .045 && h <= .095) songs.Add((songTop, songBottom));
         }
         if (songs.Count != 1) return null;
 
@@ -60,13 +60,13 @@ public static class Ez2onSelectionLayout
         }
         if (selectedDifficulties.Count != 1) return null;
 
-        var scaleIndex = selectedDifficulties[0];
+        var difficultyIndex = selectedDifficulties[0];
         var song = songs[0];
         return new SelectionRegions(
-            new[] { "EZ", "NM", "HD", "SHD" }[scaleIndex],
+            new[] { "EZ", "NM", "HD", "SHD" }[difficultyIndex],
             new NormalizedRect(.374, song.Y0, .585, song.Y1 - song.Y0),
             new NormalizedRect(.421, song.Y0 + .009, .283, (song.Y1 - song.Y0) * .51),
-            new NormalizedRect(difficultyAnchors[scaleIndex] + .005, .491, .034, .054));
+            new NormalizedRect(difficultyAnchors[difficultyIndex] + .005, .491, .034, .054));
     }
 
     public static RecognizedSong? Parse(SelectionRegions regions, string title, string level, string language)

@@ -37,7 +37,7 @@ public sealed record GameResultValues(
         // the separate IsFinite check is what flags NaN and infinity.
         if ((Score is int s && (s is < 0 or > 10_000_000)) ||
             (Accuracy is double a && (a is < 0 or > 100)) ||
-            (Accuracy is double a2 && !double.IsFinite(a2)))
+            (Accuracy is double accuracy && !double.IsFinite(accuracy)))
             issues.Add("점수 또는 정확도 범위를 확인하세요.");
 
         // Null entries match neither bound of the pattern, so values that were not read are never
@@ -52,7 +52,7 @@ public sealed record GameResultValues(
             if ((long)k + c + g + m + f != tn) issues.Add("판정 수 합계와 TOTAL NOTES가 다릅니다.");
         }
         // Only runs when both values were read.
-        if (MaxCombo is { } mc && TotalNotes is { } tn2 && mc > tn2)
+        if (MaxCombo is { } mc && TotalNotes is { } totalNotes && mc > totalNotes)
             issues.Add("MAX COMBO가 TOTAL NOTES보다 큽니다.");
 
         return issues.ToArray();

@@ -58,12 +58,12 @@ public sealed class LaneMotionAnalysis
             frames.Zip(frames.Skip(1)).Any(x => x.Second - x.First > 150 && x.First < judgeTime && x.Second > judgeTime)) { rejected++; outsideTracks++; return; }
         // Uncertainty in ms with a floor of 3, e.g. error 0, height 1000, speed 2 gives max(3, 1)
         // = 3, plus 15% of any extrapolation.
-        var coherence = Math.Max(3, (error + height * .002) / speed) + extension * .15;
+        var uncertaintyMs = Math.Max(3, (error + height * .002) / speed) + extension * .15;
         // A second track within 18 ms in the same lane is a duplicate and is dropped without being
         // counted as rejected.
         if (notes.Any(n => n.Lane == t.Lane && Math.Abs(n.TimeMs - judgeTime) < 18)) return;
         if (extension > 0) extrapolated++;
-        notes.Add(new(++sequence, t.Lane, judgeTime, coherence));
+        notes.Add(new(++sequence, t.Lane, judgeTime, uncertaintyMs));
     }
     public VideoAnalysisBlock Complete()
     {
@@ -74,9 +74,9 @@ public sealed class LaneMotionAnalysis
         return new(frames.FirstOrDefault(), frames.LastOrDefault(), frames.Count, ok ? layout.Lanes : 0, ok ? layout.Left : null, ok ? layout.Right : null, ok ? layout.ReferenceY : null, result, ok ? ExtendedPatterns.Detect(result, layout.Lanes, [.. frames]) : [], [], ok ? "레인별 연속 추적 · 저장된 모든 프레임 분석" : "움직임 근거 부족 · 판독 보류")
         { Layout = ok ? layout : null, TrackingDetail = $"행 후보 {detections} · 제외 궤적 {rejected} · 짧은 궤적 외삽 {extrapolated} · 레인 화면 아님 {excludedFrames}프레임 · 짧음 {shortTracks} / 움직임 불일치 {inconsistentTracks} / 범위 밖 {outsideTracks}" };
     }
-    public static List<double> DetectRows(VideoFrame f, VideoLaneLayout grid, int lane)
+    public static List<double> DetectRows(VideoFrame f, VideoLaneLayout layout, int lane)
     {
-        var laneWidth = (grid.Right - grid.Left) * f.Width / grid.Lanes; var left = (grid.Left * f.Width) + lane * laneWidth;
+        var laneWidth = (layout.Right - layout.Left) * f.Width / layout.Lanes; var left = (layout.Left * f.Width) + lane * laneWidth;
         // Twelve sample columns span the middle 80% of the lane; a row counts as a note when at
         // least 11 are bright.
         var xs = Enumerable.Range(0, 12).Select(i => Math.Clamp((int)(left + laneWidth * (.1 + i * .8 / 11)), 0, f.Width - 1)).ToArray();

@@ -86,7 +86,7 @@ public sealed class TimingEngine
         AccumulatedFrameCount += Math.Max(0, frame.AccumulatedFrames - 1);
         LastDetections = detector.Detect(frame).ToList();
         detectedCandidates += LastDetections.Count;
-        Frames.Add(new((long)FrameCount, frame.TimeMs, frame.QpcTicks, frame.Width, frame.Height, frame.AccumulatedFrames, LastDetections.ToArray()));
+        Frames.Add(new(FrameCount, frame.TimeMs, frame.QpcTicks, frame.Width, frame.Height, frame.AccumulatedFrames, LastDetections.ToArray()));
         Crossings.AddRange(Tracker.Update(frame.TimeMs, LastDetections, _settings.JudgmentY * frame.Height));
         // Crossings older than this watermark can no longer gain a closer input, e.g. frame 1000
         // ms, window 80, gap 50, bias 10 gives 860 ms.

@@ -24,7 +24,7 @@ public sealed class NoteDetector
         // The scan runs a little past the judgment line, 0.035 of the frame height, so notes
         // already touching it are still found.
         int bottom = Math.Min(frame.Height - 1, (int)((settings.JudgmentY + .035) * frame.Height));
-        double lw = settings.Gear.Width * frame.Width / settings.LaneCount;
+        double laneWidth = settings.Gear.Width * frame.Width / settings.LaneCount;
         // MaxNoteHeight is given for 1080-pixel frames and scaled here; at 720 pixels a value of
         // 30 becomes 20.
         double maxHeight = Math.Max(2, settings.MaxNoteHeight * frame.Height / 1080.0);
@@ -32,8 +32,8 @@ public sealed class NoteDetector
         {
             // Only the middle 64% of each lane is sampled, skipping 18% on each side so lane
             // borders and neighbours do not count.
-            int x1 = (int)(settings.Gear.X * frame.Width + lane * lw + lw * .18);
-            int x2 = Math.Min(frame.Width - 1, (int)(x1 + lw * .64));
+            int x1 = (int)(settings.Gear.X * frame.Width + lane * laneWidth + laneWidth * .18);
+            int x2 = Math.Min(frame.Width - 1, (int)(x1 + laneWidth * .64));
             int start = -1;
             // Running one row past bottom forces a blob still open at the last row to be closed
             // and measured.
@@ -48,9 +48,9 @@ public sealed class NoteDetector
                         // so coloured notes pass as well as white ones.
                         if (Math.Max(frame.Bgra[p], Math.Max(frame.Bgra[p + 1], frame.Bgra[p + 2])) >= settings.BrightnessThreshold) hits++;
                     }
-                bool row = y <= bottom && hits >= (x2 - x1 + 1) * settings.MinimumRowCoverage;
-                if (row && start < 0) start = y;
-                if (!row && start >= 0)
+                bool noteRow = y <= bottom && hits >= (x2 - x1 + 1) * settings.MinimumRowCoverage;
+                if (noteRow && start < 0) start = y;
+                if (!noteRow && start >= 0)
                 {
                     int height = y - start;
                     if (height >= 2 && height <= maxHeight)
@@ -113,7 +113,7 @@ public sealed class NoteTracker
 
     private MeasurementSettings settings;
     private readonly List<Track> tracks = new();
-    private long nextId; private double lastFrame = double.NegativeInfinity;
+    private long nextId; private double lastFrameMs = double.NegativeInfinity;
     public int GapTracks { get; private set; }
 
     public int ShortTracks { get; private set; }
@@ -141,16 +141,16 @@ public sealed class NoteTracker
     {
         var emitted = new List<NoteCrossing>();
         // Frames that arrive out of order or repeated are ignored.
-        if (timeMs <= lastFrame) return emitted;
+        if (timeMs <= lastFrameMs) return emitted;
         // After a long gap every track is dropped, and tracks that never crossed are counted as
         // rejected.
-        if (timeMs - lastFrame > settings.MaxFrameGapMs && double.IsFinite(lastFrame))
+        if (timeMs - lastFrameMs > settings.MaxFrameGapMs && double.IsFinite(lastFrameMs))
         {
             GapTracks += tracks.Count(t => !t.Emitted);
             tracks.Clear();
             GapResets++;
         }
-        lastFrame = timeMs;
+        lastFrameMs = timeMs;
         var used = new HashSet<long>(); var candidates = new List<(Track track,int det,double score)>();
         for (int i=0;i<detections.Count;i++)
             foreach (var t in tracks.Where(t=>t.Lane==detections[i].Lane))
@@ -221,7 +221,7 @@ public sealed class NoteTracker
     {
         // Times are taken relative to the first point to keep the least-squares sums small.
         if(points.Count<2)return null; double origin=points[0].TimeMs, meanT=points.Average(p=>p.TimeMs-origin), meanY=points.Average(p=>p.Y);
-        double var=points.Sum(p=>Math.Pow(p.TimeMs-origin-meanT,2)); if(var<=0)return null; double speed=points.Sum(p=>(p.TimeMs-origin-meanT)*(p.Y-meanY))/var, a=meanY-speed*meanT;
-        return (origin,a,speed,Math.Sqrt(points.Average(p=>Math.Pow(p.Y-a-speed*(p.TimeMs-origin),2))));
+        double sumSquares=points.Sum(p=>Math.Pow(p.TimeMs-origin-meanT,2)); if(sumSquares<=0)return null; double speed=points.Sum(p=>(p.TimeMs-origin-meanT)*(p.Y-meanY))/sumSquares, intercept=meanY-speed*meanT;
+        return (origin,intercept,speed,Math.Sqrt(points.Average(p=>Math.Pow(p.Y-intercept-speed*(p.TimeMs-origin),2))));
     }
 }

@@ -31,7 +31,7 @@ public static class PatternRecognition
         var gaps = times.Zip(times.Skip(1)).Where(p => p.Second - p.First > maxFrameGapMs).ToArray();
         // True when a missing-frame gap overlaps the span, so patterns crossing unobserved time
         // are never reported.
-        bool finiteAdjacent(double from, double to) => gaps.Any(p => p.First < to && p.Second > from);
+        bool CrossesFrameGap(double from, double to) => gaps.Any(p => p.First < to && p.Second > from);
         var result = new List<PatternOccurrence>();
         for (var index = 0; index < groups.Count;) {
             var group = groups[index];
@@ -39,7 +39,7 @@ public static class PatternRecognition
                 // A chord needs distinct lanes; a group with a repeated lane is skipped without
                 // emitting anything.
                 if (group.Notes.Select(n => n.Lane).Distinct().Count() == group.Notes.Length &&
-                    !finiteAdjacent(group.Time, group.Notes[^1].TimeMs))
+                    !CrossesFrameGap(group.Time, group.Notes[^1].TimeMs))
                     result.Add(new PatternOccurrence("동시치기", group.Time, group.Notes[^1].TimeMs,
                         group.Notes.Select(n => n.TrackId).ToArray()));
                 index++;
@@ -67,17 +67,16 @@ public static class PatternRecognition
                 var i = end - index;
                 var expected = kind == "연타" ? a :
                     kind == "트릴" ? (i % 2 == 0 ? a : b) : a + i * (b - a);
-                var du = current.Time - groups[end - 1].Time;
+                var step = current.Time - groups[end - 1].Time;
                 // The run stops at a lane break, a step outside 35–600 ms, drift over 20% of the
                 // first interval (100 ms allows 80–120), or a frame gap.
                 if (current.Notes.Length != 1 || current.Notes[0].Lane != expected ||
-                    du is < 35 or > 600 || Math.Abs(du - interval) > interval * .2 ||
-                    finiteAdjacent(groups[end - 1].Time, current.Time)) break;
+                    step is < 35 or > 600 || Math.Abs(step - interval) > interval * .2 ||
+                    CrossesFrameGap(groups[end - 1].Time, current.Time)) break;
             }
-            var repeatedTrack = kind == "연타";
             // Repeated hits need 3 notes; trills and stairs need 4, since their 3 notes alone
             // already define the shape.
-            if (end - index < (repeatedTrack ? 3 : 4)) { index++; continue; }
+            if (end - index < (kind == "연타" ? 3 : 4)) { index++; continue; }
             var run = groups.Skip(index).Take(end - index).ToArray();
             result.Add(new PatternOccurrence(kind, group.Time, run[^1].Time,
                 run.SelectMany(g => g.Notes.Select(n => n.TrackId)).ToArray(), interval));

@@ -34,10 +34,10 @@ public sealed record QuickPlayRequest(string Id, PlayerKeyProfile Keys, DateTime
     /// The frame rate is checked before the key snapshot, so an unsupported rate throws before the
     /// keys are validated.
     /// </summary>
-    public static QuickPlayRequest Create(PlayerKeyProfile keys, string kind = "Auto", int targetFrameRate = 60) =>
+    public static QuickPlayRequest Create(PlayerKeyProfile keys, string kind = "Auto", int targetFrameRate = RecordingFrameRates.Default) =>
         RecordingFrameRates.IsSupported(targetFrameRate)
             ? new QuickPlayRequest(Guid.NewGuid().ToString("N"), keys.Snapshot(), DateTimeOffset.UtcNow) { Kind = kind, TargetFrameRate = targetFrameRate }
             : throw new ArgumentOutOfRangeException(nameof(targetFrameRate));
     public string Kind { get; init; } = "Unknown";
-    public int TargetFrameRate { get; init; } = 60;
+    public int TargetFrameRate { get; init; } = RecordingFrameRates.Default;
 }

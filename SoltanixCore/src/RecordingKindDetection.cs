@@ -34,15 +34,15 @@ public static class RecordingKindDetection
         var strongIntervals = 0;
         foreach (var block in MatchingWindows(report.Blocks, evidence))
         {
-            var data = presses.Where(k => k.TimeMs >= block.StartMs && k.TimeMs <= block.EndMs).ToArray();
-            gameplayInputs += data.Length;
+            var windowPresses = presses.Where(k => k.TimeMs >= block.StartMs && k.TimeMs <= block.EndMs).ToArray();
+            gameplayInputs += windowPresses.Length;
             // Short, sparse or single-lane intervals can match by chance, so they add to the input
             // total but never to the match count.
-            if (block.Notes.Length < 30 || data.Length < 30 || data[^1].TimeMs - data[0].TimeMs < 6000 ||
-                data.Select(k => k.Lane).Distinct().Count() < 2) continue;
+            if (block.Notes.Length < 30 || windowPresses.Length < 30 || windowPresses[^1].TimeMs - windowPresses[0].TimeMs < 6000 ||
+                windowPresses.Select(k => k.Lane).Distinct().Count() < 2) continue;
             var best = 0;
             var byLane = block.Notes.GroupBy(n => n.Lane).ToDictionary(g => g.Key, g => g.OrderBy(n => n.TimeMs).ToArray());
-            var groups = data.GroupBy(k => k.Lane!.Value).ToArray();
+            var groups = windowPresses.GroupBy(k => k.Lane!.Value).ToArray();
             // Seen notes lag or lead real hits, so every shift from -350 to +350 ms in 10 ms steps
             // is tried and only the best count is kept.
             for (var observationOffset = -350; observationOffset <= 350; observationOffset += 10)
@@ -50,12 +50,12 @@ public static class RecordingKindDetection
                 var count = 0;
                 foreach (var group in groups)
                 {
-                    if (!byLane.TryGetValue(group.Key, out var lane)) continue;
+                    if (!byLane.TryGetValue(group.Key, out var laneNotes)) continue;
                     var i = 0;
                     foreach (var press in group)
                     {
-                        while (i < lane.Length && lane[i].TimeMs + observationOffset < press.TimeMs - 35) i++;
-                        if (i < lane.Length && lane[i].TimeMs + observationOffset <= press.TimeMs + 35) { i++; count++; }
+                        while (i < laneNotes.Length && laneNotes[i].TimeMs + observationOffset < press.TimeMs - 35) i++;
+                        if (i < laneNotes.Length && laneNotes[i].TimeMs + observationOffset <= press.TimeMs + 35) { i++; count++; }
                     }
                 }
                 best = Math.Max(best, count);
@@ -63,7 +63,7 @@ public static class RecordingKindDetection
             matched += best;
             // An interval counts as live play only with at least 30 matches covering 30% of its
             // presses and 70% of its notes; 40 notes need 28 matches, so 30 sets the bar.
-            if (best >= 30 && best >= data.Length * .30 && best >= block.Notes.Length * .70) strongIntervals++;
+            if (best >= 30 && best >= windowPresses.Length * .30 && best >= block.Notes.Length * .70) strongIntervals++;
         }
         return new(strongIntervals > 0 && replay ? "Mixed" : strongIntervals > 0 ? "Live" : replay ? "Replay" : "Unknown",
             strongIntervals > 0 && replay ? "실제 입력 구간과 리플레이 화면 구간이 함께 있음" :

@@ -24,26 +24,26 @@ public static class ReplayJudgmentComparison
         if (!sameScopeConfirmed) reasons.Add("같은 플레이·구간·단타 대상임을 먼저 확인하세요.");
         if (session.Source!="Live") reasons.Add("실제 플레이의 측정 기록을 선택하세요.");
         reasons.AddRange(IdentityIssues(replay,session));
-        var data=samples.Where(s=>double.IsFinite(s.DeltaMs)).ToArray();
+        var finiteSamples=samples.Where(s=>double.IsFinite(s.DeltaMs)).ToArray();
         // Every sample must have a finite delta and their count must equal the game's note count,
         // otherwise per-window percentages would cover different notes.
-        if (data.Length==0 || data.Length!=samples.Count || data.Length!=replay.Notes) reasons.Add("게임 표의 노트 수와 유효 측정 표본 수가 다릅니다.");
+        if (finiteSamples.Length==0 || finiteSamples.Length!=samples.Count || finiteSamples.Length!=replay.Notes) reasons.Add("게임 표의 노트 수와 유효 측정 표본 수가 다릅니다.");
         var comparable=reasons.Count==0;
-        int[] levels=[5,10,15,20,22,30,40];
+        int[] thresholds=[5,10,15,20,22,30,40];
         // The selected threshold (22 when unset) joins the fixed windows; duplicates collapse,
         // rows come out ascending, and only 1 to 40 ms is kept.
-        var rows=levels.Append(replay.SelectedThreshold ?? 22).Distinct().Order().Where(t=>t is >=1 and <=40).Select(threshold=>{
+        var rows=thresholds.Append(replay.SelectedThreshold ?? 22).Distinct().Order().Where(t=>t is >=1 and <=40).Select(threshold=>{
             var cumulative=replay.Bins.FirstOrDefault(b=>b.UpperMs==threshold)?.Cumulative;
             // A missing bin for this threshold or a non-positive note count yields no game
             // percentage rather than a division by zero.
             var gamePercent=cumulative is null || !(replay.Notes>0) ? (double?)null : 100.0*cumulative.Value/replay.Notes!.Value;
             // A sample counts as inside when its absolute delta is at most the threshold, so early
             // and late hits both count, including the boundary.
-            var capturedCount=data.Count(s=>Math.Abs(s.DeltaMs)<=threshold);
-            var capturedPercent=data.Length==0 ? (double?)null : 100.0*capturedCount/data.Length;
+            var measuredWithin=finiteSamples.Count(s=>Math.Abs(s.DeltaMs)<=threshold);
+            var measuredPercent=finiteSamples.Length==0 ? (double?)null : 100.0*measuredWithin/finiteSamples.Length;
             // The difference is given only when every check passed; e.g. 95.0 measured minus 92.5
             // game gives 2.5.
-            return new ReplayComparisonRow(threshold,cumulative,replay.Notes,gamePercent,capturedCount,data.Length,capturedPercent,comparable && gamePercent is not null && capturedPercent is not null ? capturedPercent-gamePercent : null);
+            return new ReplayComparisonRow(threshold,cumulative,replay.Notes,gamePercent,measuredWithin,finiteSamples.Length,measuredPercent,comparable && gamePercent is not null && measuredPercent is not null ? measuredPercent-gamePercent : null);
         }).ToArray();
         return new(comparable,reasons.Distinct().ToArray(),rows);
     }

@@ -102,64 +102,64 @@ public static class ResultScreenLayout
             if (row.Count == 5) rowCandidates.Add(row);
         }
         if (rowCandidates.Count != 1) return null;
-        var labelsAndValues = rowCandidates[0];
+        var labelBounds = rowCandidates[0];
         // Must be set before the Single calls, because their horizontal filter reads it.
-        valueLeft = labelsAndValues["Kool"].X;
+        valueLeft = labelBounds["Kool"].X;
         var total = Single("TOTAL NOTES");
         var combo = Single("MAX COMBO");
         var score = Single("SCORE");
-        var jud = Single("JUDGE RATE", "JUD RATE", "ACCURACY");
-        if (total == null || combo == null || jud == null || score == null) return null;
-        labelsAndValues["TotalNotes"] = total;
-        labelsAndValues["MaxCombo"] = combo;
-        labelsAndValues["Accuracy"] = jud;
-        var statistics = new List<(NormalizedRect Value, NormalizedRect Label)>();
+        var accuracy = Single("JUDGE RATE", "JUD RATE", "ACCURACY");
+        if (total == null || combo == null || accuracy == null || score == null) return null;
+        labelBounds["TotalNotes"] = total;
+        labelBounds["MaxCombo"] = combo;
+        labelBounds["Accuracy"] = accuracy;
+        var valueSamples = new List<(NormalizedRect Value, NormalizedRect Label)>();
         // Only the five judgement rows take part in the sampling; the total, combo and accuracy
         // rows reuse the resulting geometry.
-        foreach (var label in labelsAndValues.Where(k => k.Key is "Kool" or "Cool" or "Good" or "Miss" or "Fail")
+        foreach (var label in labelBounds.Where(k => k.Key is "Kool" or "Cool" or "Good" or "Miss" or "Fail")
                      .Select(k => k.Value))
         {
             var value = words
-                .Where(w => isStatisticValue(w.Text)
+                .Where(w => IsStatisticValue(w.Text)
                     && w.Bounds.X > Right(label) + .004
                     && w.Bounds.X < Right(label) + .22
                     && w.Bounds.Height >= label.Height * .8
                     && Math.Abs(Center(w.Bounds) - Center(label))
                         < Math.Max(.012, w.Bounds.Height * .7))
                 .OrderBy(w => w.Bounds.X).FirstOrDefault();
-            if (value != null) statistics.Add((value.Bounds, label));
+            if (value != null) valueSamples.Add((value.Bounds, label));
         }
         // At least two value samples are needed for the medians to mean anything.
-        if (statistics.Count < 2) return null;
-        var valueRight = Median(statistics.Select(s => Right(s.Value)));
-        var verticalOffset = Median(statistics.Select(s => Center(s.Value) - Center(s.Label)));
+        if (valueSamples.Count < 2) return null;
+        var valueRight = Median(valueSamples.Select(s => Right(s.Value)));
+        var verticalOffset = Median(valueSamples.Select(s => Center(s.Value) - Center(s.Label)));
         // For example, a median value height of 0.02 gives a 0.03 tall region; a floor of 0.026
         // keeps small text readable.
-        var height = Math.Max(.026, Median(statistics.Select(s => s.Value.Height)) * 1.5);
+        var height = Math.Max(.026, Median(valueSamples.Select(s => s.Value.Height)) * 1.5);
         var regions = new Dictionary<string, NormalizedRect>();
-        foreach (var (name, top) in labelsAndValues)
+        foreach (var (name, label) in labelBounds)
         {
             // Regions span at most 0.095 to the left of the shared right edge and start 0.012 past
             // the label; when the label reaches that edge, the row is skipped.
-            var left = Math.Max(Right(top) + .012, valueRight - .095);
+            var left = Math.Max(Right(label) + .012, valueRight - .095);
             if (left < valueRight)
-                regions[name] = new(left, Math.Max(0, Center(top) + verticalOffset - height / 2),
+                regions[name] = new(left, Math.Max(0, Center(label) + verticalOffset - height / 2),
                     valueRight + .0015 - left, height);
         }
         // Score is a purely numeric row; start with its largest word and
         // reconstruct from whole OCR words rather than cropping words apart.
-        var largeScore = words.Where(w => isStatisticValue(w.Text)
+        var largeScore = words.Where(w => IsStatisticValue(w.Text)
                 && w.Bounds.X >= score.X - .03 && w.Bounds.X < .95
                 && w.Bounds.Y >= score.Y - .015 && w.Bounds.Y <= score.Y + .15)
             .OrderByDescending(w => w.Bounds.Height).FirstOrDefault(); // the largest numeric word below the label
         if (largeScore != null)
         {
-            var row = words.Where(w => isStatisticValue(w.Text)
+            var scoreWords = words.Where(w => IsStatisticValue(w.Text)
                 && Math.Abs(Center(w.Bounds) - Center(largeScore.Bounds))
                     < largeScore.Bounds.Height * .45
                 && w.Bounds.Height >= largeScore.Bounds.Height * .8
                 && w.Bounds.X >= score.X - .03 && w.Bounds.X < .95);
-            regions["Score"] = Pad(Union(row.Select(w => w.Bounds)));
+            regions["Score"] = Pad(Union(scoreWords.Select(w => w.Bounds)));
         }
         // The title is taken from the upper middle band, only from words with letters and some
         // height.
@@ -169,24 +169,24 @@ public static class ResultScreenLayout
         var largest = topText.MaxBy(w => w.Bounds.Height);
         if (largest != null)
         {
-            var rows = topText.Where(w =>
+            var titleWords = topText.Where(w =>
                 Math.Abs(Center(w.Bounds) - Center(largest.Bounds)) < .012
                 && w.Bounds.Height >= largest.Bounds.Height * .6);
             // Words on the same line as the largest title word and at least 0.6 of its height are
             // joined, so smaller subtitle text stays out.
-            regions["Title"] = Pad(Union(rows.Select(r => r.Bounds)), .003);
+            regions["Title"] = Pad(Union(titleWords.Select(r => r.Bounds)), .003);
         }
         return regions;
     }
     public static (string Difficulty, NormalizedRect Bounds)? Difficulty(VideoFrame frame, ScreenText screen)
     {
-        var read = new List<(string, NormalizedRect)>();
+        var badges = new List<(string, NormalizedRect)>();
         foreach (var word in screen.Words.Where(w => ((string[])["EZ", "NM", "HD", "SHD"]).Contains(Label(w.Text))
                 && w.Bounds.X > .72 && w.Bounds.Y is > .10 and < .25))
         {
             var label = word.Bounds;
             var centre = label.X + label.Width / 2;
-            var count = 0;
+            var widestColoredRow = 0;
             // Scans a strip 0.024 tall just below the badge word and 0.042 wide around its centre,
             // with both bounds clamped to the frame.
             for (var y = (int)((label.Y + label.Height) * frame.Height);
@@ -196,7 +196,7 @@ public static class ResultScreenLayout
                 for (var x = Math.Max(0, (int)((centre - .021) * frame.Width));
                      x < Math.Min(frame.Width, (int)((centre + .021) * frame.Width)); ++x)
                 {
-                    // Four bytes per pixel in BGRA order; the alpha byte is never read.
+                    // Four bytes per pixel in BGRA order; the alpha byte is never badges.
                     var i = (y * frame.Width + x) * 4;
                     var high = Math.Max(frame.Bgra[i], Math.Max(frame.Bgra[i + 1], frame.Bgra[i + 2]));
                     var low = Math.Min(frame.Bgra[i], Math.Min(frame.Bgra[i + 1], frame.Bgra[i + 2]));
@@ -204,16 +204,16 @@ public static class ResultScreenLayout
                     // low 80 counts.
                     if (high >= 170 && high - low >= 90) colored++;
                 }
-                count = Math.Max(count, colored);
+                widestColoredRow = Math.Max(widestColoredRow, colored);
             }
             // The widest coloured row must exceed 1.5% of the frame width; for a width of 1920,
             // that is more than 28.8 pixels.
-            if (count > frame.Width * .015) read.Add((Label(word.Text),
+            if (widestColoredRow > frame.Width * .015) badges.Add((Label(word.Text),
                 new NormalizedRect(centre - .023, Math.Max(0, label.Y - .047), .046, .045)));
         }
         // Only a single confirmed badge is returned, so several or none give null.
-        return read.Count == 1 ? read[0] : null;
+        return badges.Count == 1 ? badges[0] : null;
     }
-    internal static bool isStatisticValue(string token)
+    internal static bool IsStatisticValue(string token)
         => token.Length > 0 && token.All(c => char.IsAsciiDigit(c) || "OoIl|,".Contains(c));
 }

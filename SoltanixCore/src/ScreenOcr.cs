@@ -20,7 +20,7 @@ public static class ReplayTableLocator
     public static ReplayTableLayout? Find(ScreenText screen)
     {
         var words = screen.Words;
-        var slashMs = words.Where(w => w.Text.Equals("ms", StringComparison.OrdinalIgnoreCase)).Select(w =>
+        var mergedMsWords = words.Where(w => w.Text.Equals("ms", StringComparison.OrdinalIgnoreCase)).Select(w =>
         {
             // The recogniser can split "12ms" into "12" and "ms". This takes the rightmost number
             // that ends at most 0.01 left of "ms" and has its vertical centre within 0.007 of it,
@@ -33,7 +33,7 @@ public static class ReplayTableLocator
         // Row labels must be 1–40 and lie in the right part of the screen (X > 0.6) between Y 0.05
         // and 0.55. Merged tokens can repeat words that already matched alone, and the distinct
         // check below then rejects the column.
-        var tokens = words.Concat(slashMs).Select(w => (Word: w, Index: Ms(w.Text))).Where(p => p.Index is >=1 and <=40 && p.Word.Bounds.X > .6 && p.Word.Bounds.Y is > .05 and < .55).ToArray();
+        var tokens = words.Concat(mergedMsWords).Select(w => (Word: w, Index: Ms(w.Text))).Where(p => p.Index is >=1 and <=40 && p.Word.Bounds.X > .6 && p.Word.Bounds.Y is > .05 and < .55).ToArray();
         var cells = new NormalizedRect[40];
         var rights = new List<double>();
         var bottoms = new List<double>();
@@ -43,28 +43,28 @@ public static class ReplayTableLocator
         {
             // Column 0 holds rows 1–20 and column 1 holds rows 21–40. Indices are rebased to 0–19
             // in both columns.
-            var c = tokens.Where(p => (p.Index <= 20) == (column == 0)).ToArray();
+            var columnLabels = tokens.Where(p => (p.Index <= 20) == (column == 0)).ToArray();
             // Each column needs at least 8 readable labels and no repeated index. Otherwise the
             // whole table is rejected.
-            if (c.Length < 8 || c.Select(p => p.Index).Distinct().Count() != c.Length) return null;
-            var x = Median(c.Select(p => p.Word.Bounds.X)); origins.Add(x);
-            if (c.Any(p => Math.Abs(p.Word.Bounds.X - x) > .012)) return null;
+            if (columnLabels.Length < 8 || columnLabels.Select(p => p.Index).Distinct().Count() != columnLabels.Length) return null;
+            var x = Median(columnLabels.Select(p => p.Word.Bounds.X)); origins.Add(x);
+            if (columnLabels.Any(p => Math.Abs(p.Word.Bounds.X - x) > .012)) return null;
             // Least-squares fit of the label centre Y against the row index. For example, rows 0
             // and 19 centred at 0.10 and 0.48 give a step of 0.02 and an origin of 0.10.
-            double meanIndex = c.Average(p => p.Index!.Value - column * 20 - 1), meanY = c.Average(p => Center(p.Word.Bounds));
-            double denom = c.Sum(p => Math.Pow(p.Index!.Value - column * 20 - 1 - meanIndex, 2)), numerator = c.Sum(p => (p.Index!.Value - column * 20 - 1 - meanIndex) * (Center(p.Word.Bounds) - meanY));
+            double meanIndex = columnLabels.Average(p => p.Index!.Value - column * 20 - 1), meanY = columnLabels.Average(p => Center(p.Word.Bounds));
+            double denom = columnLabels.Sum(p => Math.Pow(p.Index!.Value - column * 20 - 1 - meanIndex, 2)), numerator = columnLabels.Sum(p => (p.Index!.Value - column * 20 - 1 - meanIndex) * (Center(p.Word.Bounds) - meanY));
             if (denom <= 0) return null;
             double step = numerator / denom, origin = meanY - step * meanIndex;
             // The row pitch must be 0.012–0.026, and every label must sit within 0.0035 of the
             // fitted line. This rejects labels from other parts of the screen.
-            if (step is < .012 or > .026 || c.Any(p => Math.Abs(Center(p.Word.Bounds) - (origin + (p.Index!.Value - column * 20 - 1) * step)) > .0035)) return null;
+            if (step is < .012 or > .026 || columnLabels.Any(p => Math.Abs(Center(p.Word.Bounds) - (origin + (p.Index!.Value - column * 20 - 1) * step)) > .0035)) return null;
             // Counts are numbers 0.105–0.150 right of the label column, vertically within half a
             // row of the table, and at least 0.005 tall. Six are enough to fix the right edge.
-            var rhythms = words.Where(w => ResultValueParser.Integer(w.Text, 1_000_000) is not null && w.Bounds.X > x + .105 && w.Bounds.X < x + .150 && Center(w.Bounds) > origin - step/2 && Center(w.Bounds) < origin + step * 19.5 && w.Bounds.Height > .005).ToArray();
-            if (rhythms.Length < 6) return null;
-            var right = Median(rhythms.Select(w => Right(w.Bounds))); rights.Add(right); bottoms.Add(origin + step * 19);
+            var countWords = words.Where(w => ResultValueParser.Integer(w.Text, 1_000_000) is not null && w.Bounds.X > x + .105 && w.Bounds.X < x + .150 && Center(w.Bounds) > origin - step/2 && Center(w.Bounds) < origin + step * 19.5 && w.Bounds.Height > .005).ToArray();
+            if (countWords.Length < 6) return null;
+            var right = Median(countWords.Select(w => Right(w.Bounds))); rights.Add(right); bottoms.Add(origin + step * 19);
             // Cell width is the widest count plus 0.007, clamped to 0.018–0.040.
-            double cellWidth = Math.Clamp(rhythms.Max(w => w.Bounds.Width) + .007, .018, .040);
+            double cellWidth = Math.Clamp(countWords.Max(w => w.Bounds.Width) + .007, .018, .040);
             // Cells are right-aligned on the median right edge, and each is 68% of a row tall,
             // centred on the row.
             for (var i = 0; i < 20; i++) cells[column * 20 + i] = new NormalizedRect(right-cellWidth, origin + i * step - step*.34, cellWidth + .002, step*.68);
@@ -75,24 +75,24 @@ public static class ReplayTableLocator
         double bottom = bottoms.Average();
         // The footer row label is the topmost row-style label below Y 0.78.
         var selected = words.Where(w => Ms(w.Text) is >=1 and <=40 && w.Bounds.X > .6 && w.Bounds.Y > .78).OrderBy(w => w.Bounds.Y).FirstOrDefault();
-        var selectedIndex = selected is null ? null : Ms(selected.Text);
+        var selectedThreshold = selected is null ? null : Ms(selected.Text);
         // Footer numbers must start at least 0.06 right of that label and share its line within
         // 0.015.
         var footer = selected is null ? [] : words.Where(w => ResultValueParser.Integer(w.Text, 1_000_000) is not null && w.Bounds.X > Right(selected.Bounds) + .06 && Math.Abs(Center(w.Bounds)-Center(selected.Bounds))<.015).OrderBy(w => w.Bounds.X).ToArray();
-        // The first footer number is taken as the judgement and the second as the score. Both are
-        // only set when at least two are found.
-        var judgement = footer.Length >= 2 ? ResultValueParser.Integer(footer[0].Text, 1_000_000) : null;
-        var score = footer.Length >= 2 ? ResultValueParser.Integer(footer[1].Text, 1_000_000) : null;
+        // The first footer number is taken as the count within the selected threshold and the
+        // second as the note count. Both are only set when at least two are found.
+        var selectedWithin = footer.Length >= 2 ? ResultValueParser.Integer(footer[0].Text, 1_000_000) : null;
+        var notes = footer.Length >= 2 ? ResultValueParser.Integer(footer[1].Text, 1_000_000) : null;
         var percent = selected is null ? null : words.FirstOrDefault(w => w.Text.EndsWith('%') && w.Bounds.X > .9 && Math.Abs(Center(w.Bounds)-Center(selected.Bounds))<.015);
-        var accuracy = percent is null ? null : ResultValueParser.Accuracy(percent.Text);
+        var selectedPercent = percent is null ? null : ResultValueParser.Accuracy(percent.Text);
         var mode = words.FirstOrDefault(w => Regex.IsMatch(w.Text, @"^[•·\s]*[4568]K$", RegexOptions.IgnoreCase) && w.Bounds.X < .5 && w.Bounds.Y > .7);
-        ScreenWord? note = null; NormalizedRect? levelRegion = null; int? levelNumber = null; int? keyCount = null; NormalizedRect? title = null; string? titleText = null;
+        ScreenWord? difficultyWord = null; NormalizedRect? levelRegion = null; int? levelNumber = null; int? keyCount = null; NormalizedRect? title = null; string? titleText = null;
         if (mode is not null)
         {
             keyCount = int.Parse(Regex.Match(mode.Text, @"([4568])K", RegexOptions.IgnoreCase).Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
-            note = words.FirstOrDefault(w => new[]{"EZ","NM","HD","SHD"}.Contains(w.Text) && w.Bounds.X < .5 && Math.Abs(Center(w.Bounds)-Center(mode.Bounds))<.010);
-            if (note is not null) levelRegion = new NormalizedRect(Right(note.Bounds)+.001, Center(note.Bounds)-.010, .026, .020);
-            if (note is not null) levelNumber = words.Where(w => w.Bounds.X > Right(note.Bounds) && w.Bounds.X < Right(note.Bounds)+.040 && Math.Abs(Center(w.Bounds)-Center(mode.Bounds))<.010).Select(w => ResultValueParser.Integer(w.Text, 30)).FirstOrDefault(v => v is not null);
+            difficultyWord = words.FirstOrDefault(w => new[]{"EZ","NM","HD","SHD"}.Contains(w.Text) && w.Bounds.X < .5 && Math.Abs(Center(w.Bounds)-Center(mode.Bounds))<.010);
+            if (difficultyWord is not null) levelRegion = new NormalizedRect(Right(difficultyWord.Bounds)+.001, Center(difficultyWord.Bounds)-.010, .026, .020);
+            if (difficultyWord is not null) levelNumber = words.Where(w => w.Bounds.X > Right(difficultyWord.Bounds) && w.Bounds.X < Right(difficultyWord.Bounds)+.040 && Math.Abs(Center(w.Bounds)-Center(mode.Bounds))<.010).Select(w => ResultValueParser.Integer(w.Text, 30)).FirstOrDefault(v => v is not null);
             // The title box is fixed horizontally and sits just above the key-mode text.
             title = new NormalizedRect(.060, Center(mode.Bounds)-.032, .255, .027);
             titleText = string.Join(" ", words.Where(w => w.Bounds.X >= title.X && Right(w.Bounds) <= title.X + title.Width && Center(w.Bounds) >= title.Y && Center(w.Bounds) <= title.Y + title.Height && w.Bounds.Height >= .005).OrderBy(w => w.Bounds.X).Select(w => w.Text));
@@ -107,7 +107,7 @@ public static class ReplayTableLocator
             return label is null ? null : new NormalizedRect(rights[column]-.018, Center(label.Bounds)-.007,.023,.014);
         }
         return new(cells, JudgementRegion("KOOL", 0), JudgementRegion("GOOD", 1),
-            selectedIndex, judgement, score, accuracy, title, note?.Text, levelNumber, keyCount) { NotesRegion = new(origins[0]+.012,bottom+.043,.031,.029), LevelRegion = levelRegion, TitleText=titleText };
+            selectedThreshold, selectedWithin, notes, selectedPercent, title, difficultyWord?.Text, levelNumber, keyCount) { NotesRegion = new(origins[0]+.012,bottom+.043,.031,.029), LevelRegion = levelRegion, TitleText=titleText };
     }
 }
 

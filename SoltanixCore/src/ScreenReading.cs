@@ -71,8 +71,8 @@ public static class ScreenReading
     /// </summary>
     public static CalibrationKeystroke Keystroke(long id, int lane, double timeMs, IEnumerable<NoteMotion> motions, int frameHeight, double maxGapMs)
     {
-        var m = motions.Where(m => m.Lane == lane && m.FirstMs <= timeMs && m.LastMs >= timeMs - maxGapMs).MinBy(m => Math.Abs(m.LastMs - timeMs));
-        return new(id, lane, timeMs, m?.PositionAt(timeMs) / frameHeight, m?.VelocityPxPerMs / frameHeight, m?.ResidualPx ?? 0);
+        var motion = motions.Where(m => m.Lane == lane && m.FirstMs <= timeMs && m.LastMs >= timeMs - maxGapMs).MinBy(m => Math.Abs(m.LastMs - timeMs));
+        return new(id, lane, timeMs, motion?.PositionAt(timeMs) / frameHeight, motion?.VelocityPxPerMs / frameHeight, motion?.ResidualPx ?? 0);
     }
 
     /// <summary>

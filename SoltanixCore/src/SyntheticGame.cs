@@ -29,7 +29,7 @@ public static class SyntheticSession {
  /// drawn only between 10 px below the gear top and 10 px past the line.
  /// </summary>
  public static VideoFrame Frame(double timeMs,IReadOnlyList<SyntheticNote>? notes=null,int width=640,int height=480){byte[] bytes=new byte[width*height*4]; var s=Settings; double y=s.JudgmentY*height;Fill(bytes,width,(int)(width*s.Gear.X),(int)y,(int)(width*s.Gear.Width),1,200,200,200); foreach(var n in notes??Notes){double ny=y+(timeMs-n.CrossingMs)*.6; if(ny<s.Gear.Y*height+10||ny>y+10)continue; double lw=s.Gear.Width*width/s.LaneCount; int x=(int)(s.Gear.X*width+n.Lane*lw+lw*.08); Fill(bytes,width,x,(int)Math.Round(ny)-3,(int)(lw*.84),7,220,235,255);} return new VideoFrame(width,height,bytes,timeMs);}
- public static TimingEngine Run(double fps=240){var p=new SyntheticPlayback(fps);p.AdvanceTo(5000);return p.Engine;}
+ public static TimingEngine Run(double fps=240){var p=new SyntheticPlayback(fps);p.AdvanceTo(SyntheticPlayback.DurationMs);return p.Engine;}
  /// <summary>
  /// Pixels are BGRA. The rectangle is clipped to the image bounds.
  /// </summary>

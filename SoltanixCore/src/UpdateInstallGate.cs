@@ -32,8 +32,8 @@ public sealed class UpdateInstallGate
         {
             // Exchange makes Dispose idempotent: a second call finds null and does not decrement
             // the worker count again.
-            var done = Interlocked.Exchange(ref gate, null);
-            if (done is not null) lock (done.sync) done.workers--;
+            var held = Interlocked.Exchange(ref gate, null);
+            if (held is not null) lock (held.sync) held.workers--;
         }
     }
 }

@@ -53,17 +53,17 @@ public sealed class VideoLayoutFinder
         var pitch = gap / Math.Max(1, Math.Round(gap / width));
         if (pitch < width * .95 || pitch > width * 1.3) return null;
         var lanes = centers.Select(c => (int)Math.Round((c - centers[0]) / pitch)).ToArray();
-        double mk = lanes.Average(), mc = centers.Average();
-        var p = lanes.Zip(centers).Sum(x => (x.First - mk) * (x.Second - mc)) / lanes.Sum(k => (k - mk) * (k - mk));
-        var a = mc - p * mk; var count = lanes[^1] + 1;
-        if (count is not (4 or 5 or 6 or 8) || lanes.Zip(centers).Any(x => Math.Abs(a + p * x.First - x.Second) > p * .15)) return null;
-        double w = last.Width, h = last.Height, left = (a - p / 2) / w, right = (a + (count - .5) * p) / w;
+        double meanLane = lanes.Average(), meanCenter = centers.Average();
+        var fittedPitch = lanes.Zip(centers).Sum(x => (x.First - meanLane) * (x.Second - meanCenter)) / lanes.Sum(k => (k - meanLane) * (k - meanLane));
+        var firstLaneCenter = meanCenter - fittedPitch * meanLane; var count = lanes[^1] + 1;
+        if (count is not (4 or 5 or 6 or 8) || lanes.Zip(centers).Any(x => Math.Abs(firstLaneCenter + fittedPitch * x.First - x.Second) > fittedPitch * .15)) return null;
+        double frameWidth = last.Width, frameHeight = last.Height, left = (firstLaneCenter - fittedPitch / 2) / frameWidth, right = (firstLaneCenter + (count - .5) * fittedPitch) / frameWidth;
         // Rails are sampled just outside the lanes.
         if (left < .01 || right > .995) return null;
         // Notes vanish at the judgment line. LaneMotionAnalysis reports a row 1.4% of the height above a note's
         // bottom and sees rows only down to 56%, so a lower line is replaced by one it can reach: times then lead
         // the line by a fixed travel time.
-        var layout = new VideoLaneLayout(left, right, count, speed / h, Math.Min(notes.Max(n => n.Bottom) / h - .014, .5));
+        var layout = new VideoLaneLayout(left, right, count, speed / frameHeight, Math.Min(notes.Max(n => n.Bottom) / frameHeight - .014, .5));
         layout = layout with { Rails = layout.ReadRails(last) };
         // The rails must have stood still since notes began to fall, or tracking would reject every frame.
         return layout.MatchesFrame(firstMoving) ? layout : null;
