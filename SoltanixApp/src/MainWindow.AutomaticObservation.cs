@@ -98,8 +98,6 @@ public partial class MainWindow : Window
                         // request, so the game is brought forward once, not on every pass.
                         bool firstHandoff = handedOffId != request.Id;
                         handedOffId = request.Id;
-                        var thisRequest = request;
-                        var thisTarget = target;
                         var info = await RecordingWorkerProcess.RunAsync(target, RecordingRoot, 1024L * 1024 * 1024,
                             PublishAutomaticProgress, cancellationToken, request.Keys, request.Id, request.Kind, request.TargetFrameRate,
                             firstHandoff ? () =>
@@ -109,9 +107,9 @@ public partial class MainWindow : Window
                                     // This runs later on the UI thread, so the request is checked
                                     // again because it may have been replaced or cancelled by
                                     // then.
-                                    if (Volatile.Read(ref activeQuickPlay) != thisRequest || cancellationToken.IsCancellationRequested)
+                                    if (Volatile.Read(ref activeQuickPlay) != request || cancellationToken.IsCancellationRequested)
                                         return;
-                                    if (!WindowCatalog.ActivateEz2on(thisTarget))
+                                    if (!WindowCatalog.ActivateEz2on(target))
                                         AutomaticStatus.Text = "기록 준비가 됐습니다. 작업 표시줄에서 EZ2ON을 선택해 주세요.";
                                 });
                             } : null, true).ConfigureAwait(false);
@@ -139,8 +137,7 @@ public partial class MainWindow : Window
                                 // Recordings still in progress or with no frames are skipped.
                                 if (saved is null || saved.Status == "Recording" || saved.Frames == 0) return false;
                                 if (RecordingVideoAnalysis.NeedsAnalysis(dir) || !File.Exists(Path.Combine(dir, "recording-identity.json"))) return true;
-                                var save = RecordingVideoAnalysis.Load(dir);
-                                if (save?.Completed == true && !File.Exists(Path.Combine(dir, "recording-kind-auto.json"))) return true;
+                                if (RecordingVideoAnalysis.Load(dir)?.Completed == true && !File.Exists(Path.Combine(dir, "recording-kind-auto.json"))) return true;
                                 string analysis = Path.Combine(dir, "analysis.json");
                                 if (!File.Exists(analysis)) return true;
                                 try
@@ -157,15 +154,15 @@ public partial class MainWindow : Window
                         });
                     if (pending is not null)
                     {
-                        var lastPause = DateTime.MinValue;
+                        var pauseCacheUntil = DateTime.MinValue;
                         bool lastPaused = false;
                         // Returns the pause decision and caches it for 250 ms. An active quick
                         // play always pauses at once, without waiting for the cache to expire.
                         bool Paused()
                         {
                             if (Volatile.Read(ref activeQuickPlay) is not null) return true;
-                            if (DateTime.UtcNow < lastPause) return lastPaused;
-                            lastPause = DateTime.UtcNow.AddMilliseconds(250);
+                            if (DateTime.UtcNow < pauseCacheUntil) return lastPaused;
+                            pauseCacheUntil = DateTime.UtcNow.AddMilliseconds(250);
                             bool value = Volatile.Read(ref activeQuickPlay) is not null || IsGameInForeground();
                             Volatile.Write(ref analysisPaused, value);
                             lastPaused = value;

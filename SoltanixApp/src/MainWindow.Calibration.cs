@@ -338,8 +338,7 @@ public partial class MainWindow : Window
     {
         try
         {
-            var current = ReadSettings(false);
-            var updated = CalibrationGeometry.SelectLine(current, point);
+            var updated = CalibrationGeometry.SelectLine(ReadSettings(false), point);
             ApplySettings(updated);
             displayedSettings = updated;
             CancelCalibration();

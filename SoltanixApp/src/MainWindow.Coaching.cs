@@ -19,8 +19,8 @@ public partial class MainWindow : Window
         if (initializing || CoachSessionList is null) return;
         // Both ids are captured before ItemsSource is replaced, because replacing it clears the
         // selection; they let the same video or session be reselected afterwards.
-        var selected = (CoachSessionList.SelectedItem as CoachSession)?.Session.Id;
-        var selectedVideo = (CoachSessionList.SelectedItem as CoachVideo)?.Info.Id;
+        var selectedSessionId = (CoachSessionList.SelectedItem as CoachSession)?.Session.Id;
+        var selectedVideoId = (CoachSessionList.SelectedItem as CoachVideo)?.Info.Id;
         // Only sessions that were not recovered and that have exactly one segment are offered for
         // coaching.
         var sessions = history.List().Where(s => !s.Recovered && s.SegmentCount == 1).Select(s => new CoachSession(s)).ToArray();
@@ -29,12 +29,12 @@ public partial class MainWindow : Window
             foreach (var directory in Directory.GetDirectories(RecordingRoot))
                 try
                 {
-                    var metadata = Path.Combine(directory, "recording.json");
+                    var metadataPath = Path.Combine(directory, "recording.json");
                     // A directory without recording.json is skipped quietly; unreadable files or
                     // malformed JSON are skipped through the IOException and JsonException
                     // handlers.
-                    if (!File.Exists(metadata)) continue;
-                    var info = JsonSerializer.Deserialize<AutomaticRecordingInfo>(File.ReadAllText(metadata));
+                    if (!File.Exists(metadataPath)) continue;
+                    var info = JsonSerializer.Deserialize<AutomaticRecordingInfo>(File.ReadAllText(metadataPath));
                     // A recording still in progress, or one with no frames, is not listed.
                     if (info?.Frames > 0 && info.Status != "Recording") videos.Add(new CoachVideo(info, directory,
                         RecordingVideoAnalysis.Load(directory)) { Identities = RecordingIdentityAnalysis.Evidence(directory, info) });
@@ -61,8 +61,8 @@ public partial class MainWindow : Window
         CoachSessionList.ItemsSource = videos.Cast<object>().Concat(sessions).ToArray();
         // The fallback order is the previous video, then the previous session, then the newest
         // video, then the first Live session, then any session.
-        CoachSessionList.SelectedItem = videos.FirstOrDefault(v => v.Info.Id == selectedVideo) ??
-            (object?)sessions.FirstOrDefault(s => s.Session.Id == selected) ?? (object?)videos.FirstOrDefault() ??
+        CoachSessionList.SelectedItem = videos.FirstOrDefault(v => v.Info.Id == selectedVideoId) ??
+            sessions.FirstOrDefault(s => s.Session.Id == selectedSessionId) ?? (object?)videos.FirstOrDefault() ??
             sessions.FirstOrDefault(s => s.Session.Source == "Live") ?? sessions.FirstOrDefault();
         refreshingCoaching = false;
         ShowCoaching();
@@ -75,15 +75,15 @@ public partial class MainWindow : Window
         var lines = new List<string>();
         if (latestResult is not null)
         {
-            var r = latestResult.Observation; var v = r.Values;
-            lines.Add($"최근 결과 · {r.Song ?? "곡명 미인식"} · {r.Difficulty} {r.Level}\n" +
-                $"점수 {v.Score?.ToString("N0") ?? "미인식"} · 정확도 {v.Accuracy?.ToString("F2") ?? "미인식"}% · MISS {v.Miss?.ToString() ?? "미인식"} / FAIL {v.Fail?.ToString() ?? "미인식"}\n" +
+            var observation = latestResult.Observation; var values = observation.Values;
+            lines.Add($"최근 결과 · {observation.Song ?? "곡명 미인식"} · {observation.Difficulty} {observation.Level}\n" +
+                $"점수 {values.Score?.ToString("N0") ?? "미인식"} · 정확도 {values.Accuracy?.ToString("F2") ?? "미인식"}% · MISS {values.Miss?.ToString() ?? "미인식"} / FAIL {values.Fail?.ToString() ?? "미인식"}\n" +
                 (latestResult.UserReviewed ? "사용자 확인값" : "자동 인식값 · 확인 필요"));
         }
         if (latestReplay is not null)
         {
-            var o = latestReplay.Observation;
-            lines.Add($"최근 리플레이 표 · {o.Song ?? "곡명 미인식"}\n{o.Notes?.ToString() ?? "미인식"}노트 중 ≤{o.SelectedThreshold?.ToString() ?? "?"} ms: {o.SelectedPercent?.ToString("F1") ?? "미인식"}% · {(latestReplay.UserReviewed ? "사용자 확인값" : "확인 필요")}");
+            var observation = latestReplay.Observation;
+            lines.Add($"최근 리플레이 표 · {observation.Song ?? "곡명 미인식"}\n{observation.Notes?.ToString() ?? "미인식"}노트 중 ≤{observation.SelectedThreshold?.ToString() ?? "?"} ms: {observation.SelectedPercent?.ToString("F1") ?? "미인식"}% · {(latestReplay.UserReviewed ? "사용자 확인값" : "확인 필요")}");
         }
         CoachScreenEvidence.Text = lines.Count == 0 ? "결과 화면이나 리플레이 미세 판정 표를 읽으면 이곳에 표시합니다." : string.Join("\n\n", lines);
     }

@@ -21,19 +21,19 @@ public partial class MainWindow
     internal static bool IsGameInForeground() =>
         WindowCatalog.List(false).Any(w => WindowCatalog.IsForeground(w.Handle) && WindowCatalog.IsEz2onGame(w));
 
-    private void AddOverlayRect(NormalizedRect r, Brush brush, Rect bounds)
+    private void AddTimingOverlayRect(NormalizedRect region, Brush brush, Rect bounds)
     {
         var rect = new Rectangle
         {
-            Width = r.Width * bounds.Width,
-            Height = r.Height * bounds.Height,
+            Width = region.Width * bounds.Width,
+            Height = region.Height * bounds.Height,
             Stroke = brush,
             StrokeThickness = 2d,
         };
         // Normalized coordinates are scaled by the bounds size and offset by its origin, e.g. X
         // 0.25 in bounds starting at 100 with width 400 gives left 200.
-        Canvas.SetLeft(rect, bounds.Left + r.X * bounds.Width);
-        Canvas.SetTop(rect, bounds.Top + r.Y * bounds.Height);
+        Canvas.SetLeft(rect, bounds.Left + region.X * bounds.Width);
+        Canvas.SetTop(rect, bounds.Top + region.Y * bounds.Height);
         TimingOverlay.Children.Add(rect);
     }
 
@@ -101,7 +101,7 @@ public partial class MainWindow
         public string Label => new RecordingChartIdentity(Game, Session.Song, Difficulty, Level, Session.Source == "Live" ? "Live" : "Example").Label;
     }
 
-    private sealed partial record Progress(
+    private sealed record Progress(
         VideoFrame? Frame,
         MeasurementSettings Settings,
         NoteDetection[] Detections,

@@ -55,7 +55,7 @@ public partial class MainWindow
                 if (ocrTestImage is not null) results["song"] = await RunSongRecognitionSmoke(ocrTestImage);
                 if (resultImage is not null) results["result"] = await RunResultRecognitionSmoke(resultImage);
                 if (timingImage is not null) results["timing"] = await RunAverageTimingSmoke(timingImage);
-                if (replayImage is not null) results["replay"] = await RunReplayV2SmokeAsync(replayImage);
+                if (replayImage is not null) results["replay"] = await RunReplaySmoke(replayImage);
             }
         }
         catch (Exception ex) { failure = ex; exitCode = 1; }
@@ -109,11 +109,11 @@ public partial class MainWindow
         TimingOverlay.Children.Clear();
         TimingRegionsLabel.Text = timingFrame is null ? "타이밍 확인 화면을 열면 LIVE CTRL의 평균 ms와 입력 횟수 영역을 지정할 수 있습니다."
             : (timingRegions is null ? "영역 없음 · 기준 화면 찾기를 누르거나 직접 드래그하세요." : "주황: 평균 ms · 청록: 입력 횟수")
-              + (timingSelect is null ? "" : $" · 드래그하면 {(timingSelect == "Mean" ? "평균 ms" : "입력 횟수")} 영역을 지정합니다.");
+              + (selectingTimingRegion is null ? "" : $" · 드래그하면 {(selectingTimingRegion == "Mean" ? "평균 ms" : "입력 횟수")} 영역을 지정합니다.");
         if (timingFrame is null || TimingPreviewHost.ActualWidth <= 0 || TimingPreviewHost.ActualHeight <= 0) return;
         var v = TimingViewport; var bounds = new Rect(v.Left, v.Top, v.Width, v.Height);
-        if (timingRegions is { } regions) { AddOverlayRect(regions.Mean, Brushes.Orange, bounds); AddOverlayRect(regions.Count, Brushes.Turquoise, bounds); }
-        if (timingDragStart is { } a && timingDragEnd is { } b) AddOverlayRect(DragRect(a, b), Brushes.Yellow, bounds);
+        if (timingRegions is { } regions) { AddTimingOverlayRect(regions.Mean, Brushes.Orange, bounds); AddTimingOverlayRect(regions.Count, Brushes.Turquoise, bounds); }
+        if (timingDragStart is { } a && timingDragEnd is { } b) AddTimingOverlayRect(DragRect(a, b), Brushes.Yellow, bounds);
     }
 
     static NormalizedRect DragRect(NormalizedPoint a, NormalizedPoint b) => new(Math.Min(a.X, b.X), Math.Min(a.Y, b.Y), Math.Abs(a.X - b.X), Math.Abs(a.Y - b.Y));
@@ -140,14 +140,14 @@ public partial class MainWindow
     {
         if (busy || readingTiming || sender is not Button { Tag: string region }) return;
         if (timingFrame is null) { TimingCollectStatus.Text = "먼저 타이밍 확인 화면을 여세요."; return; }
-        timingSelect = region;
+        selectingTimingRegion = region;
         TimingPreviewHost.Cursor = Cursors.Cross;
         DrawTimingRegions();
     }
 
     void TimingRegionDown(object sender, MouseButtonEventArgs e)
     {
-        if (timingSelect is null || timingFrame is null || busy) return;
+        if (selectingTimingRegion is null || timingFrame is null || busy) return;
         var raw = e.GetPosition(TimingPreviewHost);
         // A press in the letterbox is refused; moves and releases clamp so a drag may leave the image.
         if (TimingViewport.Normalize(raw.X, raw.Y) is not { } point) return;
@@ -177,11 +177,11 @@ public partial class MainWindow
         if (end is not { } finish) { DrawTimingRegions(); return; }
         // The other box is kept; until it exists it is empty, which Validate reports.
         NormalizedRect box = DragRect(start, finish), empty = new(0, 0, 0, 0);
-        timingRegions = timingSelect == "Mean" ? new(box, timingRegions?.Count ?? empty, frame.Width, frame.Height) : new(timingRegions?.Mean ?? empty, box, frame.Width, frame.Height);
+        timingRegions = selectingTimingRegion == "Mean" ? new(box, timingRegions?.Count ?? empty, frame.Width, frame.Height) : new(timingRegions?.Mean ?? empty, box, frame.Width, frame.Height);
         try
         {
             timingRegions.Validate();
-            timingSelect = null; TimingPreviewHost.Cursor = Cursors.Arrow;
+            selectingTimingRegion = null; TimingPreviewHost.Cursor = Cursors.Arrow;
             TimingCollectStatus.Text = "평균·입력 횟수 영역을 지정했습니다. 선택 영역 자동 읽기로 확인하세요.";
         }
         catch (ArgumentException ex) { TimingCollectStatus.Text = ex.Message; }

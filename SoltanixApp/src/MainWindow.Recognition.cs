@@ -21,9 +21,9 @@ public partial class MainWindow : Window
         readingResults = true;
         ResultReadScreen.IsEnabled = ResultReadImage.IsEnabled = ResultSave.IsEnabled = false;
         long generation = resultGeneration;
-        var cancellation = new CancellationTokenSource();
-        resultCancellation = cancellation;
-        var token = cancellation.Token;
+        var readCancellation = new CancellationTokenSource();
+        resultCancellation = readCancellation;
+        var token = readCancellation.Token;
         if (gate is null) ResultStatus.Text = "결과 화면을 읽는 중…";
         try
         {
@@ -72,14 +72,14 @@ public partial class MainWindow : Window
             ResultStatus.Text = saved.SessionId is null ? "결과를 별도로 보관했습니다. 값과 연결할 플레이를 확인하세요." : "결과 자동 저장 완료 · 점수·정확도·5종 판정 수를 플레이 기록에 저장했습니다.";
             StatusText.Text = ResultStatus.Text;
             // Once a gated result is saved, the main cancellation source is cancelled.
-            if (gate is not null) this.cancellation?.Cancel();
+            if (gate is not null) cancellation?.Cancel();
         }
         catch (OperationCanceledException) when (token.IsCancellationRequested) { }
         catch (Exception ex) { ResultStatus.Text = "결과 인식 · " + ex.Message; }
         finally
         {
             // Controls are re-enabled only when no measurement is running.
-            resultCancellation = null; cancellation.Dispose(); readingResults = false; ResultReadScreen.IsEnabled = ResultReadImage.IsEnabled = ResultSave.IsEnabled = !busy;
+            resultCancellation = null; readCancellation.Dispose(); readingResults = false; ResultReadScreen.IsEnabled = ResultReadImage.IsEnabled = ResultSave.IsEnabled = !busy;
             // A close asked for during reading is finished here once every job is idle; allowClose
             // keeps Close from repeating.
             if (closeRequested && !busy && !recognizingSong && !readingTiming && !readingReplay && !allowClose) { allowClose = true; Close(); }
@@ -91,7 +91,7 @@ public partial class MainWindow : Window
         if (busy || recognizingSong || readingResults || readingTiming || readingReplay || closeRequested) return;
         recognizingSong = true; ReadSongButton.IsEnabled = ReadSongImageButton.IsEnabled = false;
         long generation = recognitionGeneration, editVersion = songEditVersion;
-        var cancellation = new CancellationTokenSource(); recognitionCancellation = cancellation; var token = cancellation.Token;
+        var songCancellation = new CancellationTokenSource(); recognitionCancellation = songCancellation; var token = songCancellation.Token;
         if (!automatic) SongRecognitionStatus.Text = "선택된 곡 제목과 난이도를 읽는 중…";
         try
         {
@@ -131,7 +131,7 @@ public partial class MainWindow : Window
         catch (Exception ex) { if (!closeRequested && generation == recognitionGeneration) SongRecognitionStatus.Text = "곡 정보 인식: " + ex.Message; }
         finally
         {
-            recognitionCancellation = null; cancellation.Dispose(); recognizingSong = false; ReadSongButton.IsEnabled = ReadSongImageButton.IsEnabled = !busy;
+            recognitionCancellation = null; songCancellation.Dispose(); recognizingSong = false; ReadSongButton.IsEnabled = ReadSongImageButton.IsEnabled = !busy;
             // Same deferred close as the result reader, checking the other job flags.
             if (closeRequested && !busy && !readingResults && !readingTiming && !readingReplay && !allowClose) { allowClose = true; Close(); }
         }
@@ -141,7 +141,7 @@ public partial class MainWindow : Window
     /// Self-test: imports a replay screenshot, links and edits it, checks the first reading is
     /// kept, then drives the timeline with synthetic steps and exports.
     /// </summary>
-    private async Task<object?> RunReplayV2SmokeAsync(string path)
+    private async Task<object?> RunReplaySmoke(string path)
     {
         MainTabs.SelectedIndex = 4;
         await ReadReplay(null, path);
@@ -154,8 +154,8 @@ public partial class MainWindow : Window
         UpdateLayout();
         SaveSmokeImage("replay-import.png");
         ReplayJudgmentObservation observed = imported.Observation;
-        SessionMetadata parent = new(Guid.NewGuid().ToString("N"), "EZ2ON_REBOOT_R",
-            1, DateTimeOffset.UtcNow, observed.Song, "HD Lv.15", "fixture",
+        SessionMetadata parent = new(Guid.NewGuid().ToString("N"), profile.GameId,
+            profile.ProfileVersion, DateTimeOffset.UtcNow, observed.Song, "HD Lv.15", "fixture",
             null, null, null, "unknown", "unknown", "ReplayFixture", SyntheticSession.Settings, 0, 0);
         history.Begin(parent);
         history.Checkpoint(parent.Id, SyntheticSession.Run(240), 640, 480, 240);
@@ -196,8 +196,8 @@ public partial class MainWindow : Window
         if (timeline.Observe(observed).Save) throw new InvalidOperationException("정지된 리플레이 중복 저장");
         // Adding one to every known cumulative bin (null bins stay null) gives one added note,
         // matching Notes 108 → 109 and SelectedWithin 79 → 80.
-        int?[] notesPerSecond = [.. observed.Bins.Select(b => b.Cumulative is { } cumulative ? cumulative + 1 : (int?)null)];
-        ReplayJudgmentObservation advanced = observed with { Bins = ReplayJudgmentObservation.FromCumulative(notesPerSecond), Notes = 109, SelectedWithin = 80, SelectedPercent = 80.0 / 109.0 * 100.0 };
+        int?[] advancedCumulative = [.. observed.Bins.Select(b => b.Cumulative is { } cumulative ? cumulative + 1 : (int?)null)];
+        ReplayJudgmentObservation advanced = observed with { Bins = ReplayJudgmentObservation.FromCumulative(advancedCumulative), Notes = 109, SelectedWithin = 80, SelectedPercent = 80.0 / 109.0 * 100.0 };
         ReplayTimelineStep added = timeline.Observe(advanced);
         if (!added.Save || added.AddedNotes != 1) throw new InvalidOperationException("시간별 분포 증가 검증 실패");
         StoreReplay(advanced, runId, added.Segment, 2.5);

@@ -43,7 +43,7 @@ public partial class MainWindow : Window
         var selectedWithin = selectedThreshold is >= 1 and <= 40 ? cumulative[selectedThreshold.Value - 1] : null;
         // Starts from the record's current observation, so fields not edited here keep their
         // stored values.
-        var observation = editingReplay!.Observation with
+        return editingReplay!.Observation with
         {
             Bins = ReplayJudgmentObservation.FromCumulative(cumulative),
             Song = replayInputs["Song"].Text.Trim(), Difficulty = chart.Groups[1].Value.ToUpperInvariant(),
@@ -51,7 +51,6 @@ public partial class MainWindow : Window
             SelectedThreshold = selectedThreshold, SelectedWithin = selectedWithin,
             SelectedPercent = notes > 0 && selectedWithin is not null ? 100.0 * selectedWithin.Value / notes.Value : null,
         };
-        return observation;
     }
 
     void SaveReplayClick(object sender, RoutedEventArgs e)
@@ -308,12 +307,12 @@ public partial class MainWindow : Window
     {
         // Resetting ItemsSource drops the selection, so both selected ids are captured first and
         // matched again by id afterwards.
-        string? selected = editingResult?.Id;
-        string? session = (ResultSessionSelector.SelectedItem as SessionSummary)?.Id;
+        string? selectedId = editingResult?.Id;
+        string? sessionId = (ResultSessionSelector.SelectedItem as SessionSummary)?.Id;
         ResultsList.ItemsSource = history.ListResults();
         ResultSessionSelector.ItemsSource = history.List();
-        ResultSessionSelector.SelectedItem = ResultSessionSelector.Items.Cast<SessionSummary>().FirstOrDefault(s => s.Id == session);
-        if (selected is not null) ResultsList.SelectedItem = ResultsList.Items.Cast<SavedGameResult>().FirstOrDefault(r => r.Id == selected);
+        ResultSessionSelector.SelectedItem = ResultSessionSelector.Items.Cast<SessionSummary>().FirstOrDefault(s => s.Id == sessionId);
+        if (selectedId is not null) ResultsList.SelectedItem = ResultsList.Items.Cast<SavedGameResult>().FirstOrDefault(r => r.Id == selectedId);
     }
 
     void ResultSelected(object sender, SelectionChangedEventArgs e)

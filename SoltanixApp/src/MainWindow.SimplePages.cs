@@ -36,8 +36,7 @@ public partial class MainWindow {
 		// Each review link starts one second before the pattern, clamped at zero, so a pattern at
 		// 400 ms opens at 0 ms and one at 5200 ms opens at 4200 ms. Links are built across all
 		// parts in order and capped at 30.
-		var reviews = video.Parts.SelectMany((part,index)=>(part.Report?.Blocks ?? []).SelectMany(b=>b.Patterns.Select(p=>new VideoReviewLink(part.Directory,Math.Max(0d,p.StartMs-1000d),$"파일 {index+1} · {p.StartMs/1000d:F1}~{p.EndMs/1000d:F1}초 · {p.Kind} →")))).Take(30).ToArray();
-		VideoCoachReviews.ItemsSource = reviews;
+		VideoCoachReviews.ItemsSource = video.Parts.SelectMany((part,index)=>(part.Report?.Blocks ?? []).SelectMany(b=>b.Patterns.Select(p=>new VideoReviewLink(part.Directory,Math.Max(0d,p.StartMs-1000d),$"파일 {index+1} · {p.StartMs/1000d:F1}~{p.EndMs/1000d:F1}초 · {p.Kind} →")))).Take(30).ToArray();
 		VideoCoachQuality.Text = string.Join("\n", video.Parts.Select((p,i)=>$"파일 {i+1} · {p.Report?.FrameQuality?.Description ?? "재분석 후 실제 저장 간격 표시"}"));
 		VideoCoachCoverage.Text = report is null ? "" : $"분석한 {report.Blocks.Length}구간 중 노트 배열 확인 {report.Blocks.Count(b=>b.Notes.Length>0)}구간. 메뉴·정지 화면, 긴 프레임 공백과 불확실한 배열은 제외합니다. 움직이는 롱노트 시작점은 포함하지만 몸통·LN 틱은 별도입니다. 게임의 총 판정 개수와 직접 비교하지 않습니다.";
 		var screenEvidence = new List<string>();
@@ -69,14 +68,14 @@ public partial class MainWindow {
 	/// time.
 	/// </summary>
 	private void VideoReviewClick(object sender, RoutedEventArgs e) { if (sender is not Button { Tag: VideoReviewLink link }) return; try { var w=new RecordingReviewWindow(link.Directory){Owner=this}; w.Show(); w.Seek(link.TimeMs); } catch(Exception ex){MessageBox.Show(this,ex.Message,"복습 영상");} }
-	private void DisplayDiagnostics(MeasurementDiagnostics? d, bool? foreground = null, double frameAgeMs = 0, bool ended = false) {
-		if (d is null) { DiagnosticSummary.Text = ended ? "이전 버전 세션에는 상세 진단이 없습니다." : "노트와 입력을 받으면 대응 수를 표시합니다."; DiagnosticDetails.Text = ""; InputActivity.Text = "레인별 입력: —"; SessionGuide.Text = "해상도·스킨·키 모드를 고정하고 낮은 밀도의 단타 구간을 먼저 측정하세요."; return; }
-		DiagnosticSummary.Text = $"통과 후보 {d.Crossings} · 입력 {d.Inputs} · 유효 대응 {d.Matched} · 대기 노트 {d.PendingNotes} / 입력 {d.PendingInputs}";
-		InputActivity.Text = "레인별 누적 입력: " + string.Join("   ", d.LaneInputs.Select((count,lane)=>$"L{lane+1} {count}"));
-		DiagnosticDetails.Text = $"대응 제외: 근처 입력 없음 {d.NoInputNotes} · 모호한 대응 {d.AmbiguousNotes} · 미대응 입력 {d.UnmatchedInputs}\n궤적 제외: 프레임 간격 {d.GapTracks} · 관측 부족 {d.ShortTracks} · 불안정/정지 {d.UnstableTracks} · 통과 확인 실패 {d.UnreachedTracks}\n프레임별 검출 후보 합계 {d.DetectedCandidates} (동일 노트의 중복 관측 포함) · 미대응 수는 게임 MISS가 아닙니다.";
+	private void DisplayDiagnostics(MeasurementDiagnostics? diagnostics, bool? foreground = null, double frameAgeMs = 0, bool ended = false) {
+		if (diagnostics is null) { DiagnosticSummary.Text = ended ? "이전 버전 세션에는 상세 진단이 없습니다." : "노트와 입력을 받으면 대응 수를 표시합니다."; DiagnosticDetails.Text = ""; InputActivity.Text = "레인별 입력: —"; SessionGuide.Text = "해상도·스킨·키 모드를 고정하고 낮은 밀도의 단타 구간을 먼저 측정하세요."; return; }
+		DiagnosticSummary.Text = $"통과 후보 {diagnostics.Crossings} · 입력 {diagnostics.Inputs} · 유효 대응 {diagnostics.Matched} · 대기 노트 {diagnostics.PendingNotes} / 입력 {diagnostics.PendingInputs}";
+		InputActivity.Text = "레인별 누적 입력: " + string.Join("   ", diagnostics.LaneInputs.Select((count,lane)=>$"L{lane+1} {count}"));
+		DiagnosticDetails.Text = $"대응 제외: 근처 입력 없음 {diagnostics.NoInputNotes} · 모호한 대응 {diagnostics.AmbiguousNotes} · 미대응 입력 {diagnostics.UnmatchedInputs}\n궤적 제외: 프레임 간격 {diagnostics.GapTracks} · 관측 부족 {diagnostics.ShortTracks} · 불안정/정지 {diagnostics.UnstableTracks} · 통과 확인 실패 {diagnostics.UnreachedTracks}\n프레임별 검출 후보 합계 {diagnostics.DetectedCandidates} (동일 노트의 중복 관측 포함) · 미대응 수는 게임 MISS가 아닙니다.";
 		// Background and stale-frame notices apply only while the session is live; once ended, the
 		// diagnostics' own guidance is shown. A frame older than 1000 ms counts as stale.
-		SessionGuide.Text = !ended && foreground == false ? "일시 대기 · 선택한 게임 창이 전경이 아닙니다. 게임 창으로 돌아가면 노트와 입력 수집을 계속합니다." : !ended && frameAgeMs > 1000 ? "새 분석 프레임이 없습니다. 게임 화면이 정지했는지, 창이 보이는지와 캡처 상태를 확인하세요." : d.Guidance;
+		SessionGuide.Text = !ended && foreground == false ? "일시 대기 · 선택한 게임 창이 전경이 아닙니다. 게임 창으로 돌아가면 노트와 입력 수집을 계속합니다." : !ended && frameAgeMs > 1000 ? "새 분석 프레임이 없습니다. 게임 화면이 정지했는지, 창이 보이는지와 캡처 상태를 확인하세요." : diagnostics.Guidance;
 	}
 	private void NavigateClick(object sender, RoutedEventArgs e) {
 		// Only tabs 5 to 8 are simple-navigation pages; other tags or indices are ignored.
@@ -149,7 +148,7 @@ public partial class MainWindow {
 		// changingKeyMode is raised while the mode list is set so QuickModeChanged does not react
 		// and overwrite the loaded profiles. The mode list order 4, 5, 6, 8 must match the array
 		// used in QuickModeChanged.
-		try { keyProfiles=QuickPlaySetup.LoadProfiles(QuickProfilesPath,QuickKeyPath); changingKeyMode=true; QuickMode.SelectedIndex=Array.IndexOf(new[]{4,5,6,8},keyProfiles.ActiveMode); QuickFrameRate.SelectedValue=RecordingSafetyPolicy.EffectiveFrameRate(keyProfiles.TargetFrameRate).ToString(System.Globalization.CultureInfo.InvariantCulture);changingKeyMode=false; LoadKeyMode(); AutomaticStatus.Text=playerKeys is null?"모드를 고르고 왼쪽부터 사용할 키를 눌러 주세요.":"준비됐어요. 버튼을 누르면 EZ2ON으로 이동합니다."; }
+		try { keyProfiles=QuickPlaySetup.LoadProfiles(QuickProfilesPath,QuickKeyPath); changingKeyMode=true; QuickMode.SelectedIndex=Array.IndexOf(profile.LaneModes,keyProfiles.ActiveMode); QuickFrameRate.SelectedValue=RecordingSafetyPolicy.EffectiveFrameRate(keyProfiles.TargetFrameRate).ToString(System.Globalization.CultureInfo.InvariantCulture);changingKeyMode=false; LoadKeyMode(); AutomaticStatus.Text=playerKeys is null?"모드를 고르고 왼쪽부터 사용할 키를 눌러 주세요.":"준비됐어요. 버튼을 누르면 EZ2ON으로 이동합니다."; }
 		catch(Exception ex) when(ex is System.IO.IOException or System.Text.Json.JsonException or ArgumentException){ changingKeyMode=false; playerKeys=null; editingQuickKeys=true; AutomaticStatus.Text="키 설정을 다시 등록해 주세요. 기존 기록은 그대로 있습니다."; }
 		UpdateQuickPlayControls();
 	}
@@ -167,7 +166,7 @@ public partial class MainWindow {
 		// Mode changes are ignored during programmatic updates, before the editor exists, or while
 		// a quick-play session is active.
 		if (changingKeyMode||QuickMode.SelectedIndex<0||QuickKeyEditor is null||Volatile.Read(in activeQuickPlay) is not null) return;
-		keyProfiles=keyProfiles with { ActiveMode=new[]{4,5,6,8}[QuickMode.SelectedIndex]}; LoadKeyMode(editingQuickKeys); UpdateQuickPlayControls();
+		keyProfiles=keyProfiles with { ActiveMode=profile.LaneModes[QuickMode.SelectedIndex]}; LoadKeyMode(editingQuickKeys); UpdateQuickPlayControls();
 		// A save failure is only reported; the new mode stays active in memory.
 		try { QuickPlaySetup.SaveProfiles(QuickProfilesPath,keyProfiles); } catch(Exception ex){ AutomaticStatus.Text=ex.Message; }
 	}

@@ -92,8 +92,7 @@ public partial class MainWindow
         // Image decoding and OCR run on the thread pool; the awaits resume on the UI thread, so
         // the UI fields set after them stay on the dispatcher thread.
         var fixture = await Task.Run(() => SongSelectionReader.LoadImage(imagePath));
-        var regionRead = await Task.Run(() => AverageTimingReader.FindRegionsAsync(fixture));
-        timingRegions = regionRead ?? throw new InvalidOperationException("LIVE CTRL 평균 카드 인식 실패");
+        timingRegions = await Task.Run(() => AverageTimingReader.FindRegionsAsync(fixture)) ?? throw new InvalidOperationException("LIVE CTRL 평균 카드 인식 실패");
         var read = await Task.Run(() => AverageTimingReader.ReadAsync(fixture, timingRegions));
         // The sample image must read exactly 15 ms over 503 inputs; any other pair fails the run
         // before timing state or the timing tab is touched.
@@ -201,7 +200,7 @@ public partial class MainWindow
         var resultMetadata = new SessionMetadata(
             Guid.NewGuid().ToString("N"),
             profile.GameId,
-            1,
+            profile.ProfileVersion,
             DateTimeOffset.UtcNow,
             "Dream Walker",
             "SHD Lv.18",

@@ -32,18 +32,18 @@ public partial class MainWindow : Window
         // Detections stored with the last processed frame are reused only when both the frame and
         // the settings are the same instances. Otherwise detection runs again on the preview, for
         // example after calibration changes the settings.
-        var opened=lastDisplayed; var live=opened!=null&&ReferenceEquals(opened.Frame,f)&&ReferenceEquals(opened.Settings,s)?opened.Detections:new NoteDetector(s).Detect(f);
+        var shown=lastDisplayed; var detections=shown!=null&&ReferenceEquals(shown.Frame,f)&&ReferenceEquals(shown.Settings,s)?shown.Detections:new NoteDetector(s).Detect(f);
         // Only the first 100 detections are drawn, which keeps the canvas small. Lane centres sit
         // at (lane + 0.5) / LaneCount of the gear width, so with 4 lanes lane 1 is at 37.5%. Y is
         // in frame pixels and is scaled by sx.
-        foreach(var d in live.Take(100)){var e=new System.Windows.Shapes.Ellipse{Width=7,Height=7,Fill=System.Windows.Media.Brushes.Turquoise};System.Windows.Controls.Canvas.SetLeft(e,left+v.Width*(s.Gear.X+s.Gear.Width*(d.Lane+.5)/s.LaneCount)-3.5);System.Windows.Controls.Canvas.SetTop(e,top+d.Y*sx-3.5);Overlay.Children.Add(e);}
+        foreach(var d in detections.Take(100)){var e=new System.Windows.Shapes.Ellipse{Width=7,Height=7,Fill=System.Windows.Media.Brushes.Turquoise};System.Windows.Controls.Canvas.SetLeft(e,left+v.Width*(s.Gear.X+s.Gear.Width*(d.Lane+.5)/s.LaneCount)-3.5);System.Windows.Controls.Canvas.SetTop(e,top+d.Y*sx-3.5);Overlay.Children.Add(e);}
         DrawCalibrationDrag(v);
         // Pressed-key buttons appear only for the frame that produced the recent inputs, so an
         // older preview never shows current keys.
-        if(opened!=null&&ReferenceEquals(opened.Frame,f))
+        if(shown!=null&&ReferenceEquals(shown.Frame,f))
         {
             for(int lane=0;lane<s.LaneCount;lane++){
-                bool pressed=opened.RecentInputs.Any(i=>i.Lane==lane);
+                bool pressed=shown.RecentInputs.Any(i=>i.Lane==lane);
                 var laneW=v.Width*s.Gear.Width/s.LaneCount;var x=left+v.Width*s.Gear.X+lane*laneW+3;var y=top+v.Height*s.JudgmentY+10;
                 // The 6-unit inset leaves a gap between buttons. Max keeps the width at least 1
                 // when lanes are very narrow.

@@ -204,7 +204,7 @@ public partial class MainWindow : Window {
         QuickFinishKeys.IsEnabled = !processing && !busy && captureLane < 0 && keyDraft.All(k => k > 0);
         QuickStartButton.IsEnabled = !editingQuickKeys && QuickFinishKeys.IsEnabled;
         QuickStartButton.Content = processing ? "기록 준비 · 진행 중" : editingQuickKeys && playerKeys != null ? "키 변경을 완료해 주세요" : playerKeys == null ? "키를 먼저 등록해 주세요" : "플레이·리플레이 시작 →";
-        QuickFrameRateHint.Text = keyProfiles.TargetFrameRate <= 60 ? "GPU 60fps · 기본 설정. 실제 저장 FPS는 녹화 품질에서 확인할 수 있어요." : $"GPU {keyProfiles.TargetFrameRate}fps{(keyProfiles.TargetFrameRate >= 240 ? " · 저사양 비권장" : "")} · 저장 용량과 PC 부하가 커집니다. 실제 FPS는 게임·모니터·PC 성능에 따라 달라집니다.";
+        QuickFrameRateHint.Text = keyProfiles.TargetFrameRate <= RecordingFrameRates.Default ? "GPU 60fps · 기본 설정. 실제 저장 FPS는 녹화 품질에서 확인할 수 있어요." : $"GPU {keyProfiles.TargetFrameRate}fps{(keyProfiles.TargetFrameRate >= 240 ? " · 저사양 비권장" : "")} · 저장 용량과 PC 부하가 커집니다. 실제 FPS는 게임·모니터·PC 성능에 따라 달라집니다.";
         QuickCancelButton.Visibility = processing ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
         QuickCancelButton.IsEnabled = !stoppingRecording;
         // Set last so it replaces the processing label chosen above while a stop is being
@@ -270,8 +270,7 @@ public partial class MainWindow : Window {
             ReplayBinsGrid.ItemsSource = observation.Bins.Select(b => new ReplayBinEditor(b, observation.Notes, previous?.Observation.Bins) { OriginalCumulative = snapshot.Original.Bins.FirstOrDefault(o => o.UpperMs == b.UpperMs)?.Cumulative }).ToArray();
             ReplayReviewed.IsChecked = snapshot.UserReviewed;
             ReplaySameScope.IsChecked = snapshot.SameScopeConfirmed;
-            var linked = ReplaySessionSelector.ItemsSource as IReadOnlyList<SessionSummary>;
-            ReplaySessionSelector.SelectedItem = linked?.FirstOrDefault(s => s.Id == snapshot.SessionId);
+            ReplaySessionSelector.SelectedItem = (ReplaySessionSelector.ItemsSource as IReadOnlyList<SessionSummary>)?.FirstOrDefault(s => s.Id == snapshot.SessionId);
             ReplayRaw.Text = JsonSerializer.Serialize(snapshot.Original, new JsonSerializerOptions { WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
             ReplayEditor.IsEnabled = !busy;
             ShowReplayComparison(snapshot);

@@ -8,13 +8,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Soltanix.Core;
 using Soltanix.Windows;
-using MediaBrush = System.Windows.Media.Brush;
-using MediaColor = System.Windows.Media.Color;
-using MediaBrushes = System.Windows.Media.Brushes;
-using MediaCursors = System.Windows.Input.Cursors;
-using MediaImage = System.Windows.Controls.Image;
-using MediaPoint = System.Windows.Point;
-using MediaSize = System.Windows.Size;
 
 namespace Soltanix.App;
 
@@ -34,10 +27,10 @@ public partial class MainWindow : Window
     MeasurementSettings? averageOriginal;
     ScreenRect? averageBounds;
     string? averageContext;
-    string? timingSelect;
+    string? selectingTimingRegion;
     NormalizedPoint? timingDragStart, timingDragEnd;
     bool collectingAverage, readingTiming;
-    (VideoFrame Frame, int Accepted, string Ocr, string Outcome)? timingProgress;
+    (VideoFrame? Frame, int Count, string Message, string Raw)? timingProgress;
     CalibrationTool calibrationTool = CalibrationTool.None;
     NormalizedPoint? dragStart, dragEnd;
     bool refreshingCoaching;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Windows.Data;
-using CoreAutomaticRecordingInfo = Soltanix.Core.AutomaticRecordingInfo;
+using Soltanix.Core;
 
 namespace Soltanix.App
 {
@@ -19,7 +19,7 @@ namespace Soltanix.App
 
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            if (value is not CoreAutomaticRecordingInfo info) return "";
+            if (value is not AutomaticRecordingInfo info) return "";
             if (parameter as string == "chart")
             {
                 // Recordings with no entry for their Id show the fallback label instead of

@@ -11,7 +11,7 @@ public static class LaneKeyMap
         ("LShift", 0xA0), ("RShift", 0xA1), ("LCtrl", 0xA2), ("RCtrl", 0xA3), ("LAlt", 0xA4),
         ("RAlt", 0xA5), ("Left", 0x25), ("Up", 0x26), ("Right", 0x27), ("Down", 0x28)];
     // A comma is itself a key name, so "Z,,,X" reads as Z, comma, X.
-    static readonly Regex List = new(@"^\s*(?:(?<k>,|[^,\s][^,]*?)\s*(?:,\s*|$))+$");
+    static readonly Regex KeyListPattern = new(@"^\s*(?:(?<k>,|[^,\s][^,]*?)\s*(?:,\s*|$))+$");
 
     public static string FormatKey(int key) => key switch
     {
@@ -26,7 +26,7 @@ public static class LaneKeyMap
 
     public static int[] Parse(string text)
     {
-        var match = List.Match(text);
+        var match = KeyListPattern.Match(text);
         if (!match.Success) throw new ArgumentException($"키 설정을 읽을 수 없습니다: {text}");
         return [.. match.Groups["k"].Captures.Select(c => Lookup(c.Value) ?? throw new ArgumentException($"알 수 없는 키 이름입니다: {c.Value}"))];
     }

@@ -47,7 +47,6 @@ public static class RecordingIdentityAnalysis
     public static void ConfirmKind(string directory, string kind)
     {
         if (kind is not ("Live" or "Replay")) throw new ArgumentException("기록 종류는 실플레이 또는 리플레이로 골라 주세요.");
-        var info = RecordingArchive.LoadInfo(directory);
-        RecordingArchive.SaveInfo(directory, info with { RecordingKind = kind });
+        RecordingArchive.SaveInfo(directory, RecordingArchive.LoadInfo(directory) with { RecordingKind = kind });
     }
 }

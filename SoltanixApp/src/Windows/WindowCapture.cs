@@ -82,7 +82,7 @@ public sealed class WindowCapture : IDisposable
             try
             {
                 for (int y = 0; y < height; y++)
-                    Marshal.Copy(mapped.DataPointer + (nint)(y * (long)mapped.RowPitch), pixels, y * width * 4, width * 4);
+                    Marshal.Copy(mapped.DataPointer + (nint)(y * mapped.RowPitch), pixels, y * width * 4, width * 4);
             }
             finally { context.Unmap(copy, 0); }
             delivered = true;

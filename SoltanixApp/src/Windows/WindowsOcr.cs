@@ -23,17 +23,17 @@ public static class WindowsOcr
         int width = Math.Clamp((int)Math.Ceiling((r.X + r.Width) * frame.Width), left, frame.Width) - left;
         int height = Math.Clamp((int)Math.Ceiling((r.Y + r.Height) * frame.Height), top, frame.Height) - top;
         if (width == 0 || height == 0) return new ScreenText("", []);
-        // The engine refuses images over MaxImageDimension (2600 px on many systems, less than a 4K frame): every s-th pixel then.
-        int s = (int)Math.Ceiling(Math.Max(width, height) / (double)OcrEngine.MaxImageDimension), cw = width / s, ch = height / s;
-        var pixels = new byte[cw * ch * 4];
-        for (int y = 0; y < ch; y++)
-            if (s == 1) Buffer.BlockCopy(frame.Bgra, ((top + y) * frame.Width + left) * 4, pixels, y * cw * 4, cw * 4);
-            else for (int x = 0; x < cw; x++) Buffer.BlockCopy(frame.Bgra, ((top + y * s) * frame.Width + left + x * s) * 4, pixels, (y * cw + x) * 4, 4);
-        using var bitmap = SoftwareBitmap.CreateCopyFromBuffer(pixels.AsBuffer(), BitmapPixelFormat.Bgra8, cw, ch, BitmapAlphaMode.Ignore);
+        // The engine refuses images over MaxImageDimension (2600 px on many systems, less than a 4K frame): every step-th pixel then.
+        int step = (int)Math.Ceiling(Math.Max(width, height) / (double)OcrEngine.MaxImageDimension), scaledWidth = width / step, scaledHeight = height / step;
+        var pixels = new byte[scaledWidth * scaledHeight * 4];
+        for (int y = 0; y < scaledHeight; y++)
+            if (step == 1) Buffer.BlockCopy(frame.Bgra, ((top + y) * frame.Width + left) * 4, pixels, y * scaledWidth * 4, scaledWidth * 4);
+            else for (int x = 0; x < scaledWidth; x++) Buffer.BlockCopy(frame.Bgra, ((top + y * step) * frame.Width + left + x * step) * 4, pixels, (y * scaledWidth + x) * 4, 4);
+        using var bitmap = SoftwareBitmap.CreateCopyFromBuffer(pixels.AsBuffer(), BitmapPixelFormat.Bgra8, scaledWidth, scaledHeight, BitmapAlphaMode.Ignore);
         var result = await engine.RecognizeAsync(bitmap).AsTask(token);
         var words = result.Lines.SelectMany(line => line.Words).Select(w => new ScreenWord(w.Text, new NormalizedRect(
-            (left + w.BoundingRect.X * s) / frame.Width, (top + w.BoundingRect.Y * s) / frame.Height,
-            w.BoundingRect.Width * s / frame.Width, w.BoundingRect.Height * s / frame.Height)));
+            (left + w.BoundingRect.X * step) / frame.Width, (top + w.BoundingRect.Y * step) / frame.Height,
+            w.BoundingRect.Width * step / frame.Width, w.BoundingRect.Height * step / frame.Height)));
         return new ScreenText(string.Join('\n', result.Lines.Select(line => line.Text)), [.. words]);
     }
 }
