@@ -129,7 +129,7 @@ public static class CoachingComparison
         var previousTiming = previous.Timing;
         var currentCoverage = current.ObservedNotes == 0 ? 0 : (double)current.MatchedNotes / current.ObservedNotes;
         var previousCoverage = previous.ObservedNotes == 0 ? 0 : (double)previous.MatchedNotes / previous.ObservedNotes;
-        // Growth is reported only when both reports share the analysis version, both have currentTiming
+        // Growth is reported only when both reports share the analysis version, both have a
         // typical baseline, both coverages are at least 80% and within 10 points of each other,
         // and both have continuous evidence.
         if (current.Version != previous.Version || currentTiming.Typical is null || previousTiming.Typical is null ||

@@ -196,7 +196,7 @@ public static class ResultScreenLayout
                 for (var x = Math.Max(0, (int)((centre - .021) * frame.Width));
                      x < Math.Min(frame.Width, (int)((centre + .021) * frame.Width)); ++x)
                 {
-                    // Four bytes per pixel in BGRA order; the alpha byte is never badges.
+                    // Four bytes per pixel in BGRA order; the alpha byte is never read.
                     var i = (y * frame.Width + x) * 4;
                     var high = Math.Max(frame.Bgra[i], Math.Max(frame.Bgra[i + 1], frame.Bgra[i + 2]));
                     var low = Math.Min(frame.Bgra[i], Math.Min(frame.Bgra[i + 1], frame.Bgra[i + 2]));
